@@ -1,0 +1,8 @@
+namespace Tunnel2.Protocol.Mux;
+
+public enum MuxChunkKind
+{
+    Data,
+    End,
+    Abort
+}

@@ -1,0 +1,3 @@
+namespace Tunnel.ClientApp.Display;
+
+public enum SymbolTier { Ascii, Unicode, Emoji }

@@ -1,0 +1,8 @@
+namespace Tunnel.ClientApp.Hosting;
+
+internal enum HostTunnelSource
+{
+    CommandLine,
+    Wizard,
+    Cabinet
+}

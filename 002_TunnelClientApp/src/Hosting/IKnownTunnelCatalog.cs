@@ -1,0 +1,7 @@
+namespace Tunnel.ClientApp.Hosting;
+
+internal interface IKnownTunnelCatalog
+{
+    KnownTunnel? Find(Guid tunnelId);
+    IReadOnlyCollection<Guid> KnownTunnelIds();
+}

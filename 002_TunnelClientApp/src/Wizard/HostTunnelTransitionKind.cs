@@ -1,0 +1,3 @@
+namespace Tunnel.ClientApp.Wizard;
+
+internal enum HostTunnelTransitionKind { Started, Stopped, Failed, Restarted, Refused }

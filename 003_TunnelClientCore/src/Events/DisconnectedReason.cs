@@ -1,0 +1,13 @@
+namespace Tunnel.ClientCore.Events;
+
+public enum DisconnectedReason
+{
+    UserStop,
+    NetworkError,
+    AuthFailed,
+    LicenseMissing,
+    ServerRejected,
+    Timeout,
+    ControlPlaneStop,
+    Unknown
+}

@@ -1,0 +1,23 @@
+/*
+ * Event reporting how one HTTP request ended, classified by a RequestOutcomeCategory with an icon
+ * and status text for display. It shares RequestId with HttpRequestStarted.
+ */
+using Tunnel.ClientCore.Observability;
+
+namespace Tunnel.ClientCore.Events;
+
+public sealed record HttpRequestOutcomeReported : TunnelEvent
+{
+	public required Guid RequestId { get; init; }
+	public required string Method { get; init; }
+	public required string Path { get; init; }
+	public required RequestOutcomeCategory Category { get; init; }
+	public required string Icon { get; init; }
+	public required string StatusText { get; init; }
+	public required TimeSpan Elapsed { get; init; }
+	/// <summary>
+	/// StatusCode and BytesOut are optional and may be null.
+	/// </summary>
+	public int? StatusCode { get; init; }
+	public long? BytesOut { get; init; }
+}

@@ -1,0 +1,4 @@
+namespace Tunnel.ClientCore.Events;
+
+/// <inheritdoc />
+public sealed record StartRequested : ControlCommandRequested;

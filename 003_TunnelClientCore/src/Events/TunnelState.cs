@@ -1,0 +1,14 @@
+namespace Tunnel.ClientCore.Events;
+
+public enum TunnelState
+{
+    Idle,
+    Connecting,
+    Connected,
+    Degraded,
+    Disconnected,
+    Reconnecting,
+    ShuttingDown,
+    Stopped,
+    Faulted
+}

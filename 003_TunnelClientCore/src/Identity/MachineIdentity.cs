@@ -1,0 +1,31 @@
+namespace Tunnel.ClientCore.Identity;
+
+/// <summary>
+/// The account's one machine identity, kept in a file under the account's state directory and guarded against interleaving
+/// reads and writes within the process.
+/// </summary>
+public static class MachineIdentity
+{
+    /// <summary>File name under the account's state directory.</summary>
+    public const string FileName = "machine-id";
+
+    /// <summary>Guards every read and write of the one machine file, so none can observe another's half-finished work.</summary>
+    private static readonly object Gate = new();
+
+    /// <summary>Reads the stored identity, or <c>null</c> when the file is absent, unreadable or holds no usable value.</summary>
+    private static Guid? TryRead(string path)
+    {
+        try
+        {
+            return File.Exists(path)
+                && Guid.TryParse(File.ReadAllText(path, System.Text.Encoding.UTF8).Trim(), out var value)
+                && value != Guid.Empty
+                    ? value
+                    : null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+}

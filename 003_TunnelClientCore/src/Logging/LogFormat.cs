@@ -1,0 +1,13 @@
+namespace Tunnel.ClientCore.Logging;
+
+/// <summary>
+/// Log output format (Specification 3.8).
+/// </summary>
+public enum LogFormat
+{
+    /// <summary>Human-readable text format (default)</summary>
+    Text,
+
+    /// <summary>JSON Lines (NDJSON) format for machine consumption</summary>
+    Json
+}

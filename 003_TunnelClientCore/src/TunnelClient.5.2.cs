@@ -1,0 +1,156 @@
+using System.Collections.Concurrent;
+using System.Net.Http.Json;
+using System.Net.Security;
+using System.Net.Sockets;
+using Tunnel2.ProxyEntry.Infrastructure.Contracts;
+using Tunnel2.ProxyEntry.Client;
+using Tunnel2.TunnelServer.Infrastructure.Contracts;
+using Tunnel2.TunnelServer.Infrastructure.Contracts.Extensions;
+using Nerdbank.Streams;
+using System.Threading.Tasks;
+using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Transport;
+using Tunnel.ClientCore.Transport.Mux;
+using Tunnel.ClientCore.Supervision;
+using Tunnel.ClientCore.Degraded;
+using Microsoft.Extensions.Logging;
+using static Tunnel.ClientCore.ConsoleHelper;
+using Tunnel2.TunnelServer.Infrastructure.Contracts.Controls;
+
+namespace Tunnel.ClientCore;
+
+public sealed partial class TunnelClient : IDisposable
+{
+    private async Task ApplyControlConnectionSettingsAsync(
+        IConnectionPool connectionPool,
+        Guid sessionId,
+        TunnelFrame frame,
+        CancellationToken token)
+    {
+        if (!TunnelFrameFactory.TryReadControlEnvelope(frame, out var envelope) || envelope is null)
+        {
+            ConsoleHelper.WriteLine("[CLIENT CONTROL] Unreadable control envelope - frame dropped");
+            return;
+        }
+
+        var op = envelope.Op ?? string.Empty;
+        if (ControlVocabulary.UpstreamOps.Contains(op))
+        {
+            ConsoleHelper.WriteLine($"[CLIENT CONTROL] Ignoring upstream op '{op}' arriving as a command");
+            return;
+        }
+
+        if (!ControlVocabulary.IsValid(envelope, out var malformedReason))
+        {
+            await AnswerControlAsync(connectionPool, sessionId, envelope,
+                ControlDispatchOutcome.Rejected("running", malformedReason!));
+            return;
+        }
+
+        // L1: a command never acts outside the ownership it carries.
+        if (!IsInControlScope(envelope, out var scopeReason))
+        {
+            await AnswerControlAsync(connectionPool, sessionId, envelope,
+                ControlDispatchOutcome.Rejected("running", scopeReason!));
+            return;
+        }
+
+        // L1: a command past its lifetime is refused with an operational
+        // Expired, dispatching nothing.
+        if (IsControlCommandExpired(envelope, DateTimeOffset.UtcNow))
+        {
+            await AnswerControlAsync(connectionPool, sessionId, envelope,
+                ControlDispatchOutcome.Rejected("running", ExpiredControlReason));
+            return;
+        }
+
+        // L4g step 0: a commandId already fully dispatched does not run again.
+        // The first-seen mark is taken atomically with the lookup so two
+        // concurrent deliveries of one commandId agree on a single dispatcher.
+        if (!_controlCommandLedger.TryAdd(envelope.CommandId, null))
+        {
+            _controlCommandLedger.TryGetValue(envelope.CommandId, out var prior);
+            await AnswerControlAsync(connectionPool, sessionId, envelope,
+                ControlDispatchOutcome.AlreadyInState(prior?.State ?? "running"));
+            return;
+        }
+
+        RememberControlCommand(envelope.CommandId);
+
+        var outcome = await DispatchControlCommandAsync(envelope);
+        _controlCommandLedger[envelope.CommandId] = outcome;
+
+        await AnswerControlAsync(connectionPool, sessionId, envelope, outcome);
+    }
+
+    /// <summary>
+    /// Background task: periodically check tunnel health through the PUBLIC entry endpoint
+    /// </summary>
+    private async Task HealthCheckLoopAsync(CancellationToken ct)
+    {
+        if (_healthCheckClient == null || string.IsNullOrEmpty(_publicHealthUrl))
+        {
+            ConsoleHelper.WriteLine("[HEALTH] Health check not initialized, skipping", ConsoleColor.Yellow);
+            return;
+        }
+
+        ConsoleHelper.WriteLine("[HEALTH] Health check loop started (interval: 30s)", ConsoleColor.Cyan);
+
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                await Task.Delay(TimeSpan.FromSeconds(30), ct);
+
+                var result = await _healthCheckClient.CheckHealthAsync(_publicHealthUrl, ct);
+
+                if (result.IsHealthy)
+                {
+                    ConsoleHelper.WriteLine($"[HEALTH] Probe OK", ConsoleColor.DarkGray);
+                    continue;
+                }
+
+                if (result.IsSplitBrain)
+                {
+                    // X-Tunnel-Error: WrongEntry means we're connected to the WRONG ProxyEntry!
+                    var errorType = result.ErrorType ?? "unknown";
+                    var owner = result.OwnerEntryId ?? "unknown";
+
+                    if (errorType == "WrongEntry")
+                    {
+                        ConsoleHelper.WriteLine($"[HEALTH] WARNING: Split-brain detected! X-Tunnel-Error: {errorType}, Owner: {owner}", ConsoleColor.Yellow);
+
+                        // Check reconnect rate limit
+                        if (!ShouldAttemptReconnect())
+                        {
+                            ConsoleHelper.WriteLine($"[HEALTH] Reconnect rate limit active. Attempts: {_reconnectAttempts}/{5}", ConsoleColor.Yellow);
+                            continue;
+                        }
+
+                        // Trigger full reconnect to get correct ApiBaseUrl
+                        ConsoleHelper.WriteLine($"[HEALTH] Triggering reconnect to correct ProxyEntry...", ConsoleColor.Cyan);
+
+                        _lastReconnectTime = DateTime.UtcNow;
+                        _reconnectAttempts++;
+
+                        _connectionFailedTcs?.TrySetException(new IOException($"Split-brain detected: owner={owner} (X-Tunnel-Error: WrongEntry)"));
+                        return;
+                    }
+                    else
+                    {
+                        // Other errors - log but no reconnect
+                        ConsoleHelper.WriteLine($"[HEALTH] Probe returned split-brain: X-Tunnel-Error: {errorType} (no auto-reconnect)", ConsoleColor.Yellow);
+                    }
+
+                    continue;
+                }
+
+                ConsoleHelper.WriteLine($"[HEALTH] Probe failed: {result.ErrorMessage ?? "unknown error"}", ConsoleColor.DarkGray);
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            ConsoleHelper.WriteLine("[HEALTH] Health check loop stopped", ConsoleColor.DarkGray);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Tunnel.ClientCore.ViewModel;
+
+/// <summary>
+/// Represents the active menu type.
+/// </summary>
+public enum WizardMenuKind
+{
+    Http,
+    Tcp
+}
