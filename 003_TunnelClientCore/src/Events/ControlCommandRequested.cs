@@ -28,6 +28,17 @@ public abstract record ControlCommandRequested : TunnelEvent
     public DateTimeOffset DeadlineUtc { get; init; }
 
     /// <summary>
+    /// The intent version the command carries; null when the server sent none.
+    /// </summary>
+    public long? IntentVersion { get; init; }
+
+    /// <summary>
+    /// Whether the session granted versioned intent, so a command without a positive
+    /// <see cref="IntentVersion"/> must not be applied.
+    /// </summary>
+    public bool RequireIntentVersion { get; init; }
+
+    /// <summary>
     /// The dispatcher's single outcome for this command.
     /// </summary>
     public Task<ControlDispatchOutcome> Dispatched => _completion.Task;

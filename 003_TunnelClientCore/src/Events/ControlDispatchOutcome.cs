@@ -13,6 +13,9 @@ namespace Tunnel.ClientCore.Events;
 ///
 /// Result is a plain string token rather than an enum.
 /// </summary>
+/// <param name="Result"><c>applied</c> | <c>already-in-state</c> | <c>rejected</c> | <c>unsupported</c>.</param>
+/// <param name="State">The tunnel state at settle time.</param>
+/// <param name="Reason">Optional cause for a <c>rejected</c> or <c>unsupported</c> result.</param>
 public sealed record ControlDispatchOutcome(string Result, string State, string? Reason = null)
 {
 	public static ControlDispatchOutcome Applied(string state) => new("applied", state);

@@ -14,6 +14,10 @@ namespace Tunnel.ClientCore.Events;
 /// Simple type-safe event bus.
 /// Thread-safe for all operations.
 /// </summary>
+/// <remarks>
+/// If publish is called before any subscribers, events are lost (fire-and-forget —
+/// subscribe before operations that may emit events).
+/// </remarks>
 public sealed class EventBus : IEventBus
 {
 	private readonly ConcurrentDictionary<Type, ConcurrentBag<Delegate>> _subscriptions = new();

@@ -4,6 +4,11 @@
  */
 namespace Tunnel.ClientCore.Events;
 
+/// <summary>
+/// Published when an HTTP request/response exchange with the upstream completes.
+/// Metadata only — Method, Path, StatusCode, DurationMs, BytesIn (request body read),
+/// BytesOut (response body written); no body is retained.
+/// </summary>
 public sealed record HttpRequestCompletedMeta : TunnelEvent
 {
 	public required string Method { get; init; }

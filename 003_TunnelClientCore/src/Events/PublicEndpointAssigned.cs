@@ -27,7 +27,7 @@ public sealed record PublicEndpointAssigned : TunnelEvent
     public int? PublicTcpPort { get; init; }
 
     /// <summary>
-    /// <c> Tcp </c> or <c> Http </c>.
+    /// <c> Tcp </c>, <c> Http </c> or <c> SshPrivate </c>.
     /// </summary>
     public required string Protocol { get; init; }
 

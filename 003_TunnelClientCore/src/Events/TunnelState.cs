@@ -10,5 +10,9 @@ public enum TunnelState
     Reconnecting,
     ShuttingDown,
     Stopped,
-    Faulted
+    Faulted,
+    Init,
+    Running,
+    Stopping,
+    Untracked
 }

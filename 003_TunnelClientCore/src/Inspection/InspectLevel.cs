@@ -11,6 +11,12 @@ public enum InspectLevel
 	/// <summary>Metadata only: method, URI, headers, status — no bodies.</summary>
 	Meta,
 
+	/// <summary>The same level as <see cref="Meta"/>, under the name the forwarder tests.</summary>
+	Basic = Meta,
+
+	/// <summary>Metadata with the full request URI: the request history keeps query strings.</summary>
+	Headers,
+
 	/// <summary>Metadata plus body excerpts.</summary>
 	Full
 }

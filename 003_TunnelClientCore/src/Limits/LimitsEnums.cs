@@ -19,6 +19,7 @@ public enum LimitType
 public enum LimitViolationAction
 {
     LogWarning,
+    LogOnly = LogWarning,
     RejectNew,
     TerminateSession
 }

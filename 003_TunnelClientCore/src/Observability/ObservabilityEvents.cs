@@ -36,5 +36,11 @@ public enum CancellationReason
     /// <summary>The downstream client/viewer disconnected.</summary>
     ClientDisconnect,
     /// <summary>The CLI process is shutting down.</summary>
-    CliShutdown
+    CliShutdown,
+    /// <summary>The host is shutting down (the same value as <see cref="CliShutdown"/>).</summary>
+    Shutdown = CliShutdown,
+    /// <summary>The same value as <see cref="CliShutdown"/>.</summary>
+    HostShutdown = CliShutdown,
+    /// <summary>No end of the chain cancelled — the request failed on its own.</summary>
+    None
 }

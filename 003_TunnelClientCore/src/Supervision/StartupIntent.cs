@@ -6,6 +6,9 @@ internal enum StartupIntent
   /// <summary>Missing or unparsed — start from the local config.</summary>
   Unreadable,
 
+  /// <summary>Nothing recorded to reconcile toward — the same as <see cref="Unreadable"/>.</summary>
+  Unknown = Unreadable,
+
   /// <summary>The tunnel's intent is running — start it.</summary>
   Running,
 

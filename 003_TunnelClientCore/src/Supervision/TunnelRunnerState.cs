@@ -36,5 +36,9 @@ public enum TunnelRunnerEndReason
   Faulted,
 
   /// <summary>Single-tunnel work loop returned (wizard completion, remote stop).</summary>
-  WorkCompleted
+  WorkCompleted,
+
+  /// <summary>The work returned without a stop being asked for (the same value as
+  /// <see cref="WorkCompleted"/>).</summary>
+  UnexpectedExit = WorkCompleted
 }
