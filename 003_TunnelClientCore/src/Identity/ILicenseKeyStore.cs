@@ -7,4 +7,10 @@ public interface ILicenseKeyStore
 {
 	/// <summary>Store <paramref name="licenseSecret"/>.</summary>
 	void Remember(string licenseSecret);
+
+	/// <summary>Every stored secret that still matches the hash it is filed under, in a stable order.</summary>
+	IReadOnlyList<StoredLicenseKey> ReadAll();
+
+	/// <summary>Deletes every stored secret, reporting the files that could not be removed.</summary>
+	LicenseKeyForgetResult ForgetAll();
 }

@@ -9,7 +9,6 @@
  */
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Supervision;
-using Tunnel.Config;
 
 namespace Tunnel.ClientCore.Configuration.Managed;
 

@@ -20,7 +20,6 @@ using System.IO;
 using Tunnel;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Supervision;
-using Tunnel2.TunnelServer.Public.Contracts;
 
 namespace Tunnel.ClientCore.Configuration.Managed;
 
@@ -87,7 +86,7 @@ internal sealed partial class RemoteConfigurationJournal
             // An entry left Prepared or Unknown with a commit proof is finished through the
             // store's recovery; if that still fails, the recorded status is returned unchanged.
             if(existing.Proof is not null&&existing.Status is "Prepared"or"Unknown"){
-                var result=_store.RecoverRemoteCommit(existing.Proof);if(result.Status==TunnelConfigurationStoreStatus.Stored){existing.Status="Stored";existing.Revision=result.Revision;Write(state);return result;}
+                var recovered=_store.RecoverRemoteCommit(existing.Proof);if(recovered.Status==TunnelConfigurationStoreStatus.Stored){existing.Status="Stored";existing.Revision=recovered.Revision;Write(state);return recovered;}
             }
             return Result(existing);
         }
@@ -359,6 +358,26 @@ internal sealed partial class RemoteConfigurationJournal
         // The rename replaces the state file in one step, so readers see either the old journal or
         // the new one.
         _store.Policy.EnsureWriteAdmission();File.Move(temporary,_state,true);
+    }
+    /// <summary>
+    /// Reads the journal. A missing directory reads as an empty journal, or is first created
+    /// owner-only when <paramref name="create"/> is set (the write paths, under the lease).
+    /// </summary>
+    private State Load(bool create)
+    {
+        if(!Directory.Exists(_directory)){
+            if(!create)return new State();
+            _store.Policy.EnsureWriteAdmission();
+            Directory.CreateDirectory(_directory,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute);
+        }
+        CheckDirectory();
+        if(!File.Exists(_state))return new State();
+        var buffer=File.ReadAllBytes(_state);
+        if(buffer.Length>MaximumBytes)throw new IOException("Journal capacity reached.");
+        using(var document=JsonDocument.Parse(buffer))RejectDuplicates(document.RootElement);
+        var state=JsonSerializer.Deserialize<State>(buffer,Json)??throw new IOException("Journal requires manual review.");
+        if(state.Version is<2 or>5)throw new IOException("Unsupported journal version.");
+        return state;
     }
     private static void RejectDuplicates(JsonElement node)
     {

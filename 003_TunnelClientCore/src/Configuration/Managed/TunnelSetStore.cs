@@ -291,8 +291,8 @@ internal sealed class TunnelSetStore
         var yaml = reader.ReadToEnd();
         // The strict raw parse is also returned as the snapshot's fourth value, which is null for
         // non-strict reads.
-        var rawStrict = strictRemote ? Policy.ParseRaw(yaml, strictV1: true) : null;
-        var set = runtime ? Policy.ParseRuntime(yaml, strictV1: strictRemote) : rawStrict ?? Policy.ParseRaw(yaml, strictV1: false);
+        var rawStrict = strictRemote ? Policy.ParseRaw(yaml, strict: true) : null;
+        var set = runtime ? Policy.ParseRuntime(yaml, strict: strictRemote) : rawStrict ?? Policy.ParseRaw(yaml, strict: false);
         return new(set, revision, identity is not null, rawStrict);
     }
 
@@ -331,7 +331,7 @@ internal sealed class TunnelSetStore
                 // The lease is marked verified only if AcquireExclusiveLease reports it, and the
                 // POSIX fallback is allowed only when a verified lease is not required. On failure
                 // the stream is disposed so the lock file is not held.
-                try { RefuseLink(lockPath); TunnelConfigFileIdentity.Read(stream.SafeFileHandle); var verified = TunnelConfigFileIdentity.AcquireExclusiveLease(stream.SafeFileHandle, allowPosixFallback: !requireVerified); return new WriterLease(stream, verified); }
+                try { RefuseLink(lockPath); TunnelConfigFileIdentity.Read(stream.SafeFileHandle); var verified = TunnelConfigFileIdentity.AcquireExclusiveLease(stream.SafeFileHandle, allowUnsupported: !requireVerified); return new WriterLease(stream, verified); }
                 catch { stream.Dispose(); throw; }
             }
             catch (UnauthorizedAccessException) when (!requireVerified)
