@@ -10,7 +10,7 @@ public interface ILicenseSelector
   /// <summary>
   /// Select a license endpoint from the available list.
   /// </summary>
-  LicenseEndpointInfo SelectLicense(
+  LicenseEndpointInfo? SelectLicense(
       List<LicenseEndpointInfo> availableLicenses,
       bool interactive = true,
       bool suppressConsoleOutput = false);
