@@ -235,6 +235,30 @@ public sealed class TunnelServerPayloadReader
     }
 
     /// <summary>
+    /// Reads a stream-open payload carrying an HTTP request.
+    /// Returns false, without throwing, when the payload is empty or not such JSON.
+    /// </summary>
+    public bool TryReadPayload(byte[] payload, out RequestPayload? requestPayload)
+    {
+        requestPayload = null;
+        if (payload == null || payload.Length == 0)
+        {
+            return false;
+        }
+
+        try
+        {
+            requestPayload = JsonSerializer.Deserialize<RequestPayload>(payload, JsonOptions.Default);
+            return requestPayload != null;
+        }
+        catch (JsonException jex)
+        {
+            _logger?.LogDebug(jex, "Payload is not a RequestPayload");
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Deserializes a TunnelServer StreamError Payload.
     /// Useful for reading error frames from the server.
     /// </summary>

@@ -1,9 +1,6 @@
 using Tunnel2.TunnelServer.Client.Clients;
-using Tunnel2.TunnelServer.Client.Policies;
-using Tunnel2.TunnelServer.Client.ProxySession;
 
 namespace Tunnel2.TunnelServer.Client.Common;
-using Tunnel2.TunnelServer.PublicContracts;
 
 /// <summary>
 /// Configuration options for TunnelServer client.

@@ -1,10 +1,7 @@
 using System;
 using Tunnel2.TunnelServer.Client.Clients;
 using Tunnel2.TunnelServer.Client.Common;
-using Tunnel2.TunnelServer.Client.Policies;
-using Tunnel2.TunnelServer.Client.ProxySession;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
-using Tunnel2.TunnelServer.PublicContracts;
 
 namespace Tunnel2.TunnelServer.Client.Common;
 
