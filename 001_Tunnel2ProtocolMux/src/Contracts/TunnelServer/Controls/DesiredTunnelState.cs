@@ -6,7 +6,6 @@ namespace Tunnel2.TunnelServer.Infrastructure.Contracts.Controls;
 public sealed class DesiredTunnelState
 {
     public Guid TunnelId { get; init; }
-    public Guid LicenseId { get; init; }
     public string DesiredState { get; init; } = string.Empty;
     public long? IntentVersion { get; init; }
     public DateTimeOffset? DesiredStateChangedAt { get; init; }
