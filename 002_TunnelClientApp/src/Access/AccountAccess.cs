@@ -33,7 +33,7 @@ internal sealed class AccountAccess : IDisposable
         Api = new(Http, Cabinet);
     }
 
-    public async Task<string> TokenAsync(CancellationToken ct, bool interactive = true, IAnsiConsole? console = null)
+    public async Task<string> TokenAsync(CancellationToken ct, bool interactive = true, IAnsiConsole? console = null, bool forceRefresh = false)
     {
         var authority = Environment.GetEnvironmentVariable("ZENLEZO_AUTH_AUTHORITY");
         var clientId = Environment.GetEnvironmentVariable("ZENLEZO_AUTH_CLIENT_ID");
@@ -50,7 +50,7 @@ internal sealed class AccountAccess : IDisposable
                     c.WriteLine($"Open: {login.VerificationUri}");
                     c.WriteLine($"Code: {login.UserCode}");
                     return Task.CompletedTask;
-                } : null, ct);
+                } : null, ct, forceRefresh);
         }
         var config = await Api.GetAuthConfigAsync(ct);
         if (string.IsNullOrWhiteSpace(config.Authority) || string.IsNullOrWhiteSpace(config.ClientId))
@@ -63,7 +63,7 @@ internal sealed class AccountAccess : IDisposable
                 c.WriteLine($"Open: {login.VerificationUri}");
                 c.WriteLine($"Code: {login.UserCode}");
                 return Task.CompletedTask;
-            } : null, ct);
+            } : null, ct, forceRefresh);
     }
 
     public async Task<AccessRegistration> RegisterAsync(string name, string licenseSecret, string host, int port, string tunnelHost, int tunnelPort, CancellationToken ct, IAnsiConsole? console = null)

@@ -1,0 +1,147 @@
+using Spectre.Console;
+using Spectre.Console.Cli;
+using Tunnel.ClientApp.Access;
+using Tunnel.ClientApp.Commands.Settings;
+using Tunnel.ClientApp.Configuration;
+using Tunnel.ClientApp.Safety;
+using Tunnel.ClientApp.Ssh;
+using Tunnel.ClientCore;
+using Tunnel.ClientCore.Cidr;
+using Tunnel.ClientCore.Inspection;
+using Tunnel.ClientCore.Ssh;
+using Tunnel2.TunnelServer.Infrastructure.Contracts;
+
+namespace Tunnel.ClientApp.Commands;
+
+/// <summary>
+/// <c>xtunnel ssh</c>: shares the local SSH server (public TCP by default, or <c>--private</c> through the relay with an
+/// access file), uses an access file (<c>--connect</c>, <c>--proxy</c>, <c>--print-config</c>), or connects to an
+/// account machine (<c>user@machine</c>, with <c>--proxy-machine</c> as its ProxyCommand).
+/// </summary>
+internal sealed class SshCommand : AsyncCommand<SshCommandSettings>
+{
+    /// <summary>The ProxyCommand transport's stdio; tests hand in their own streams.</summary>
+    internal static Func<Stream> StandardInput = Console.OpenStandardInput;
+    internal static Func<Stream> StandardOutput = Console.OpenStandardOutput;
+
+    public override async Task<int> ExecuteAsync(CommandContext context, SshCommandSettings settings)
+    {
+        // --private skips the publishing-option check, so the region is refused here, as http does.
+        if (UnsupportedOptionGuard.ValidateRegion(settings.Region) is { } regionError)
+        {
+            SafetyConsole.Refuse(regionError);
+            return 1;
+        }
+
+        if (settings.ProxyMachine is not null)
+            return await AccessCommandErrors.RunAsync(async ct =>
+            {
+                using var access = new AccountAccess(settings.CabinetUrl);
+                // stdout carries SSH bytes only: the login prompt goes to stderr.
+                var console = AnsiConsole.Create(new AnsiConsoleSettings { Out = new AnsiConsoleOutput(Console.Error) });
+                var connection = await access.Api.ConnectAsync(Guid.Parse(settings.ProxyMachine), await access.TokenAsync(ct, interactive: true, console), ct);
+                await PrivateSshProxy.RunAsync(new Uri(connection.RelayUrl), connection.Ticket, DevTls.InsecureFromEnvironment(), StandardInput(), StandardOutput(), ct);
+            });
+
+        if (settings.IsAccountConnection)
+        {
+            SshTarget.TryParse(settings.Target, out var target);
+            var exitCode = 0;
+            var result = await AccessCommandErrors.RunAsync(async ct =>
+            {
+                using var access = new AccountAccess(settings.CabinetUrl);
+                var service = await access.ResolveServiceAsync(target!.Machine, ct);
+                exitCode = await OpenSsh.RunAsync(AccountSshConnection.HostAlias(service.TunnelId),
+                    AccountSshConnection.ProxyCommand(OpenSsh.SelfExecutable, service.TunnelId, settings.CabinetUrl),
+                    settings.User ?? target.User, settings.Identity, settings.SshConfig, settings.Command, ct);
+            });
+            return result != 0 ? result : exitCode;
+        }
+
+        if ((settings.PrintConfig ?? settings.Connect ?? settings.Proxy) is { } fileName)
+        {
+            var path = Path.GetFullPath(fileName);
+            try
+            {
+                var file = PrivateSshAccessFile.Read(path);
+                var alias = "xtunnel-" + file.TunnelId.ToString("D");
+                if (settings.PrintConfig is not null)
+                {
+                    Console.Out.Write(OpenSsh.HostBlock(alias, null, "xtunnel ssh --proxy " + OpenSsh.Quote(path)));
+                    return 0;
+                }
+
+                if (settings.Connect is not null)
+                    return await OpenSsh.RunAsync(alias, OpenSsh.Quote(OpenSsh.SelfExecutable) + " ssh --proxy " + OpenSsh.Quote(path),
+                        settings.User, settings.Identity, settings.SshConfig, settings.Command, CancellationToken.None);
+
+                await PrivateSshProxy.RunAsync(file.Relay, file.Key, DevTls.InsecureFromEnvironment(), StandardInput(), StandardOutput(), CancellationToken.None);
+                return 0;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Net.WebSockets.WebSocketException or HttpRequestException)
+            {
+                SafetyConsole.Emit(ConsoleColor.Red, "SSH", ex is FileNotFoundException or DirectoryNotFoundException ? "Access file not found: " + path : ex.Message);
+                return 1;
+            }
+        }
+
+        return await ShareAsync(settings);
+    }
+
+    /// <summary>Publishes the local SSH server: a public TCP tunnel, or with --private a relay-only service with an access file.</summary>
+    private static async Task<int> ShareAsync(SshCommandSettings settings)
+    {
+        var isDevelopment = Environment.GetEnvironmentVariable("TUNNEL_ENV") == "Development";
+        var (host, port) = CommandRegistry.ParseLocalAddress(settings.Local, "localhost", settings.Port);
+        var serverHost = settings.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example");
+        var serverPort = settings.TunnelPort ?? 12006;
+        var inspect = settings.Inspect.ToLowerInvariant() switch
+        {
+            "off" => InspectLevel.Off,
+            "full" => InspectLevel.Full,
+            _ => InspectLevel.Meta
+        };
+        var outputMode = settings.OutputMode.ToLowerInvariant() == "plain" ? OutputMode.Plain : OutputMode.Human;
+        var monitor = settings.Monitor && outputMode == OutputMode.Human;
+
+        var parsedAllowlist = CidrValidator.Parse(settings.Allow);
+        if (parsedAllowlist.Invalid.Count > 0)
+        {
+            SafetyConsole.Emit(ConsoleColor.Red, "ERROR",
+                $"--allow rejected: not valid CIDR(s): {string.Join(", ", parsedAllowlist.Invalid)}");
+            return 1;
+        }
+        IReadOnlyList<string>? ipAllowlist = parsedAllowlist.Cidrs.Count > 0 ? parsedAllowlist.Cidrs : null;
+
+        var options = new TunnelClientOptions(
+            serverHost,
+            serverPort,
+            host,
+            port,
+            false,
+            12004,
+            TimeSpan.FromSeconds(10),
+            4,
+            settings.EnableCircuitBreaker,
+            SessionProtocol.Tcp,
+            null,
+            InspectLevel: inspect,
+            Monitor: monitor,
+            SelectedLicenseId: settings.License,
+            ForceReconnect: settings.Force,
+            OutputMode: outputMode,
+            IpAllowlist: ipAllowlist,
+            RequestedPrimaryHost: null,
+            InsecureTls: DevTls.InsecureFromEnvironment(),
+            LicenseCacheDirectory: null,
+            RequestedTunnelId: TunnelIdOption.Parse(settings.TunnelId),
+            AutoTunnel: CliAutoTunnel.ForTarget(settings.Name, SessionProtocol.Tcp, host, port),
+            LicenseKeyStore: CliAutoTunnel.LicenseKeys)
+        {
+            PrivateSsh = settings.Private ? new PrivateSshHost(settings.AccessFile, settings.Name ?? $"{host}-{port}") : null,
+        };
+
+        await TunnelCommandHost.RunAsync(options, monitor, settings.LogFormat, 15, name: settings.Name);
+        return 0;
+    }
+}
