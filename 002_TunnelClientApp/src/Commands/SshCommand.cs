@@ -20,10 +20,6 @@ namespace Tunnel.ClientApp.Commands;
 /// </summary>
 internal sealed class SshCommand : AsyncCommand<SshCommandSettings>
 {
-    /// <summary>The ProxyCommand transport's stdio; tests hand in their own streams.</summary>
-    internal static Func<Stream> StandardInput = Console.OpenStandardInput;
-    internal static Func<Stream> StandardOutput = Console.OpenStandardOutput;
-
     public override async Task<int> ExecuteAsync(CommandContext context, SshCommandSettings settings)
     {
         // --private skips the publishing-option check, so the region is refused here, as http does.
@@ -40,7 +36,7 @@ internal sealed class SshCommand : AsyncCommand<SshCommandSettings>
                 // stdout carries SSH bytes only: the login prompt goes to stderr.
                 var console = AnsiConsole.Create(new AnsiConsoleSettings { Out = new AnsiConsoleOutput(Console.Error) });
                 var connection = await access.Api.ConnectAsync(Guid.Parse(settings.ProxyMachine), await access.TokenAsync(ct, interactive: true, console), ct);
-                await PrivateSshProxy.RunAsync(new Uri(connection.RelayUrl), connection.Ticket, DevTls.InsecureFromEnvironment(), StandardInput(), StandardOutput(), ct);
+                await PrivateSshProxy.RunAsync(new Uri(connection.RelayUrl), connection.Ticket, DevTls.InsecureFromEnvironment(), Console.OpenStandardInput(), Console.OpenStandardOutput(), ct);
             });
 
         if (settings.IsAccountConnection)
@@ -75,7 +71,7 @@ internal sealed class SshCommand : AsyncCommand<SshCommandSettings>
                     return await OpenSsh.RunAsync(alias, OpenSsh.Quote(OpenSsh.SelfExecutable) + " ssh --proxy " + OpenSsh.Quote(path),
                         settings.User, settings.Identity, settings.SshConfig, settings.Command, CancellationToken.None);
 
-                await PrivateSshProxy.RunAsync(file.Relay, file.Key, DevTls.InsecureFromEnvironment(), StandardInput(), StandardOutput(), CancellationToken.None);
+                await PrivateSshProxy.RunAsync(file.Relay, file.Key, DevTls.InsecureFromEnvironment(), Console.OpenStandardInput(), Console.OpenStandardOutput(), CancellationToken.None);
                 return 0;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Net.WebSockets.WebSocketException or HttpRequestException)
