@@ -1,6 +1,7 @@
 using Tunnel.ClientCore.Exceptions;
 using Tunnel2.Contracts.Access;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
+using Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.V2;
 
 namespace Tunnel.ClientCore.Access;
