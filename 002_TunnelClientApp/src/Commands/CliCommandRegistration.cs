@@ -31,9 +31,9 @@ internal static class CliCommandRegistration
         //     access.AddCommand<AccessSshConfigCommand>("ssh-config").WithDescription("Print a stable OpenSSH profile for ssh, scp, sftp and rsync");
         // });
 
-        // config.AddCommand<VersionCommand>("version")
-        //     .WithDescription("Show client and protocol version")
-        //     .WithAlias("v");
+        config.AddCommand<VersionCommand>("version")
+            .WithDescription("Show client and protocol version")
+            .WithAlias("v");
 
         // config.AddCommand<RegisterCommand>("register")
         //     .WithDescription("Register client on tunnel2-server")
