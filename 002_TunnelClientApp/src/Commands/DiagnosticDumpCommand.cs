@@ -1,10 +1,12 @@
 using Spectre.Console;
+using Spectre.Console.Cli;
 using System;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using Tunnel.ClientApp.Health;
 using Tunnel.ClientCore;
 using Tunnel.ClientCore.Health;
 
@@ -64,7 +66,7 @@ namespace Tunnel.ClientApp.Commands
 
         private static async Task WriteLiveStatusAsync()
         {
-            var port = HealthEndpointHost.ResolvePort();
+            var port = CliHealthEndpointHost.ResolvePort();
             if (port is null)
             {
                 AnsiConsole.MarkupLine("[dim]Live status: not available — set [white]XTUNNEL_HEALTH_PORT[/] on the running tunnel to expose the loopback health endpoint, then re-run this command.[/]");

@@ -79,8 +79,8 @@ internal sealed class RegisterCommand : AsyncCommand<RegisterCommandSettings>
 
         if (!string.IsNullOrEmpty(settings.Key))
         {
-            AnsiConsole.MarkupLine($"[dim][[INFO]][/] Registering with secret key: {settings.Key}");
-            AnsiConsole.MarkupLine($"[dim][[INFO]][/] Server URL: {serverUrl}");
+            AnsiConsole.MarkupLine($"[dim][[INFO]][/] Registering with secret key: {Markup.Escape(settings.Key)}");
+            AnsiConsole.MarkupLine($"[dim][[INFO]][/] Server URL: {Markup.Escape(serverUrl)}");
 
             if (settings.Force)
             {

@@ -2,6 +2,7 @@ using Tunnel.ClientApp.Commands.Settings;
 using Tunnel.ClientApp.Configuration;
 using Tunnel.ClientCore.Cidr;
 using Tunnel.ClientCore.Configuration;
+using Tunnel.ClientCore.Configuration.Managed;
 using Spectre.Console;
 using Spectre.Console.Cli;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
