@@ -1,5 +1,6 @@
 using Spectre.Console;
 using Tunnel.ClientApp.Commands;
+using Xunit;
 
 namespace Tunnel.Tests;
 
