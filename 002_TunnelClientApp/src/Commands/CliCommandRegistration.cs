@@ -35,16 +35,16 @@ internal static class CliCommandRegistration
             .WithDescription("Show client and protocol version")
             .WithAlias("v");
 
-        // config.AddCommand<RegisterCommand>("register")
-        //     .WithDescription("Register client on tunnel2-server")
-        //     .WithAlias("reg");
+        config.AddCommand<RegisterCommand>("register")
+            .WithDescription("Register client on tunnel2-server")
+            .WithAlias("reg");
 
-        // config.AddCommand<DiagnosticDumpCommand>("diagnostic")
-        //     .WithDescription("Print a diagnostic dump (version, platform, telemetry, live status) for support")
-        //     .WithAlias("diag");
+        config.AddCommand<DiagnosticDumpCommand>("diagnostic")
+            .WithDescription("Print a diagnostic dump (version, platform, telemetry, live status) for support")
+            .WithAlias("diag");
 
-        // config.AddCommand<LogoutCommand>("logout")
-        //     .WithDescription("Forget the licence keys stored on this computer for starting tunnels from the cabinet");
+        config.AddCommand<LogoutCommand>("logout")
+            .WithDescription("Forget the licence keys stored on this computer for starting tunnels from the cabinet");
 
         // config.AddCommand<TunnelsCommand>("tunnels")
         //     .WithDescription("List the tunnels of your licences with their ids (for --tunnel-id)");
@@ -52,16 +52,16 @@ internal static class CliCommandRegistration
         // config.AddCommand<StartCommand>("start")
         //     .WithDescription("Start every tunnel in the configured tunnel set (tunnels.yml)");
 
-        // config.AddBranch<TunnelSetCommandSettings>("tunnel", tunnel =>
-        // {
-        //     tunnel.SetDescription("Manage the tunnel set used by `xtunnel start`");
-        //     tunnel.AddCommand<TunnelAddCommand>("add").WithDescription("Add a tunnel to the set");
-        //     tunnel.AddCommand<TunnelRemoveCommand>("rm").WithDescription("Remove a tunnel from the set");
-        //     tunnel.AddCommand<TunnelRenameCommand>("rename").WithDescription("Rename a tunnel in the set");
-        //     tunnel.AddCommand<TunnelListCommand>("list").WithDescription("List the tunnels in the set");
-        //     tunnel.AddCommand<TunnelStopCommand>("stop").WithDescription("Stop serving traffic on this tunnel — its address and its tunnel are kept (applies on the next `start`)");
-        //     tunnel.AddCommand<TunnelStartCommand>("start").WithDescription("Resume serving traffic on this tunnel (applies on the next `start`)");
-        // });
+        config.AddBranch<TunnelSetCommandSettings>("tunnel", tunnel =>
+        {
+            tunnel.SetDescription("Manage the tunnel set used by `xtunnel start`");
+            tunnel.AddCommand<TunnelAddCommand>("add").WithDescription("Add a tunnel to the set");
+            tunnel.AddCommand<TunnelRemoveCommand>("rm").WithDescription("Remove a tunnel from the set");
+            tunnel.AddCommand<TunnelRenameCommand>("rename").WithDescription("Rename a tunnel in the set");
+            tunnel.AddCommand<TunnelListCommand>("list").WithDescription("List the tunnels in the set");
+            tunnel.AddCommand<TunnelStopCommand>("stop").WithDescription("Stop serving traffic on this tunnel — its address and its tunnel are kept (applies on the next `start`)");
+            tunnel.AddCommand<TunnelStartCommand>("start").WithDescription("Resume serving traffic on this tunnel (applies on the next `start`)");
+        });
     }
 
     public static CommandApp Build(IAnsiConsole? console = null)
