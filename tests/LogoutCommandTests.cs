@@ -1,4 +1,5 @@
 using Tunnel.ClientApp.Configuration;
+using Tunnel.ClientCore.Access;
 using Xunit;
 
 namespace Tunnel.Tests;
@@ -18,9 +19,11 @@ public sealed class LogoutCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Logout_forgets_every_stored_licence_key()
+    public async Task Logout_forgets_the_account_session_and_every_stored_licence_key()
     {
+        var session = Path.Combine(CliAutoTunnel.StateDirectory, AccessStateStore.SessionFileName);
         CliAutoTunnel.LicenseKeys.Remember("first-secret");
+        File.WriteAllText(session, "{}");
         CliAutoTunnel.LicenseKeys.Remember("second-secret");
         Assert.Equal(2, CliAutoTunnel.LicenseKeys.ReadAll().Count);
 
@@ -29,6 +32,7 @@ public sealed class LogoutCommandTests : IDisposable
         Assert.Equal(0, code);
         Assert.Contains("Removed 2 stored licence key(s).", output);
         Assert.Empty(CliAutoTunnel.LicenseKeys.ReadAll());
+        Assert.False(File.Exists(session));
     }
 
     [Fact]
