@@ -31,6 +31,18 @@ public sealed class TunnelSetCommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Without_config_the_set_file_comes_from_XTUNNEL_CONFIG_FILE()
+    {
+        using var _ = AppCommandRun.Environment(("XTUNNEL_CONFIG_FILE", ConfigPath));
+
+        var (code, output) = await AppCommandRun.RunAsync("tunnel", "add", "web", "--http", "3000");
+
+        Assert.Equal(0, code);
+        Assert.Contains($"Config: {ConfigPath}", output);
+        Assert.Equal("web", Assert.Single(Saved().Tunnels).Name);
+    }
+
+    [Fact]
     public async Task List_shows_each_tunnel_or_says_there_is_no_set()
     {
         var (emptyCode, empty) = await Tunnel("list");
