@@ -1,0 +1,144 @@
+using Tunnel.ClientCore.Configuration;
+using Tunnel.ClientCore.Configuration.Managed;
+using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Store;
+using Tunnel.ClientCore.Supervision;
+using Tunnel2.TunnelServer.Infrastructure.Contracts;
+using Xunit;
+
+namespace Tunnel.Tests;
+
+public sealed class CoreConfigurationTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("xtunnel-core-").FullName;
+    private string SetPath => Path.Combine(_dir, "tunnels.yml");
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private static TunnelSpec Web(string? license = null) =>
+        new() { Name = "web", Backend = "localhost:3000", License = license };
+
+    private static TunnelSpec Db(string? license = null) => new()
+    {
+        Name = "db", TunnelId = Guid.NewGuid(), Protocol = SessionProtocol.Tcp, Backend = "localhost:5432",
+        License = license, MaxConcurrentTcpConnections = 8, Enabled = false,
+    };
+
+    [Fact]
+    public async Task Store_refuses_a_save_over_a_newer_revision_and_waits_for_the_lock()
+    {
+        var first = new TunnelSetStore(SetPath);
+        first.Save(new TunnelSetSpec { Tunnels = [Web()] });
+        var second = new TunnelSetStore(SetPath);
+        var seen = second.LoadForEdit();
+
+        first.Save(first.LoadForEdit() with { Tunnels = [Web(), Db()] });
+        var conflict = Assert.Throws<TunnelSetSpecException>(() => second.Save(seen with { Tunnels = [] }));
+        Assert.Contains("changed since it was loaded", conflict.Message);
+        Assert.Equal(2, new TunnelSetStore(SetPath).LoadForEdit().Tunnels.Count);
+
+        var held = new FileStream(SetPath + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        var save = Task.Run(() => first.Save(first.LoadForEdit() with { Tunnels = [Web()] }));
+        await Task.Delay(300);
+        Assert.False(save.IsCompleted);
+        held.Dispose();
+        await save.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Single(new TunnelSetStore(SetPath).LoadForEdit().Tunnels);
+    }
+
+    [Fact]
+    public void Yaml_round_trip_keeps_defaults_and_placeholders()
+    {
+        // A shared licence is lifted into defaults; each tunnel gets it back on load.
+        var shared = TunnelSetYaml.Serialize(new TunnelSetSpec { Tunnels = [Web("L-1"), Db("L-1")] });
+        var loaded = TunnelSetSpecLoader.FromYaml(shared, _ => null, cli: true);
+        Assert.Equal("L-1", loaded.Defaults!.License);
+        Assert.All(loaded.Tunnels, t => Assert.Equal("L-1", t.License));
+        var db = loaded.Tunnels[1];
+        Assert.Equal((SessionProtocol.Tcp, 8, false), (db.Protocol, db.MaxConcurrentTcpConnections, db.Enabled));
+        Assert.True(loaded.Tunnels[0].Enabled);
+
+        // Without a licence the writer leaves the ${XTUNNEL_LICENSE} placeholder: resolved at run
+        // time, kept as written by an edit, and refused on the command line when unset.
+        var yaml = TunnelSetYaml.Serialize(new TunnelSetSpec { Tunnels = [Web()] });
+        Assert.Contains("${XTUNNEL_LICENSE}", yaml);
+        var run = TunnelSetSpecLoader.FromYaml(yaml, name => name == "XTUNNEL_LICENSE" ? "secret" : null, cli: true);
+        Assert.Equal("secret", run.Tunnels[0].License);
+        Assert.Equal(yaml, TunnelSetYaml.Serialize(TunnelSetSpecLoader.FromYaml(yaml, TunnelSetStore.IdentityEnv, cli: true)));
+        Assert.Throws<TunnelSetSpecException>(() => TunnelSetSpecLoader.FromYaml(yaml, _ => null, cli: true));
+        Assert.Null(TunnelSetSpecLoader.FromYaml(yaml, _ => null, cli: false).Tunnels[0].License);
+        Assert.Throws<TunnelSetSpecException>(() => TunnelSetSpecLoader.FromYamlForRemoteEdit(yaml + "extra: 1\n", TunnelSetStore.IdentityEnv, cli: true));
+    }
+
+    [Fact]
+    public async Task Control_commands_stop_and_start_a_supervised_tunnel_by_intent_version()
+    {
+        var starts = 0;
+        var set = new TunnelSetSpec { Tunnels = [Web("L-1")] };
+        await using var supervisor = TunnelSupervisor.FromSpec(set,
+            _ => async ct => { Interlocked.Increment(ref starts); await Task.Delay(Timeout.Infinite, ct); },
+            _ => true, _ => null!);
+        var bus = new EventBus();
+        using var dispatcher = new TunnelControlDispatcher(supervisor, "web", bus);
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var run = supervisor.RunUntilCancelledAsync(cts.Token);
+        await WaitUntil(() => starts == 1);
+        var (tunnel, license) = (Guid.NewGuid(), Guid.NewGuid());
+
+        async Task<(string Result, string State, string? Reason)> Send<T>(T command) where T : ControlCommandRequested
+        {
+            bus.Publish(command);
+            var outcome = await command.Dispatched.WaitAsync(TimeSpan.FromSeconds(10));
+            return (outcome.Result, outcome.State, outcome.Reason);
+        }
+        StopRequested Stop(long? version) => new() { CommandId = Guid.NewGuid(), TunnelId = tunnel, LicenseId = license, IntentVersion = version, RequireIntentVersion = true };
+        StartRequested Start(long? version) => new() { CommandId = Guid.NewGuid(), TunnelId = tunnel, LicenseId = license, IntentVersion = version, RequireIntentVersion = true };
+
+        Assert.Equal(("rejected", "running", "stale-or-unconfirmed-intent"), await Send(Stop(null)));
+        Assert.Equal(("applied", "stopped", null), await Send(Stop(5)));
+        Assert.Equal("rejected", (await Send(Start(4))).Result);
+        Assert.Equal(1, starts);
+        Assert.Equal(("applied", "running", null), await Send(Start(6)));
+        await WaitUntil(() => starts == 2);
+        Assert.Equal("already-in-state", (await Send(Start(7))).Result);
+
+        await cts.CancelAsync();
+        await run.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    [Fact]
+    public void Remote_configure_changes_the_backend_once_and_refuses_stale_or_late_commands()
+    {
+        var db = Db("L-1") with { Enabled = true };
+        var store = new TunnelSetStore(SetPath);
+        store.Save(new TunnelSetSpec { Tunnels = [db] });
+        var journal = new RemoteConfigurationJournal(store);
+        var revision = store.LoadSnapshot().Revision;
+        var now = DateTimeOffset.UtcNow;
+
+        RemoteConfigurationCommand Configure(string expected, DateTimeOffset issued, string backend = "127.0.0.1:6543") =>
+            new(Guid.NewGuid(), Guid.CreateVersion7(issued), Guid.NewGuid(), db.TunnelId!.Value, issued, issued.AddSeconds(20), "operator",
+                new RemoteConfigurationRequest { Version = 1, ExpectedRevision = expected, Backend = backend, Protocol = SessionProtocol.Tcp, MaxConcurrentTcpConnections = 2 });
+
+        var accepted = journal.Apply(Configure(revision, now));
+        Assert.Equal(TunnelConfigurationStoreStatus.Stored, accepted.Status);
+        var changed = new TunnelSetStore(SetPath).LoadForEdit().Tunnels.Single();
+        Assert.Equal(("127.0.0.1:6543", 2), (changed.Backend, changed.MaxConcurrentTcpConnections));
+
+        var stale = journal.Apply(Configure(revision, now.AddMilliseconds(1), "127.0.0.1:7000"));
+        Assert.Equal((TunnelConfigurationStoreStatus.Conflict, TunnelConfigurationConflictReason.Revision), (stale.Status, stale.ConflictReason));
+        var late = journal.Apply(Configure(accepted.Revision!, now.AddSeconds(-40), "127.0.0.1:7000"));
+        Assert.Equal(TunnelConfigurationStoreStatus.Unknown, late.Status);
+        Assert.Equal("127.0.0.1:6543", new TunnelSetStore(SetPath).LoadForEdit().Tunnels.Single().Backend);
+    }
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "condition not reached in time");
+            await Task.Delay(20);
+        }
+    }
+}
