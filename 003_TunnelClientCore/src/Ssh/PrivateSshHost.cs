@@ -1,41 +1,78 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using Tunnel.ClientCore.Identity;
 
 namespace Tunnel.ClientCore.Ssh;
 
 /// <summary>
-/// A private SSH service published without a public port (<c>xtunnel ssh --private</c>). The handshake carries only the
-/// hash of a fresh key; once the relay has taken the tunnel, <see cref="Save"/> writes the key and the relay's SSH
-/// WebSocket URL to the access file that <c>xtunnel ssh --connect/--proxy</c> use.
+/// The private SSH service this process shares through the relay, with no public port: a bearer
+/// key whose hash the handshake presents (<see cref="KeyHash"/>), and the access file that hands
+/// the key to the connecting side once the tunnel is up (<see cref="Save"/>). An existing access
+/// file at the chosen path keeps its key, so a restart leaves the file people hold working.
 /// </summary>
 public sealed class PrivateSshHost
 {
-    private readonly string _key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    private readonly string _nameOrTarget;
+    private readonly string? _requestedPath;
+    private readonly string _name;
+    private readonly string _key;
 
-    /// <param name="accessFile">The <c>--access-file</c> path, or <c>null</c> for <c>~/.xtunnel/ssh/&lt;name-or-target&gt;-&lt;tunnel-id&gt;.json</c>.</param>
-    /// <param name="nameOrTarget">The tunnel's <c>--name</c>, or the published target, naming the default file.</param>
-    public PrivateSshHost(string? accessFile, string nameOrTarget)
+    /// <param name="accessFilePath"><c>--access-file</c>, or null for <see cref="DefaultDirectory"/>.</param>
+    /// <param name="name">The tunnel's name or target, part of the default file name.</param>
+    public PrivateSshHost(string? accessFilePath, string name)
     {
-        AccessFilePath = accessFile is null ? null : Path.GetFullPath(accessFile);
-        _nameOrTarget = nameOrTarget;
-        KeyHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(_key)));
+        ArgumentException.ThrowIfNullOrWhiteSpace(name);
+        _requestedPath = string.IsNullOrWhiteSpace(accessFilePath) ? null : Path.GetFullPath(accessFilePath);
+        _name = name;
+        _key = TryReadKey(_requestedPath)
+            ?? Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        KeyHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(_key))).ToLowerInvariant();
+        AccessFilePath = _requestedPath;
     }
 
-    /// <summary>SHA-256 (hex) of the access key, sent in the handshake as <c>PrivateSshKeyHash</c>.</summary>
+    /// <summary><c>~/.xtunnel/ssh</c>.</summary>
+    public static string DefaultDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".xtunnel", "ssh");
+
+    /// <summary>Lower-case hex SHA-256 of the access key, sent in the handshake.</summary>
     public string KeyHash { get; }
 
-    /// <summary>Where the access file is (or will be) written; the default path is known once the tunnel id is.</summary>
+    /// <summary>Where the access file is (or will be, once the tunnel id is known) written.</summary>
     public string? AccessFilePath { get; private set; }
 
-    /// <summary>Writes the access file for the tunnel, reached through the relay that announced <paramref name="wssRescueUrl"/>.</summary>
-    public void Save(Uri? wssRescueUrl, Guid tunnelId)
+    /// <summary>
+    /// Writes the access file for the tunnel the relay assigned (owner-only, through a temp file and
+    /// a move). IO and permission failures are left to the caller.
+    /// </summary>
+    public void Save(Uri? relayUrl, Guid tunnelId)
     {
-        ArgumentNullException.ThrowIfNull(wssRescueUrl);
-        AccessFilePath ??= Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".xtunnel", "ssh",
-            string.Concat(_nameOrTarget.Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '_' or '.' ? c : '-')) + "-" + tunnelId.ToString("D") + ".json");
-        var relay = new UriBuilder(wssRescueUrl) { Path = "/ssh/" + tunnelId.ToString("D"), Query = "", Fragment = "" }.Uri;
-        new PrivateSshAccessFile(PrivateSshAccessFile.CurrentVersion, relay, tunnelId, _key).Write(AccessFilePath);
+        var safeName = string.Concat(_name.Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' or '.' ? c : '_'));
+        var path = _requestedPath ?? Path.Combine(DefaultDirectory, $"{safeName}-{tunnelId:D}.json");
+        var directory = Path.GetDirectoryName(path)!;
+        if (!Directory.Exists(directory))
+        {
+            FileAutoTunnelIdentity.EnsurePrivateDirectory(directory);
+        }
+
+        var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        using (var stream = FileAutoTunnelIdentity.OpenPrivate(temporary, FileMode.CreateNew))
+        {
+            stream.Write(JsonSerializer.SerializeToUtf8Bytes(new PrivateSshAccessFile(1, tunnelId, relayUrl, _key)));
+        }
+
+        File.Move(temporary, path, overwrite: true);
+        AccessFilePath = path;
+    }
+
+    private static string? TryReadKey(string? path)
+    {
+        try
+        {
+            return path is not null && File.Exists(path) ? PrivateSshAccessFile.Read(path).Key : null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
     }
 }
