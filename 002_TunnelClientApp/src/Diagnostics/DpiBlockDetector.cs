@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Transport.Wss;
 
 namespace Tunnel.ClientApp.Diagnostics;
 
@@ -106,15 +107,5 @@ public static class DpiBlockDetector
     }
 
     /// <summary>Walk the exception chain looking for any socket / IO / Timeout node — the only failures a TCP probe can usefully classify.</summary>
-    internal static bool IsNetworkLevel(Exception ex)
-    {
-        for (var cur = ex; cur != null; cur = cur.InnerException)
-        {
-            if (cur is SocketException or IOException or TimeoutException)
-            {
-                return true;
-            }
-        }
-        return false;
-    }
+    internal static bool IsNetworkLevel(Exception ex) => WssRescueClassifier.IsNetworkLevel(ex);
 }

@@ -36,6 +36,16 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
     private readonly ILogger _logger;
     private readonly TimeSpan _heartbeatInterval;
 
+    /// <summary>
+    /// Creates the pool; <paramref name="heartbeatInterval"/> defaults to 10 seconds and also
+    /// sets the silence threshold (twice the interval).
+    /// </summary>
+    public MuxConnectionPool(ILoggerFactory loggerFactory, TimeSpan? heartbeatInterval = null)
+    {
+        _logger = loggerFactory.CreateLogger<MuxConnectionPool>();
+        _heartbeatInterval = heartbeatInterval ?? TimeSpan.FromSeconds(10);
+    }
+
     // Transport state
     private TcpClient? _tcpClient;
     private ClientWebSocket? _webSocket; // non-null when rescue WSS:443 is the transport
@@ -344,6 +354,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
 
             _connected = true;
             Touch();
+            SignInAcceptedObservedAtMilliseconds = Environment.TickCount64;
             _logger.LogInformation(
                 "[MUX-POOL] Mux uplink CONNECTED (Session={SessionId})", sessionId);
             ConsoleHelper.WriteLine($"[MUX-POOL] CONNECTED (mux transport, Session={sessionId})");
@@ -583,7 +594,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
             var state = new StreamChannelState(channel, channelStream);
             _streams[streamId] = state;
             channel.Completion.ContinueWith(
-                _ => _streams.TryRemove(streamId, out _),
+                completion => _streams.TryRemove(streamId, out _),
                 CancellationToken.None,
                 TaskContinuationOptions.ExecuteSynchronously,
                 TaskScheduler.Default);
@@ -594,7 +605,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
             {
                 var (kind, payload) = await MuxChunkIo.ReadAsync(channelStream, ct);
 
-                if (kind == MuxChunkKind.EndOfStream)
+                if (kind == MuxChunkKind.End)
                 {
                     break;
                 }
@@ -765,6 +776,33 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
     /// Silence after which the uplink is treated as dead.
     /// </summary>
     public TimeSpan SilenceThreshold => _heartbeatInterval * 2;
+
+    /// <summary>Monotonic time (ms) at which the uplink sign-in was accepted; 0 before.</summary>
+    internal long SignInAcceptedObservedAtMilliseconds { get; private set; }
+
+    /// <summary>Wake watcher installed by the client after a system wake.</summary>
+    internal WakeSilenceMonitor? SilenceMonitor { get; set; }
+
+    private long _switchObservedAtMilliseconds;
+
+    /// <summary>
+    /// Starts a new silence observation at a wake switch: drops the previous watcher and
+    /// captures the monotonic clock. False when there is no live uplink to observe.
+    /// </summary>
+    internal bool ResetSilenceObservation()
+    {
+        if (!_connected || Volatile.Read(ref _disposed) != 0)
+        {
+            return false;
+        }
+
+        SilenceMonitor = null;
+        Interlocked.Exchange(ref _switchObservedAtMilliseconds, Environment.TickCount64);
+        return true;
+    }
+
+    /// <summary>Monotonic time (ms) of the last wake switch captured by <see cref="ResetSilenceObservation"/>.</summary>
+    internal long GetSwitchSnapshot() => Interlocked.Read(ref _switchObservedAtMilliseconds);
 
     // -----------------------------------------------------------------
     // Failure / cleanup
