@@ -1,6 +1,5 @@
-using System.Text.Json;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
-using Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads;
+using Tunnel2.TunnelServer.Infrastructure.Contracts.Extensions;
 
 namespace Tunnel.ClientCore.Transport;
 
@@ -18,8 +17,8 @@ public static class BackendDrainService
         => new ProxyStreamingWriter(connectionPool, sessionId, streamId, null, null).CompleteAsync(cancellationToken);
 
     /// <summary>
-    /// Fails the stream: a <see cref="TunnelFrameType.TunnelError"/> with a backend-error payload,
-    /// which the pool sends as the stream's answer, or as an abort once a response was opened.
+    /// Fails the stream with a backend error, which the pool sends as the stream's answer, or as
+    /// an abort once a response was opened.
     /// </summary>
     public static Task SendErrorToClientAsync(
         IConnectionPool connectionPool,
@@ -27,17 +26,8 @@ public static class BackendDrainService
         Guid streamId,
         string message,
         CancellationToken cancellationToken)
-    {
-        var payload = JsonSerializer.SerializeToUtf8Bytes(
-            new StreamErrorPayload { ErrorCode = StreamErrorCode.BackendError, ErrorMessage = message },
-            JsonOptions.Default);
-        return connectionPool.SendFrameAsync(streamId, new TunnelFrame
-        {
-            Type = TunnelFrameType.TunnelError,
-            SessionId = sessionId,
-            StreamId = streamId,
-            Payload = payload,
-            PayloadLength = payload.Length
-        }, cancellationToken);
-    }
+        => connectionPool.SendFrameAsync(
+            streamId,
+            TunnelFrameFactory.CreateErrorFrame(sessionId, streamId, StreamErrorCode.BackendError, message),
+            cancellationToken);
 }

@@ -409,7 +409,8 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
     ///   - <see cref="TunnelFrameType.ResponseOpenStream"/> -> envelope on the stream channel
     ///   - <see cref="TunnelFrameType.DataResponseStream"/> -> data chunk
     ///   - <see cref="TunnelFrameType.DataResponseEnd"/> -> end marker + complete the channel output
-    ///   - <see cref="TunnelFrameType.TunnelError"/> -> error envelope, or abort once the response is open
+    ///   - <see cref="TunnelFrameType.TunnelError"/> (or an <see cref="TunnelFrameType.Error"/> for a
+    ///     live stream) -> error envelope, or abort once the response is open
     ///   - <see cref="TunnelFrameType.CancelStream"/> -> abort the channel
     ///
     /// Every other frame type is written to the control stream under
@@ -468,7 +469,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
                     closeState.WriteLock.Release();
                 }
                 break;
-            case TunnelFrameType.TunnelError when _streams.TryGetValue(streamId, out var errorState):
+            case TunnelFrameType.TunnelError or TunnelFrameType.Error when _streams.TryGetValue(streamId, out var errorState):
                 if (!errorState.ResponseOpened)
                 {
                     await errorState.WriteLock.WaitAsync(cancellationToken);
