@@ -122,7 +122,7 @@ public sealed class TcpStreamHandler(
 
         try
         {
-            await stream.Client.GetStream().WriteAsync(data, cancellationToken);
+            await stream.Network.WriteAsync(data, cancellationToken);
             Interlocked.Add(ref stream.BytesIn, data.Length);
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or SocketException)
@@ -165,9 +165,8 @@ public sealed class TcpStreamHandler(
         var abort = false;
         try
         {
-            var network = stream.Client.GetStream();
             int read;
-            while ((read = await network.ReadAsync(buffer, stream.Lifetime.Token)) > 0)
+            while ((read = await stream.Network.ReadAsync(buffer, stream.Lifetime.Token)) > 0)
             {
                 await writer.WriteAsync(buffer.AsMemory(0, read), CancellationToken.None);
                 Interlocked.Add(ref stream.BytesOut, read);
@@ -242,6 +241,7 @@ public sealed class TcpStreamHandler(
     private sealed class TcpStream(TcpClient client)
     {
         public TcpClient Client { get; } = client;
+        public NetworkStream Network { get; } = client.GetStream();
         public CancellationTokenSource Lifetime { get; } = new();
         public Stopwatch Started { get; } = Stopwatch.StartNew();
         public long BytesIn;

@@ -1,0 +1,101 @@
+using System.Net.Sockets;
+using Tunnel.ClientCore.CircuitBreaker;
+using Tunnel.ClientCore.Limits;
+using Tunnel.ClientCore.Observability;
+using Tunnel.ClientCore.Transport;
+using Xunit;
+
+namespace Tunnel.Tests;
+
+public class RuntimeTests
+{
+    [Fact]
+    public void LimitEnforcerRefusesStreamsPastTheLimitAndOversizedFrames()
+    {
+        var enforcer = new LimitEnforcer(new SessionLimits { MaxConcurrentStreams = 1, MaxFrameSizeBytes = 10 });
+        var first = Guid.NewGuid();
+        var second = Guid.NewGuid();
+
+        Assert.True(enforcer.CanCreateStream(first).IsAllowed);
+        var refused = enforcer.CanCreateStream(second);
+        Assert.False(refused.IsAllowed);
+        Assert.NotNull(refused.Reason);
+
+        enforcer.RecordStreamClosed(first);
+        Assert.True(enforcer.CanCreateStream(second).IsAllowed);
+
+        Assert.True(enforcer.CanSendFrame(second, 10).IsAllowed);
+        Assert.False(enforcer.CanSendFrame(second, 11).IsAllowed);
+    }
+
+    [Fact]
+    public void StreamFlowControlGrantsWindowUpdatesInBatchesAndRefusesOverruns()
+    {
+        var state = new StreamState(Guid.NewGuid());
+        var window = state.FlowController.GetReceiveWindow();
+        var quarter = window / 4;
+
+        state.FlowController.OnDataReceived(quarter);
+        Assert.Equal(0, state.FlowController.OnDataConsumed(quarter));
+        state.FlowController.OnDataReceived(quarter);
+        Assert.Equal(2 * quarter, state.FlowController.OnDataConsumed(quarter));
+        Assert.Equal(window, state.FlowController.GetReceiveWindow());
+
+        state.FlowController.OnDataReceived(window);
+        Assert.False(state.FlowController.CanReceive(1));
+
+        var send = state.SendController.GetSendWindow();
+        state.SendController.OnWindowUpdate(100);
+        Assert.Equal(send + 100, state.SendController.GetSendWindow());
+    }
+
+    [Fact]
+    public async Task CircuitBreakerOpensAfterItsThresholdAndRejectsWithoutCalling()
+    {
+        var breaker = new CircuitBreaker(new CircuitBreakerConfig
+        {
+            FailureThreshold = 2,
+            OpenDuration = TimeSpan.FromMinutes(1),
+            HalfOpenMaxRequests = 1,
+            OperationTimeout = TimeSpan.FromSeconds(5)
+        }, "test");
+
+        for (var i = 0; i < 2; i++)
+        {
+            await Assert.ThrowsAsync<IOException>(() => breaker.ExecuteAsync(() => throw new IOException("backend down")));
+        }
+
+        Assert.Equal(CircuitState.Open, breaker.State);
+        var called = false;
+        await Assert.ThrowsAsync<CircuitBreakerOpenException>(() => breaker.ExecuteAsync(() =>
+        {
+            called = true;
+            return Task.CompletedTask;
+        }));
+        Assert.False(called);
+    }
+
+    [Theory]
+    [InlineData(200, RequestOutcomeCategory.Success)]
+    [InlineData(304, RequestOutcomeCategory.Success)]
+    [InlineData(404, RequestOutcomeCategory.ClientError)]
+    [InlineData(502, RequestOutcomeCategory.ServerError)]
+    public void RequestOutcomeFollowsTheStatusCode(int status, RequestOutcomeCategory expected)
+        => Assert.Equal(expected, RequestOutcomeClassifier.FromStatusCode(status, 10, asciiIcons: true).Category);
+
+    public static TheoryData<Exception, CancellationReason?, RequestOutcomeCategory> Failures => new()
+    {
+        { new HttpRequestException("x", new SocketException((int)SocketError.ConnectionRefused)), null, RequestOutcomeCategory.ConnectionRefused },
+        { new IOException("x", new SocketException((int)SocketError.ConnectionReset)), null, RequestOutcomeCategory.BackendReset },
+        { new TaskCanceledException(), CancellationReason.ClientDisconnect, RequestOutcomeCategory.ClientGone },
+        { new TaskCanceledException(), CancellationReason.CliShutdown, RequestOutcomeCategory.TunnelError },
+        { new TimeoutException(), null, RequestOutcomeCategory.BackendTimeout },
+        { new InvalidDataException("bad head"), null, RequestOutcomeCategory.TunnelError },
+    };
+
+    [Theory]
+    [MemberData(nameof(Failures))]
+    public void RequestOutcomeFollowsTheFailure(Exception exception, CancellationReason? reason, RequestOutcomeCategory expected)
+        => Assert.Equal(expected, RequestOutcomeClassifier.FromException(
+            exception, "localhost", 8080, TimeSpan.FromSeconds(60), reason, asciiIcons: true).Category);
+}
