@@ -469,6 +469,9 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
                     closeState.WriteLock.Release();
                 }
                 break;
+            case TunnelFrameType.ResponseOpenStream or TunnelFrameType.DataResponseEnd:
+                _logger.LogDebug("[MUX-POOL] {Type} for unknown stream {StreamId} — ignoring", frame.Type, streamId);
+                break;
             case TunnelFrameType.TunnelError or TunnelFrameType.Error when _streams.TryGetValue(streamId, out var errorState):
                 if (!errorState.ResponseOpened)
                 {
