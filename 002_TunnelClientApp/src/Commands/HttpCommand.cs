@@ -96,8 +96,7 @@ namespace Tunnel.ClientApp.Commands
             int? backendTimeout = settings.BackendTimeout;
 
             // With no explicit `--domain`, show the alias menu when the licence has more than one.
-            await TunnelCommandHost.RunAsync(options, quiet, logFormat, history, backendTimeout, preSelect: SelectAliasIfAmbiguousAsync, name: settings.Name);
-            return 0;
+            return await TunnelCommandHost.RunAsync(options, quiet, logFormat, history, backendTimeout, preSelect: SelectAliasIfAmbiguousAsync, name: settings.Name);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Tunnel.ClientCore.Health;
 
 namespace Tunnel.ClientApp.Health;
 
@@ -50,10 +51,12 @@ internal sealed class CliHealthEndpointHost : IAsyncDisposable
     /// <summary>
     /// Resolves <c>XTUNNEL_HEALTH_PORT</c>, binds a minimal Kestrel host
     /// to <c>127.0.0.1:&lt;port&gt;</c>, and returns a running instance.
-    /// Returns <c>null</c> if the env var is unset (silent opt-out).
+    /// Returns <c>null</c> if the env var is unset (silent opt-out). With a supervised tunnel set
+    /// (<paramref name="tunnels"/>), readiness is the set's: every tunnel running.
     /// </summary>
     public static async Task<CliHealthEndpointHost?> TryStartAsync(
-        CliHealthState state,
+        TunnelHealthState state,
+        IMultiTunnelReadiness? tunnels = null,
         CancellationToken ct = default)
     {
         var port = ResolvePort();
@@ -86,7 +89,11 @@ internal sealed class CliHealthEndpointHost : IAsyncDisposable
         // Response body is the same JSON CliHealthSnapshot record so a
         // human (`curl`) can see why readiness failed.
         app.MapGet("/health/ready", () =>
-            state.IsHealthy
+            tunnels is { IsMultiTunnel: true }
+                ? tunnels.AllReady
+                    ? Results.Ok(tunnels.Snapshot())
+                    : Results.Json(tunnels.Snapshot(), statusCode: StatusCodes.Status503ServiceUnavailable)
+                : state.IsHealthy
                 ? Results.Ok(state.Snapshot())
                 : Results.Json(state.Snapshot(), statusCode: StatusCodes.Status503ServiceUnavailable));
 

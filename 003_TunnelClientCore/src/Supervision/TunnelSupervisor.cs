@@ -8,12 +8,13 @@
  * shutdown path drains all runners with the same grace period.
  */
 using Tunnel.ClientCore.Configuration;
+using Tunnel.ClientCore.Health;
 using Tunnel.ClientCore.Identity;
 using Tunnel.ClientCore.Reconnect;
 
 namespace Tunnel.ClientCore.Supervision;
 
-public sealed class TunnelSupervisor : IAsyncDisposable
+public sealed class TunnelSupervisor : IAsyncDisposable, IMultiTunnelReadiness
 {
     /// <summary>
     /// Only Add swaps this reference, and it does so under _runnersGate; volatile lets lock-free
@@ -141,6 +142,9 @@ public sealed class TunnelSupervisor : IAsyncDisposable
         SignalChanged();
         return TunnelControlOutcome.Applied;
     }
+
+    /// <summary>A supervisor always runs a configured set of tunnels.</summary>
+    public bool IsMultiTunnel => true;
 
     public IReadOnlyList<TunnelStatus> Snapshot() => _runners.Select(r => r.Snapshot()).ToList();
 

@@ -6,5 +6,6 @@ namespace Tunnel.ClientCore.ViewModel;
 public enum WizardMenuKind
 {
     Http,
-    Tcp
+    Tcp,
+    ServerAccessRegistration
 }

@@ -1,0 +1,117 @@
+using Spectre.Console;
+using Tunnel.ClientApp.Configuration;
+using Tunnel.ClientApp.Health;
+using Tunnel.ClientApp.Hosting;
+using Tunnel.ClientApp.Inspection;
+using Tunnel.ClientApp.Licensing;
+using Tunnel.ClientApp.Logging;
+using Tunnel.ClientApp.Rendering;
+using Tunnel.ClientCore;
+using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Health;
+using Tunnel.ClientCore.Runtime;
+using Tunnel.ClientCore.StateMachine;
+using Tunnel.ClientCore.Supervision;
+using Tunnel.ClientCore.ViewModel;
+
+namespace Tunnel.ClientApp.Commands;
+
+/// <summary>
+/// Runs one tunnel from the command line until Ctrl-C or a refusal ends it: its event bus and state machine, the
+/// supervised <see cref="TunnelClient"/> session (<see cref="HostTunnelRegistry"/>), the control commands of the
+/// server (<see cref="TunnelControlDispatcher"/>, <see cref="StoppedTunnelIntentPoller"/>), the console or the
+/// <c>--monitor</c> display, the health endpoint and the inspector history.
+/// </summary>
+internal static class TunnelCommandHost
+{
+    /// <summary>Runs the tunnel and returns the process exit code (see <see cref="HostTunnelRegistry.ExitCode"/>).</summary>
+    /// <param name="quiet">True when the <c>--monitor</c> display owns the terminal: the log goes to the display only.</param>
+    public static async Task<int> RunAsync(
+        TunnelClientOptions options,
+        bool quiet,
+        string logFormat,
+        int history,
+        int? backendTimeout = null,
+        Func<TunnelClientOptions, LicenseResolver, CancellationToken, Task<TunnelClientOptions>>? preSelect = null,
+        string? name = null,
+        CancellationToken ct = default)
+    {
+        using var userStop = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        ConsoleCancelEventHandler cancel = (_, e) => { e.Cancel = true; userStop.Cancel(); };
+        Console.CancelKeyPress += cancel;
+        using var output = CliLogOutput.Apply(quiet, logFormat, options.OutputMode);
+        try
+        {
+            if (preSelect is not null)
+            {
+                options = await preSelect(options, new LicenseResolver(options), userStop.Token);
+            }
+
+            name ??= $"{options.Protocol.ToString().ToLowerInvariant()}:{options.BackendHost}:{options.BackendPort}";
+            var eventBus = new EventBus();
+            var launch = new HostTunnelLaunch(name, options, HostTunnelSource.CommandLine,
+                new TunnelRunOptions(
+                    backendTimeout is { } seconds ? TimeSpan.FromSeconds(seconds) : null,
+                    new InteractiveLicenseSelector(options.RequestedTunnelId)))
+            {
+                EventBus = eventBus,
+                StateMachine = new TunnelStateMachine(eventBus),
+                EndsHostOnRefusal = true
+            };
+
+            using var registry = new HostTunnelRegistry(userStop.Token);
+            var tunnel = registry.Register(launch);
+            using var health = new TunnelHealthState(tunnel.EventBus);
+            var runner = registry.CreateRunner(tunnel, launch.RunOptions, () => health.IsHealthy);
+            await using var supervisor = new TunnelSupervisor([runner]);
+            using var dispatcher = new TunnelControlDispatcher(supervisor, name, tunnel.EventBus);
+            using var poller = new StoppedTunnelIntentPoller(supervisor, name, tunnel.EventBus,
+                ControlPlaneIntentPoll.For(options), options.AutoTunnelIdentity, line => ConsoleHelper.WriteLine(line), registry.Token);
+            await using var healthEndpoint = await StartHealthEndpointAsync(health, null, registry.Token);
+            using var recorder = InspectorHistoryRecorder.TryCreate(tunnel.EventBus, options.InspectLevel,
+                () => name ?? tunnel.TunnelId?.ToString() ?? string.Empty);
+
+            var monitor = quiet
+                ? new SpectreTunnelTuiRenderer(new TunnelStatusAggregator(tunnel.StateMachine, tunnel.EventBus, options), output.Terminal, history)
+                : null;
+            monitor?.Start();
+            try
+            {
+                await supervisor.RunAsync(registry.Token);
+            }
+            catch (OperationCanceledException) when (registry.Token.IsCancellationRequested)
+            {
+            }
+            finally
+            {
+                monitor?.Stop();
+                monitor?.Dispose();
+            }
+
+            return registry.ExitCode(userStop.Token);
+        }
+        catch (OperationCanceledException) when (userStop.IsCancellationRequested)
+        {
+            return 130;
+        }
+        finally
+        {
+            Console.CancelKeyPress -= cancel;
+        }
+    }
+
+    /// <summary>The opt-in loopback health endpoint (<c>XTUNNEL_HEALTH_PORT</c>). A port that cannot be bound is
+    /// reported and the tunnel keeps running without it.</summary>
+    internal static async Task<CliHealthEndpointHost?> StartHealthEndpointAsync(TunnelHealthState state, IMultiTunnelReadiness? tunnels, CancellationToken ct)
+    {
+        try
+        {
+            return await CliHealthEndpointHost.TryStartAsync(state, tunnels, ct);
+        }
+        catch (Exception ex) when (ex is IOException or System.Net.Sockets.SocketException or InvalidOperationException)
+        {
+            ConsoleHelper.WriteLine($"[HEALTH] Health endpoint not started: {ex.Message}");
+            return null;
+        }
+    }
+}
