@@ -169,7 +169,10 @@ internal sealed class StartCommand : AsyncCommand<StartCommandSettings>
             LicenseCacheDirectory: null,
             RequestedTunnelId: spec.TunnelId,
             AutoTunnel: CliAutoTunnel.ForTarget(spec.Name, spec.Protocol, host, port),
-            LicenseKeyStore: CliAutoTunnel.LicenseKeys,
-            MaxConcurrentTcpConnections: spec.MaxConcurrentTcpConnections) with { ManagedConfiguration = managed };
+            LicenseKeyStore: CliAutoTunnel.LicenseKeys)
+        {
+            MaxConcurrentTcpConnections = spec.MaxConcurrentTcpConnections,
+            ManagedConfiguration = managed
+        };
     }
 }

@@ -4,7 +4,6 @@ using Tunnel.ClientApp.Health;
 using Tunnel.ClientApp.Hosting;
 using Tunnel.ClientApp.Inspection;
 using Tunnel.ClientApp.Licensing;
-using Tunnel.ClientApp.Logging;
 using Tunnel.ClientApp.Rendering;
 using Tunnel.ClientCore;
 using Tunnel.ClientCore.Events;
@@ -25,7 +24,9 @@ namespace Tunnel.ClientApp.Commands;
 internal static class TunnelCommandHost
 {
     /// <summary>Runs the tunnel and returns the process exit code (see <see cref="HostTunnelRegistry.ExitCode"/>).</summary>
-    /// <param name="quiet">True when the <c>--monitor</c> display owns the terminal: the log goes to the display only.</param>
+    /// <param name="quiet">True when the <c>--monitor</c> display owns the terminal: the log goes to the display only.
+    /// Otherwise the log goes to the console, to stderr with <c>--output-mode plain</c>, as JSON lines with
+    /// <c>--log-format json</c>.</param>
     public static async Task<int> RunAsync(
         TunnelClientOptions options,
         bool quiet,
@@ -39,7 +40,10 @@ internal static class TunnelCommandHost
         using var userStop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         ConsoleCancelEventHandler cancel = (_, e) => { e.Cancel = true; userStop.Cancel(); };
         Console.CancelKeyPress += cancel;
-        using var output = CliLogOutput.Apply(quiet, logFormat, options.OutputMode);
+        var (wasQuiet, wasStandardError, wasJson) = (ConsoleHelper.Quiet, ConsoleHelper.UseStandardError, ConsoleHelper.Json);
+        ConsoleHelper.Quiet = quiet;
+        ConsoleHelper.UseStandardError = options.OutputMode == OutputMode.Plain;
+        ConsoleHelper.Json = string.Equals(logFormat, "json", StringComparison.OrdinalIgnoreCase);
         try
         {
             if (preSelect is not null)
@@ -72,7 +76,7 @@ internal static class TunnelCommandHost
                 () => name ?? tunnel.TunnelId?.ToString() ?? string.Empty);
 
             var monitor = quiet
-                ? new SpectreTunnelTuiRenderer(new TunnelStatusAggregator(tunnel.StateMachine, tunnel.EventBus, options), output.Terminal, history)
+                ? new SpectreTunnelTuiRenderer(new TunnelStatusAggregator(tunnel.StateMachine, tunnel.EventBus, options), AnsiConsole.Console, history)
                 : null;
             monitor?.Start();
             try
@@ -97,6 +101,7 @@ internal static class TunnelCommandHost
         finally
         {
             Console.CancelKeyPress -= cancel;
+            (ConsoleHelper.Quiet, ConsoleHelper.UseStandardError, ConsoleHelper.Json) = (wasQuiet, wasStandardError, wasJson);
         }
     }
 

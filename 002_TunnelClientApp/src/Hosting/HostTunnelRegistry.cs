@@ -60,18 +60,35 @@ internal sealed class HostTunnelRegistry : IDisposable
             enabled: true,
             leaseHolder: tunnel.Options.AutoTunnelIdentity);
 
-    /// <summary>One attempt: a fresh client session, bound to the tunnel's own bus and state machine. A managed
-    /// tunnel whose configuration the cabinet changed runs on <paramref name="options"/> instead of its launch's.</summary>
-    public Func<CancellationToken, Task> Work(HostTunnel tunnel, TunnelRunOptions run, TunnelClientOptions? options = null) => async ct =>
+    /// <summary>The tunnel's work: one client per run of its runner, one session per attempt, bound to the tunnel's
+    /// own bus and state machine. A managed tunnel whose configuration the cabinet changed runs on
+    /// <paramref name="options"/> instead of its launch's.</summary>
+    public Func<CancellationToken, Task> Work(HostTunnel tunnel, TunnelRunOptions run, TunnelClientOptions? options = null)
     {
-        var attempt = ManagedRunContext.Capture(options ?? tunnel.Options);
-        using var client = new TunnelClient(
-            attempt,
-            eventBus: tunnel.EventBus,
-            stateMachine: tunnel.StateMachine,
-            licenseSelector: run.LicenseSelector,
-            backendReadTimeout: run.BackendReadTimeout,
-            wakeSignal: _wake);
+        TunnelClient? client = null;
+        Guid? clientRun = null;
+        return async ct =>
+        {
+            var runId = TunnelWorkExecution.CurrentRunId;
+            if (client is null || clientRun != runId)
+            {
+                client?.Dispose();
+                client = new TunnelClient(
+                    ManagedRunContext.Capture(options ?? tunnel.Options),
+                    eventBus: tunnel.EventBus,
+                    stateMachine: tunnel.StateMachine,
+                    licenseSelector: run.LicenseSelector,
+                    backendReadTimeout: run.BackendReadTimeout,
+                    wakeSignal: _wake);
+                clientRun = runId;
+            }
+
+            await RunSessionAsync(tunnel, client, ct).ConfigureAwait(false);
+        };
+    }
+
+    private async Task RunSessionAsync(HostTunnel tunnel, TunnelClient client, CancellationToken ct)
+    {
         using var endpoint = tunnel.EventBus.Subscribe<PublicEndpointAssigned>(e =>
         {
             tunnel.Address = e.PublicUrl ?? (e.PublicTcpHost is null ? null : $"{e.PublicTcpHost}:{e.PublicTcpPort}");
@@ -101,7 +118,7 @@ internal sealed class HostTunnelRegistry : IDisposable
             tunnel.RaiseFailed(ex);
             throw;
         }
-    };
+    }
 
     /// <summary>Before each retry: the tunnel reports Reconnecting, and the first network-level failure of the
     /// process is classified by the DPI probe.</summary>

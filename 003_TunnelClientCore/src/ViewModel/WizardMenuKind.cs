@@ -6,6 +6,5 @@ namespace Tunnel.ClientCore.ViewModel;
 public enum WizardMenuKind
 {
     Http,
-    Tcp,
-    ServerAccessRegistration
+    Tcp
 }
