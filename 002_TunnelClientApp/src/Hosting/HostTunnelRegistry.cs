@@ -92,7 +92,7 @@ internal sealed class HostTunnelRegistry : IDisposable
         using var endpoint = tunnel.EventBus.Subscribe<PublicEndpointAssigned>(e =>
         {
             tunnel.Address = e.PublicUrl ?? (e.PublicTcpHost is null ? null : $"{e.PublicTcpHost}:{e.PublicTcpPort}");
-            tunnel.RecordBoundTunnelId(client.TunnelId);
+            tunnel.RecordBoundTunnelId(e.TunnelId ?? client.TunnelId);
             return Task.CompletedTask;
         });
         try

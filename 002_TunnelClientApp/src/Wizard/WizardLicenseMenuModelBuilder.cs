@@ -25,7 +25,7 @@ internal static class WizardLicenseMenuModelBuilder
     public static WizardLicenseMenu BuildForAliases(LicenseEndpointInfo license, string title)
     {
         var items = (license.Addresses ?? [])
-            .Select(address => new WizardLicenseMenuItem(license.LicenseSecret, address.ToString() ?? string.Empty))
+            .Select(address => new WizardLicenseMenuItem(license.LicenseSecret, address.ToDisplayString()))
             .ToList();
         return new WizardLicenseMenu(title, WizardMenuKind.Http, items);
     }
