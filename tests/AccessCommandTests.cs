@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
-using Tunnel.ClientCore.Ssh;
 using Tunnel2.Protocol.Mux;
 using Xunit;
 
@@ -68,6 +67,13 @@ public sealed class AccessCommandTests : IDisposable
         }
     }
 
+    private string AccessFile(string relayUrl, string key)
+    {
+        var file = Path.Combine(_home, "web.json");
+        File.WriteAllText(file, $"{{\"version\":1,\"tunnelId\":\"{WebTunnel}\",\"relayUrl\":\"{relayUrl}\",\"key\":\"{key}\"}}");
+        return file;
+    }
+
     [Fact]
     public async Task Login_signs_in_through_the_device_flow_and_caches_the_session()
     {
@@ -124,8 +130,7 @@ public sealed class AccessCommandTests : IDisposable
     [Fact]
     public async Task Print_config_writes_a_host_block_that_proxies_through_the_access_file()
     {
-        var file = Path.Combine(_home, "web.json");
-        new PrivateSshAccessFile(PrivateSshAccessFile.CurrentVersion, new Uri($"ws://127.0.0.1:1/ssh/{WebTunnel}"), WebTunnel, "key").Write(file);
+        var file = AccessFile("ws://127.0.0.1:1/", "key");
 
         var (code, output) = await RunAsync("ssh", "--print-config", file);
 
@@ -153,8 +158,7 @@ public sealed class AccessCommandTests : IDisposable
             await stream.CompleteWritesAsync(default);
             await socket.ReceiveAsync(new byte[16], default);
         });
-        var file = Path.Combine(_home, "web.json");
-        new PrivateSshAccessFile(PrivateSshAccessFile.CurrentVersion, new Uri($"ws://127.0.0.1:{port}/ssh/{WebTunnel}"), WebTunnel, "file-key").Write(file);
+        var file = AccessFile($"ws://127.0.0.1:{port}/", "file-key");
 
         // The transport is stdin/stdout, so it runs as the ProxyCommand process OpenSSH would start.
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")

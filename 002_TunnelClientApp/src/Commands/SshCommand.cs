@@ -71,7 +71,9 @@ internal sealed class SshCommand : AsyncCommand<SshCommandSettings>
                     return await OpenSsh.RunAsync(alias, OpenSsh.Quote(OpenSsh.SelfExecutable) + " ssh --proxy " + OpenSsh.Quote(path),
                         settings.User, settings.Identity, settings.SshConfig, settings.Command, CancellationToken.None);
 
-                await PrivateSshProxy.RunAsync(file.Relay, file.Key, DevTls.InsecureFromEnvironment(), Console.OpenStandardInput(), Console.OpenStandardOutput(), CancellationToken.None);
+                // The relay's SSH door for the tunnel is on the host and port the serving side attached through.
+                var relay = new UriBuilder(file.RelayUrl ?? throw new InvalidDataException($"'{path}' names no relay.")) { Path = "/ssh/" + file.TunnelId.ToString("D"), Query = "" }.Uri;
+                await PrivateSshProxy.RunAsync(relay, file.Key, DevTls.InsecureFromEnvironment(), Console.OpenStandardInput(), Console.OpenStandardOutput(), CancellationToken.None);
                 return 0;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Net.WebSockets.WebSocketException or HttpRequestException)
