@@ -18,6 +18,7 @@ public sealed class AccessCommandTests : IDisposable
     private readonly string _home = Directory.CreateTempSubdirectory("xtunnel-home-").FullName;
     private readonly IDisposable _environment;
     private readonly LoopbackHttpServer _cabinet;
+    private readonly int _relayPort = LoopbackHttpServer.FreePort();
     private string _machines = "[]";
 
     public AccessCommandTests()
@@ -35,6 +36,7 @@ public sealed class AccessCommandTests : IDisposable
                 "/oidc/device" => (200, $"{{\"device_code\":\"dc\",\"user_code\":\"WXYZ-1234\",\"verification_uri\":\"{oidc}/activate\",\"expires_in\":60,\"interval\":1}}"),
                 "/oidc/token" => (200, "{\"access_token\":\"account-token\",\"expires_in\":300}"),
                 "/access/machines" => (200, $"{{\"machines\":{_machines}}}"),
+                var path when path == $"/access/services/{WebTunnel}/connect" => (200, $"{{\"relayUrl\":\"ws://127.0.0.1:{_relayPort}/ssh/{WebTunnel}\",\"ticket\":\"ticket-1\"}}"),
                 "/access/machines/web" => (200, $"{{\"name\":\"web\",\"services\":[{{\"serviceKey\":\"ssh\",\"kind\":\"ssh\",\"tunnelId\":\"{WebTunnel}\"}}]}}"),
                 _ => (404, "{\"errorCode\":\"MACHINE_NOT_FOUND\"}"),
             };
@@ -127,13 +129,28 @@ public sealed class AccessCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Ssh_to_an_unknown_account_machine_reports_the_cabinets_lookup_refusal()
+    public async Task Ssh_to_an_account_machine_runs_openssh_with_the_machines_proxy_command()
     {
-        var (code, output) = await RunAsync("ssh", "alice@db", "--cabinet-url", _cabinet.BaseUrl);
+        var args = await WithFakeOpenSshAsync(async () =>
+        {
+            var (code, _) = await RunAsync("ssh", "alice@web", "--cabinet-url", _cabinet.BaseUrl);
+            Assert.Equal(7, code);
+        });
 
-        Assert.Equal(1, code);
-        Assert.Contains("SSH machine lookup failed (HTTP 404, MACHINE_NOT_FOUND)", output);
-        Assert.Contains("GET /access/machines/db", _cabinet.Requests);
+        Assert.Equal(["-o", $"ProxyCommand=xtunnel ssh --proxy-machine {WebTunnel} --cabinet-url {_cabinet.BaseUrl}", "-l", "alice", $"xtunnel-{WebTunnel}"], args);
+    }
+
+    [Fact]
+    public async Task Connect_runs_openssh_with_the_access_file_as_proxy()
+    {
+        var file = AccessFile("ws://127.0.0.1:1/", "key");
+        var args = await WithFakeOpenSshAsync(async () =>
+        {
+            var (code, _) = await RunAsync("ssh", "--connect", file, "--user", "alice", "--command", "uptime");
+            Assert.Equal(7, code);
+        });
+
+        Assert.Equal(["-o", $"ProxyCommand=xtunnel ssh --proxy {file}", "-l", "alice", $"xtunnel-{WebTunnel}", "uptime"], args);
     }
 
     [Fact]
@@ -151,41 +168,76 @@ public sealed class AccessCommandTests : IDisposable
     [Fact]
     public async Task Proxy_carries_ssh_bytes_both_ways_through_the_relay()
     {
-        var port = LoopbackHttpServer.FreePort();
-        using var relay = new HttpListener();
-        relay.Prefixes.Add($"http://127.0.0.1:{port}/");
-        relay.Start();
-        var served = Task.Run(async () =>
-        {
-            var context = await relay.GetContextAsync();
-            var authorized = context.Request.Url!.AbsolutePath == $"/ssh/{WebTunnel}" && context.Request.Headers["Authorization"] == "Bearer file-key";
-            using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
-            await socket.SendAsync(Encoding.UTF8.GetBytes(authorized ? "[\"private-ssh-v1\"]" : "{\"retryable\":false}"), WebSocketMessageType.Binary, true, default);
-            var stream = new SshWebSocketStream(socket);
-            var received = await new StreamReader(stream).ReadToEndAsync();
-            await stream.WriteAsync(Encoding.UTF8.GetBytes("echo:" + received));
-            await stream.CompleteWritesAsync(default);
-            await socket.ReceiveAsync(new byte[16], default);
-        });
-        var file = AccessFile($"ws://127.0.0.1:{port}/", "file-key");
+        var served = ServeRelayOnceAsync("Bearer file-key");
 
-        // The transport is stdin/stdout, so it runs as the ProxyCommand process OpenSSH would start.
+        var output = await RunProxyAsync("ssh", "--proxy", AccessFile($"ws://127.0.0.1:{_relayPort}/", "file-key"));
+
+        Assert.Equal("echo:SSH-2.0-test", output);
+        await served;
+    }
+
+    [Fact]
+    public async Task Proxy_machine_carries_ssh_bytes_through_the_relay_the_cabinet_names()
+    {
+        var served = ServeRelayOnceAsync("Bearer ticket-1");
+
+        var output = await RunProxyAsync("ssh", "--proxy-machine", WebTunnel.ToString(), "--cabinet-url", _cabinet.BaseUrl);
+
+        Assert.Equal("echo:SSH-2.0-test", output);
+        await served;
+    }
+
+    /// <summary>Puts an <c>ssh</c> on PATH that records its arguments and exits 7, and returns what it was given.</summary>
+    private async Task<string[]> WithFakeOpenSshAsync(Func<Task> run)
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(_home, "bin")).FullName;
+        var recorded = Path.Combine(_home, "ssh-args");
+        File.WriteAllText(Path.Combine(bin, "ssh"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{recorded}'\nexit 7\n");
+        File.SetUnixFileMode(Path.Combine(bin, "ssh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        using (AppCommandRun.Environment(("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"))))
+            await run();
+        return File.ReadAllLines(recorded);
+    }
+
+    /// <summary>
+    /// The relay's SSH door for one connection: acknowledges the expected bearer with the private SSH capability, then
+    /// answers everything the client sent, prefixed with "echo:", once the client has ended its side.
+    /// </summary>
+    private async Task ServeRelayOnceAsync(string bearer)
+    {
+        using var relay = new HttpListener();
+        relay.Prefixes.Add($"http://127.0.0.1:{_relayPort}/");
+        relay.Start();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        var context = await relay.GetContextAsync().WaitAsync(timeout.Token);
+        var authorized = context.Request.Url!.AbsolutePath == $"/ssh/{WebTunnel}" && context.Request.Headers["Authorization"] == bearer;
+        using var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+        await socket.SendAsync(Encoding.UTF8.GetBytes(authorized ? "[\"private-ssh-v1\"]" : "{\"retryable\":false}"), WebSocketMessageType.Binary, true, timeout.Token);
+        var stream = new SshWebSocketStream(socket);
+        var received = await new StreamReader(stream).ReadToEndAsync(timeout.Token);
+        await stream.WriteAsync(Encoding.UTF8.GetBytes("echo:" + received), timeout.Token);
+        await stream.CompleteWritesAsync(timeout.Token);
+        await socket.ReceiveAsync(new byte[16], timeout.Token);
+    }
+
+    /// <summary>Runs xtunnel as the ProxyCommand process OpenSSH would start: SSH bytes on stdin, the relay's answer on stdout.</summary>
+    private static async Task<string> RunProxyAsync(params string[] args)
+    {
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "xtunnel.dll"), "ssh", "--proxy", file })
-            start.ArgumentList.Add(arg);
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "xtunnel.dll"));
+        foreach (var arg in args) start.ArgumentList.Add(arg);
         using var proxy = Process.Start(start)!;
+        _ = proxy.StandardError.ReadToEndAsync();
         await proxy.StandardInput.WriteAsync("SSH-2.0-test");
         proxy.StandardInput.Close();
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
         var output = await proxy.StandardOutput.ReadToEndAsync(timeout.Token);
         await proxy.WaitForExitAsync(timeout.Token);
-
-        Assert.Equal("echo:SSH-2.0-test", output);
         Assert.Equal(0, proxy.ExitCode);
-        await served.WaitAsync(timeout.Token);
+        return output;
     }
 
     [Theory]
