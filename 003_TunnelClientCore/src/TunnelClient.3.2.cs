@@ -317,10 +317,6 @@ public sealed partial class TunnelClient : IDisposable
         }
     }
 
-    private static readonly TimeSpan MinControlDispatchBudget = TimeSpan.FromSeconds(1);
-
-    private static readonly TimeSpan MaxControlDispatchBudget = TimeSpan.FromSeconds(15);
-
     /// <summary>
     /// Reads what the desired tunnel state says about this client before it brings the
     /// tunnel up, and applies an answer of stopped as a locally-executed stop.
@@ -421,23 +417,6 @@ public sealed partial class TunnelClient : IDisposable
         await Task.Delay(Timeout.Infinite, cancellationToken)
                   .ConfigureAwait(false);
         return StartupIntent.Stopped;
-    }
-
-    /// <summary>
-    /// Called by Polly before each retry. Logs the retry delay and the reason for the
-    /// previous failure.
-    /// </summary>
-    private ValueTask OnBootstrapRetryAsync(OnRetryArguments<object> args)
-    {
-        LeaseDeclaringWait.Before(_tunnelClientOptions.AutoTunnelIdentity, args.RetryDelay);
-
-        var delayMilliseconds = args.RetryDelay.TotalSeconds;
-        var reason = args.Outcome.Exception?.Message ?? "Unknown error";
-        ConsoleHelper.WriteLine(
-                                $"[BOOTSTRAP] Request failed. Retrying in {delayMilliseconds:F1}s (attempt #{args.AttemptNumber + 1})");
-        ConsoleHelper.WriteLine($"[BOOTSTRAP]    Reason: {reason}");
-
-        return ValueTask.CompletedTask;
     }
 
     /// <summary>

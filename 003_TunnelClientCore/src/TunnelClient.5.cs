@@ -41,20 +41,6 @@ namespace Tunnel.ClientCore;
 public sealed partial class TunnelClient : IDisposable
 {
     /// <summary>
-    /// Identity of the authenticated session that managed commands and reads must match. The
-    /// handlers read it once and use that snapshot for every check and for the reply.
-    /// </summary>
-    private sealed record ManagedReadSession(
-        ManagedConfigurationSlot Slot,
-        ManagedConfigurationRun Run,
-        IManagedConfigurationController Controller,
-        string License,
-        string Tunnel,
-        SessionProtocol Protocol,
-        Guid Session,
-        Guid AuthenticatedClientInstanceId);
-
-    /// <summary>
     /// Size caps on the raw frame payload: 16 KiB for read queries and 64 KiB for configure
     /// commands. Larger frames are dropped without an answer.
     /// </summary>

@@ -418,8 +418,8 @@ public sealed partial class TunnelClient : IDisposable
 
         // Apply startup intent (regardless of online state)
         await ApplyStartupIntentAsync(
-            sessionNegotiationResponse.DesiredTunnelStates,
             metadata.TunnelId,
+            sessionNegotiationResponse.DesiredTunnelStates,
             metadata.LicenseId,
             cancellationToken).ConfigureAwait(false);
         

@@ -277,7 +277,6 @@ public sealed partial class TunnelClient : IDisposable
     private readonly ILicenseSelector _licenseSelector;
     private readonly TunnelServerPayloadReader _tunnelServerPayloadReader;
     private readonly TunnelServerPayloadWriter _tunnelServerPayloadWriter;
-    private readonly ProxyEntryPayloadReader _proxyEntryPayloadReader;
     private readonly LimitEnforcer _limitEnforcer;
     private readonly TunnelMetrics _metrics;
     /// <summary>
@@ -322,9 +321,6 @@ public sealed partial class TunnelClient : IDisposable
     private HealthCheckClient? _healthCheckClient;
     private string? _publicHealthUrl;
 
-    private readonly object _managedReadSendGate = new();
-    private Task _managedReadReplyTail = Task.CompletedTask;
-
     /// <summary>
     /// Internal and settable so another TimeProvider can replace the system clock.
     /// </summary>
@@ -360,9 +356,6 @@ public sealed partial class TunnelClient : IDisposable
     /// un-granted session - never a legacy start/stop where a versioned command is expected.
     /// </summary>
     private bool _versionedIntentGranted;
-
-    // The managed read session on the current connection, if any.
-    private volatile ManagedReadSession? _managedReadSession;
 
     // The identity of the WebSocket upgrade this client actually completed: the
     // upgrade-authenticated session id and the negotiated protocol.
