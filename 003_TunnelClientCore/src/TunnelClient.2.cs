@@ -432,6 +432,7 @@ public sealed partial class TunnelClient : IDisposable
     private async Task HandleOpenRequestStreamFrameAsync(
         TunnelFrame frame,
         IConnectionPool? connectionPool,
+        ReverseProxyService? reverseProxy,
         ConcurrentDictionary<Guid, StreamState> activeStreams,
         Guid sessionId,
         TcpStreamHandler? tcpStreamHandler,
@@ -481,8 +482,8 @@ public sealed partial class TunnelClient : IDisposable
 
         // WebSocketBridge.TryOpen registers into the shared _webSocketStreams table, so later data
         // frames for this id take the WebSocket branch in the data handler.
-        if (!activeEntry && WebSocketBridge.TryOpen(frame.StreamId, frame.Payload,
-                connectionPool, sessionId, tcpStreamHandler!.Services, _webSocketStreams) is { } wsBridge)
+        if (!activeEntry && tcpStreamHandler is not null && WebSocketBridge.TryOpen(frame.StreamId, frame.Payload,
+                connectionPool, sessionId, tcpStreamHandler.Services, _webSocketStreams) is { } wsBridge)
         {
             await tcpStreamHandler.OpenBridgedAsync(wsBridge, frame.StreamId);
             return;
@@ -563,7 +564,7 @@ public sealed partial class TunnelClient : IDisposable
                 StreamId = frame.StreamId,
                 Priority = 1,
                 EnqueuedAt = DateTime.UtcNow,
-                ExecuteAsync = () => reverseProxy.ProcessBackendRequestAsync(localPayload, connection, ct)
+                ExecuteAsync = () => reverseProxy!.ProcessBackendRequestAsync(localPayload, connection, ct)
             },
             ct);
     }
@@ -838,6 +839,12 @@ public sealed partial class TunnelClient : IDisposable
         }
         ConsoleHelper.WriteLine($"[CLIENT] Started {_maxConcurrentBackendRequests} backend workers");
     }
+
+    /// <summary>
+    /// Queues a backend request for the workers; waits only while the queue is full.
+    /// </summary>
+    private ValueTask EnqueueBackendTask(BackendTask task, CancellationToken ct)
+        => _backendQueue.Writer.WriteAsync(task, ct);
 
     /// <summary>
     /// Backend worker that processes requests from the queue.

@@ -31,6 +31,7 @@ using Tunnel2.ProxyEntry.Client;
 using Tunnel2.ProxyEntry.Infrastructure.Contracts;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Controls;
+using Tunnel2.TunnelServer.Infrastructure.Contracts.Extensions;
 
 namespace Tunnel.ClientCore;
 
@@ -166,7 +167,7 @@ public sealed partial class TunnelClient : IDisposable
                 {
                     AuthenticatedProtocol = binding.Protocol
                 },
-                (receipt, token) => SendManagedReceiptAsync(binding, pool, session, command, receipt, clock, started, budget, token),
+                (receipt, token) => SendManagedConfigurationReceiptAsync(binding, command, receipt, pool, session, clock, started, budget, token),
                 callerToken).ConfigureAwait(false);
         }
         catch
@@ -418,6 +419,131 @@ public sealed partial class TunnelClient : IDisposable
                     },
                     ct);
             }
+        }
+    }
+
+    /// <summary>
+    /// Binds managed reads and commands to this connection. They are served only on the session
+    /// this client authenticated, for the managed run it was launched for and the slot it owns;
+    /// without all of them every managed op is dropped.
+    /// </summary>
+    private void BindManagedReadTransport(IConnectionPool connectionPool, Guid sessionId)
+    {
+        _managedReadSession =
+            _tunnelClientOptions.ManagedRunContext is { } run && run.Valid()
+            && _tunnelClientOptions.ManagedConfiguration is IManagedConfigurationController controller
+            && _autoTunnelSlot is { OwnsSlot: true } slot && slot.ClientInstanceId != Guid.Empty
+            && _tunnelId is { } tunnelId && tunnelId != Guid.Empty
+            && _licenseId is { } licenseId && licenseId != Guid.Empty
+            && sessionId != Guid.Empty && sessionId == _authenticatedSessionId
+            && _authenticatedProtocol is { } protocol
+                ? new ManagedReadSession(sessionId, licenseId, tunnelId, protocol, slot, run, controller, connectionPool)
+                : null;
+    }
+
+    /// <summary>
+    /// True while the binding is still the one on this connection and session, and the uplink
+    /// may carry an answer.
+    /// </summary>
+    private bool CurrentManagedRead(ManagedReadSession binding, IConnectionPool pool, Guid session)
+        => ReferenceEquals(_managedReadSession, binding)
+           && binding.Session == session
+           && ReferenceEquals(binding.Pool, pool)
+           && _managedUplinksReady;
+
+    /// <summary>
+    /// Sends a managed answer within what is left of the request's budget. One answer is in
+    /// flight at a time: it becomes the reply tail the handlers check before taking new work.
+    /// A failed or late send is logged and dropped.
+    /// </summary>
+    private async Task SendManagedAnswerAsync(
+        ManagedReadSession binding,
+        IConnectionPool pool,
+        Guid session,
+        ControlEnvelope request,
+        ControlEnvelope answer,
+        TimeProvider clock,
+        long started,
+        TimeSpan budget,
+        CancellationToken ct)
+    {
+        var remaining = budget - clock.GetElapsedTime(started);
+        if (remaining <= TimeSpan.Zero || !CurrentManagedRead(binding, pool, session))
+        {
+            return;
+        }
+
+        Task send;
+        lock (_managedReadSendGate)
+        {
+            if (!_managedReadReplyTail.IsCompleted)
+            {
+                return;
+            }
+            send = _managedReadReplyTail = SendAsync();
+        }
+        await send.ConfigureAwait(false);
+
+        async Task SendAsync()
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(remaining);
+            try
+            {
+                var frame = TunnelFrameFactory.CreateTunnelControlFrame(session, answer);
+                await pool.SendFrameAsync(frame.StreamId, frame, timeout.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                ConsoleHelper.WriteLine(
+                    $"[CLIENT CONTROL] Could not send '{answer.Op}' for command {request.CommandId}: {ex.Message}");
+            }
+        }
+    }
+
+    /// <summary>
+    /// A managed op whose payload names one property twice (ignoring case, as the envelope is
+    /// bound) can be read two ways, so it is dropped unanswered rather than one value winning.
+    /// </summary>
+    private static bool HasAmbiguousManagedControl(TunnelFrame frame)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(frame.Payload);
+            var root = document.RootElement;
+            return root.ValueKind == JsonValueKind.Object
+                && root.EnumerateObject().Any(property =>
+                    string.Equals(property.Name, "op", StringComparison.OrdinalIgnoreCase)
+                    && property.Value.ValueKind == JsonValueKind.String
+                    && property.Value.GetString() is "configure" or "configuration-report"
+                        or "configuration-read" or "configuration-read-report")
+                && HasDuplicateProperty(root);
+        }
+        catch (JsonException)
+        {
+            // Unreadable payloads are left to the envelope reader, which reports them.
+            return false;
+        }
+
+        static bool HasDuplicateProperty(JsonElement node)
+        {
+            if (node.ValueKind == JsonValueKind.Array)
+            {
+                return node.EnumerateArray().Any(HasDuplicateProperty);
+            }
+            if (node.ValueKind != JsonValueKind.Object)
+            {
+                return false;
+            }
+            var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var property in node.EnumerateObject())
+            {
+                if (!names.Add(property.Name) || HasDuplicateProperty(property.Value))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
     }
 }

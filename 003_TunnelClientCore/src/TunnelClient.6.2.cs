@@ -52,6 +52,7 @@ public sealed partial class TunnelClient : IDisposable
     {
         _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(externalToken);
         var cancellationToken = _cancellationTokenSource.Token;
+        ResetSessionQueues();
 
         // Log that TunnelClient started
         _eventBus?.Publish(new LogMessageReceived { Level = "INFO", Message = $"TunnelClient started (EventBus={(_eventBus != null ? "OK" : "NULL")})" });
@@ -183,7 +184,7 @@ public sealed partial class TunnelClient : IDisposable
 
         ThrowIfHandshakeRejected(response);
 
-        SessionNegotiationResponse? sessionNegotiationResponse = null;
+        SessionNegotiationResponseV2? sessionNegotiationResponse = null;
         try
         {
             ConsoleHelper.WriteLine("[DIAGNOSTIC] Attempting to deserialize handshake response...", ConsoleColor.Yellow);
@@ -615,7 +616,7 @@ public sealed partial class TunnelClient : IDisposable
         // Phase 80 (B5): Capture public TCP endpoint for L4 sessions.
         // Needed for FR-PUBLIC-ENDPOINT-DELIVERY-3: show actual public endpoint, not ClusterAddress.
         string? capturedTcpPublicEndpoint = null;
-        if (!_tunnelClientOptions.IsPrivateSsh && metadata.Protocol == SessionProtocol.PlainTcp && metadata.TcpPort.HasValue)
+        if (!_tunnelClientOptions.IsPrivateSsh && metadata.Protocol == SessionProtocol.Tcp && metadata.TcpPort.HasValue)
         {
             capturedTcpPublicEndpoint = FormatPublicTcpEndpoint(bootstrapResponse, metadata);
             capturedTcpUrl2 = capturedTcpPublicEndpoint;
@@ -712,6 +713,9 @@ public sealed partial class TunnelClient : IDisposable
         // Start all loops for all connections (heartbeat + reader)
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 5: Starting background loops for all connections...");
         await connectionPool.StartAllLoopsAsync(cancellationToken);
+        _authenticatedSessionId = sessionId;
+        _authenticatedProtocol = metadata.Protocol;
+        _managedUplinksReady = true;
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 5: All background loops started");
         ConsoleHelper.WriteLine($"[CLIENT] Full reconnect sequence complete. Client ready.");
 
@@ -803,7 +807,7 @@ public sealed partial class TunnelClient : IDisposable
         TcpStreamHandler? tcpHandler = null;
         
         // Detect TCP mode from the requested protocol BEFORE creating any handlers
-        if (handshakePayload.Protocol == SessionProtocol.PlainTcp)
+        if (handshakePayload.Protocol == SessionProtocol.Tcp)
         {
             // Create TcpStreamHandler for TCP streams using connection pool
             tcpHandler = new TcpStreamHandler(
@@ -826,6 +830,8 @@ public sealed partial class TunnelClient : IDisposable
             tcpHandler, 
             cancellationToken);  // ✅ ARCH FIX: Use connectionPool for all stream handling
         var healthCheckTask = HealthCheckLoopAsync(cancellationToken);
+        // A managed run learns that this session forwards (published once per client).
+        PublishManagedForwardingReady(framesLoopTask, tcpHandler, sessionId, cancellationToken);
         
         // === Task 14: Degraded Client Behaviour ===
         // Create DegradedHealthCoordinator to manage Connected ↔ Degraded transitions
@@ -870,6 +876,7 @@ public sealed partial class TunnelClient : IDisposable
             });
         }
 
+        _wakeWatchedPool = muxConnectionPool;
         if (_wakeSignal != null)
         {
             _wakeSignal.OnWakeUp += OnSystemWakeUp;
@@ -911,6 +918,10 @@ public sealed partial class TunnelClient : IDisposable
             {
                 _wakeSignal.OnWakeUp -= OnSystemWakeUp;
             }
+            _wakeWatchedPool = null;
+            _managedUplinksReady = false;
+            // Ends this session's frame loop; frames still queued are drained first.
+            _frameQueue.Writer.TryComplete();
             
             // Cancel control-plane beacon before proceeding data-plane teardown.
             await serverContactBeaconCts.CancelAsync();

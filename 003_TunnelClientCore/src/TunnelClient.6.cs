@@ -68,12 +68,12 @@ public sealed partial class TunnelClient : IDisposable
 
         // The managed handlers return true when they have taken the frame, which ends processing
         // here; otherwise the command falls through to the generic pipeline.
-        if (await HandleManagedReadAsync(frame, cmd, connectionPool, sessionId).ConfigureAwait(false))
+        if (await TryHandleManagedConfigurationReadAsync(cmd, frame, connectionPool, sessionId).ConfigureAwait(false))
         {
             return;
         }
 
-        if (await HandleManagedConfigureAsync(frame, cmd, connectionPool, sessionId, cancellationToken).ConfigureAwait(false))
+        if (await TryHandleManagedConfigurationCommandAsync(cmd, connectionPool, sessionId, frame, cancellationToken).ConfigureAwait(false))
         {
             return;
         }
@@ -158,6 +158,43 @@ public sealed partial class TunnelClient : IDisposable
         }
     }
 
+    /// <summary>
+    /// Confirms a versioned intent with the supervisor before it executes: publishes the
+    /// tunnel's intent version and waits, within the dispatch budget, for the dispatcher to
+    /// accept it. No version, no dispatcher or no answer is unconfirmed.
+    /// </summary>
+    private async Task<bool> ObserveIntentVersionAsync(
+        Guid tunnelId,
+        Guid licenseId,
+        long? intentVersion,
+        string? desiredState,
+        CancellationToken cancellationToken)
+    {
+        if (intentVersion is not { } version || _eventBus is null
+            || _eventBus.GetSubscriberCount<IntentVersionSnapshot>() == 0)
+        {
+            return false;
+        }
+
+        var snapshot = new IntentVersionSnapshot
+        {
+            TunnelId = tunnelId,
+            LicenseId = licenseId,
+            IntentVersion = version,
+            DesiredState = desiredState,
+        };
+        _eventBus.Publish(snapshot);
+        try
+        {
+            return await snapshot.Observed.WaitAsync(MaxControlDispatchBudget, cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (TimeoutException)
+        {
+            return false;
+        }
+    }
+
     private async Task HealthCheckLoopAsync(CancellationToken ct)
     {
         // Without a client and a non-empty URL there is nothing to probe, so the loop never
@@ -239,4 +276,16 @@ public sealed partial class TunnelClient : IDisposable
 /// <summary>
 /// Wraps a deferred asynchronous operation as a value that can be queued and executed later.
 /// </summary>
-internal record BackendTask(Func<Task> ExecuteAsync);
+internal record BackendTask(Func<Task> ExecuteAsync)
+{
+    public BackendTask() : this(() => Task.CompletedTask)
+    {
+    }
+
+    public Guid StreamId { get; init; }
+
+    /// <summary>1 = bulk (QoS.StreamPriority).</summary>
+    public int Priority { get; init; }
+
+    public DateTime EnqueuedAt { get; init; }
+}

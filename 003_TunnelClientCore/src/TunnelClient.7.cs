@@ -53,4 +53,34 @@ public sealed partial class TunnelClient : IDisposable
 
         await OuterReconnectLoopAsync(ct);
     }
+
+    /// <summary>
+    /// Runs sessions until the token is cancelled or one fails for good: each attempt is a full
+    /// StartAsync (handshake, bootstrap, uplink), retried with back-off as the default policy
+    /// says. Stop cancels the running session and ends the loop with it.
+    /// </summary>
+    private Task OuterReconnectLoopAsync(CancellationToken ct)
+    {
+        var run = _cancellationTokenSource!;
+        return ReconnectLoop.RunAsync(
+            async token =>
+            {
+                try
+                {
+                    await StartAsync(token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!ReferenceEquals(_cancellationTokenSource, run)
+                                                         && _cancellationTokenSource?.IsCancellationRequested == true)
+                {
+                    // Stop() cancelled this session's source, not the run's.
+                    run.Cancel();
+                    throw;
+                }
+            },
+            _wakeSignal,
+            DefaultRetryPolicy.ShouldRetry,
+            null,
+            _tunnelClientOptions.AutoTunnelIdentity,
+            ct);
+    }
 }

@@ -15,6 +15,24 @@ namespace Tunnel.ClientCore;
 /// </summary>
 public sealed partial class TunnelClient
 {
+    /// <summary>How often the monitor rechecks the uplink's silence after a wake.</summary>
+    private const int intervalMilliseconds = 1000;
+
+    /// <summary>The uplink pool of the running session, watched when the machine wakes.</summary>
+    private MuxConnectionPool? _wakeWatchedPool;
+
+    /// <summary>
+    /// Wake signal handler: a session that slept through its heartbeats is checked for silence
+    /// at once instead of waiting for dead-peer detection.
+    /// </summary>
+    private void OnSystemWakeUp()
+    {
+        if (_wakeWatchedPool is { } pool)
+        {
+            WatchSystemWakeForMuxSilenceIfNeeded(pool);
+        }
+    }
+
     private void WatchSystemWakeForMuxSilenceIfNeeded(MuxConnectionPool muxConnectionPool)
     {
         // On other platforms no monitor is installed.

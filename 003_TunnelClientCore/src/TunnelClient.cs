@@ -288,7 +288,7 @@ public sealed partial class TunnelClient : IDisposable
     /// The bounded, single-reader queue between the pool's receive callbacks and
     /// ProcessFramesLoopAsync. Completing its writer ends the session's processing loop.
     /// </summary>
-    private readonly Channel<TunnelFrame> _frameQueue;
+    private Channel<TunnelFrame> _frameQueue;
     /// <summary>
     /// Set in the constructor; it is 60 seconds when no value is passed.
     /// </summary>
@@ -306,7 +306,7 @@ public sealed partial class TunnelClient : IDisposable
 
     // Backend worker pools
     // Legacy High-Performance Backend Queue
-    private readonly Channel<BackendTask> _backendQueue;
+    private Channel<BackendTask> _backendQueue;
     /// <summary>
     /// Empty until workers are started, so code that enumerates it before then finds nothing.
     /// </summary>
@@ -439,6 +439,29 @@ public sealed partial class TunnelClient : IDisposable
             SingleWriter = false
         };
         _backendQueue = Channel.CreateBounded<BackendTask>(backendQueueOptions);
+    }
+
+    /// <summary>
+    /// Gives each session fresh frame and backend queues: the previous session completed its
+    /// writers when it ended, so a reused instance would otherwise end its next session at once.
+    /// </summary>
+    private void ResetSessionQueues()
+    {
+        _frameQueue = Channel.CreateBounded<TunnelFrame>(new BoundedChannelOptions(5000)
+        {
+            FullMode = BoundedChannelFullMode.Wait,
+            SingleReader = true,
+            SingleWriter = false
+        });
+        _backendQueue = Channel.CreateBounded<BackendTask>(new BoundedChannelOptions(5000)
+        {
+            FullMode = BoundedChannelFullMode.Wait,
+            SingleReader = false,
+            SingleWriter = false
+        });
+        _backendWorkers = [];
+        _managedReadSession = null;
+        _managedUplinksReady = false;
     }
 
     // Public accessors for sub-services
@@ -733,6 +756,13 @@ public sealed partial class TunnelClient : IDisposable
                     await HandleFrameAsync(frame, connectionPool, reverseProxy, activeStreams,
                         sessionId, tcpStreamHandler, ct);
                 }
+                catch (Exception ex) when (frame.Type == TunnelFrameType.GoAway)
+                {
+                    // GOAWAY ends the session: its typed exception reaches the reconnect loop
+                    // through the connection task instead of being answered as a stream error.
+                    _frameQueue.Writer.TryComplete();
+                    _connectionFailedTcs?.TrySetException(ex);
+                }
                 catch (Exception ex)
                 {
                     ConsoleHelper.WriteLine($"[CLIENT ProcessLoop] Error handling frame {frame.Type}: {ex.Message}");
@@ -800,7 +830,7 @@ public sealed partial class TunnelClient : IDisposable
                 break;
 
             case TunnelFrameType.OpenRequestStream:
-                await HandleOpenRequestStreamFrameAsync(frame, connectionPool, activeStreams, sessionId, tcpStreamHandler, ct);
+                await HandleOpenRequestStreamFrameAsync(frame, connectionPool, reverseProxy, activeStreams, sessionId, tcpStreamHandler, ct);
                 break;
 
             case TunnelFrameType.DataRequestStream:
@@ -841,7 +871,7 @@ public sealed partial class TunnelClient : IDisposable
 
             // ControlPlane: a correlated control message from the server.
             case TunnelFrameType.ControlPlane:
-                await HandleTunnelControlFrameAsync(frame, connectionPool, sessionId, ct);
+                await HandleControlCommandFrameAsync(frame, connectionPool, sessionId, ct);
                 break;
 
             default:
