@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using Tunnel.ClientCore.Http;
+using Tunnel.ClientCore.Inspection;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Tcp;
 using Tunnel.ClientCore.Transport;
@@ -60,7 +61,7 @@ public sealed partial class TunnelClient
 
             await connectionPool.SendFrameAsync(frame.StreamId, new TunnelFrame
             {
-                Type = TunnelFrameType.CloseResponse,
+                Type = TunnelFrameType.CloseRequestAck,
                 SessionId = sessionId,
                 StreamId = frame.StreamId
             }, ct);
@@ -69,8 +70,8 @@ public sealed partial class TunnelClient
             var cancellationToken = streamState.CancellationTokenSource?.Token ?? ct;
 
             ConsoleHelper.WriteLine($"[CLIENT] Starting backend request: Stream={frame.StreamId}, Request={methodPath}");
-            if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
-                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
+            if (_tunnelClientOptions.Protocol == SessionProtocol.Http
+                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
                 && _eventBus != null)
             {
                 var meta = HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -101,7 +102,7 @@ public sealed partial class TunnelClient
 
             await connectionPool.SendFrameAsync(frame.StreamId, new TunnelFrame
             {
-                Type = TunnelFrameType.CloseRequest,
+                Type = TunnelFrameType.CloseResponse,
                 SessionId = sessionId,
                 StreamId = frame.StreamId
             }, ct);
@@ -113,8 +114,8 @@ public sealed partial class TunnelClient
             _metrics.RecordStreamCompleted();
 
             // HTTP request terminal event (completed path).
-            if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
-                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
+            if (_tunnelClientOptions.Protocol == SessionProtocol.Http
+                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
                 && _eventBus != null)
             {
                 var meta = HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -153,7 +154,7 @@ public sealed partial class TunnelClient
 
             // Semantic classification.
             var cancelReason = ct.IsCancellationRequested
-                ? Tunnel.ClientCore.Observability.CancellationReason.HostShutdown
+                ? Tunnel.ClientCore.Observability.CancellationReason.CliShutdown
                 : Tunnel.ClientCore.Observability.CancellationReason.None;
             var outcome = Tunnel.ClientCore.Observability.RequestOutcomeClassifier.FromException(
                 ex, _tunnelClientOptions.BackendHost, _tunnelClientOptions.BackendPort,
@@ -172,8 +173,8 @@ public sealed partial class TunnelClient
             }
 
             // Semantic outcome event (error path).
-            if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
-                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
+            if (_tunnelClientOptions.Protocol == SessionProtocol.Http
+                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
                 && _eventBus != null)
             {
                 var parsed = rawRequest is null ? null : HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -189,7 +190,7 @@ public sealed partial class TunnelClient
 
             _metrics.RecordStreamFailed(ex.Message);
 
-            var errorFrame = TunnelFrameFactory.CreateErrorFrame(sessionId, frame.StreamId, StreamErrorCode.UpstreamFailed, $"Failed to forward request: {ex.Message}");
+            var errorFrame = TunnelFrameFactory.CreateErrorFrame(sessionId, frame.StreamId, StreamErrorCode.BackendError, $"Failed to forward request: {ex.Message}");
 
             try
             {
@@ -227,7 +228,7 @@ public sealed partial class TunnelClient
             ConsoleHelper.WriteLine($"[CLIENT] Metadata parse failed: {ex.Message}");
         }
 
-        if (metadata?.Kind == StreamKind.TcpConnect)
+        if (metadata?.Kind == StreamKind.Tcp)
         {
             ConsoleHelper.WriteLine($"[CLIENT] TCP OpenStream: stream={frame.StreamId}");
             if (tcpStreamHandler != null)
@@ -245,7 +246,7 @@ public sealed partial class TunnelClient
             if (!limitCheck.IsAllowed)
             {
                 ConsoleHelper.WriteLine($"[CLIENT LIMIT] Stream creation denied: {limitCheck.Reason}");
-                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != ConnectionPoolViolationAction.Log)
+                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != LimitViolationAction.LogWarning)
                 {
                     return;
                 }
@@ -283,7 +284,7 @@ public sealed partial class TunnelClient
 
                     var errorFrame = new TunnelFrame
                     {
-                        Type = TunnelFrameType.StreamError,
+                        Type = TunnelFrameType.Error,
                         SessionId = sessionId,
                         StreamId = frame.StreamId,
                         Payload = Encoding.UTF8.GetBytes($"Backend connection failed: {ex.Message}"),
