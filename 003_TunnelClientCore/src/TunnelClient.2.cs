@@ -615,7 +615,7 @@ public sealed partial class TunnelClient : IDisposable
                 ConsoleHelper.WriteLine($"[CLIENT LIMIT] Implicit stream creation denied: {streamLimitCheck.Reason}");
 
                 // Send RST to notify server of violation
-                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != Limits.LimitViolationAction.LogWarning)
+                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != Limits.LimitViolationAction.LogOnly)
                 {
                     var rstFrame = new TunnelFrame
                     {
@@ -651,7 +651,7 @@ public sealed partial class TunnelClient : IDisposable
                 ConsoleHelper.WriteLine($"[CLIENT LIMIT] Frame limit violation: {frameLimitCheck.Reason}");
 
                 // Apply violation action
-                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != Limits.LimitViolationAction.LogWarning)
+                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != Limits.LimitViolationAction.LogOnly)
                 {
                     if (_limitEnforcer.Limits.ViolationAction == Limits.LimitViolationAction.TerminateSession)
                     {

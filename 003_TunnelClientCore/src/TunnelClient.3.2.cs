@@ -405,7 +405,7 @@ public sealed partial class TunnelClient : IDisposable
                                 "[CLIENT INTENT] Desired state for this tunnel is stopped - not bringing it up");
         _eventBus.Publish(new TunnelStateChanged
                           {
-                              OldState = _stateMachine is null ? TunnelState.Idle : (TunnelState)_stateMachine.CurrentState,
+                              OldState = _stateMachine is null ? TunnelState.Untracked : (TunnelState)_stateMachine.CurrentState,
                               NewState = TunnelState.Stopped,
                               Reason   = stopRequest.Reason,
                               DisconnectReason = DisconnectedReason.ControlPlaneStop

@@ -16,7 +16,6 @@ using Tunnel.ClientCore.Configuration;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Exceptions;
 using Tunnel.ClientCore.Http;
-using Tunnel.ClientCore.Inspection;
 using Tunnel.ClientCore.Observability;
 using Tunnel.ClientCore.Supervision;
 using Tunnel.ClientCore.Tcp;
@@ -111,7 +110,7 @@ public sealed partial class TunnelClient : IDisposable
         // No connection transition to report: the machine still sits in Init.
         _eventBus.Publish(new TunnelStateChanged
         {
-            OldState = _stateMachine == null ? TunnelState.Idle : (TunnelState)_stateMachine.CurrentState,
+            OldState = _stateMachine == null ? TunnelState.Init : (TunnelState)_stateMachine.CurrentState,
             NewState = TunnelState.Stopped,
             Reason = stopRequested.Reason,
             DisconnectReason = DisconnectedReason.ControlPlaneStop,
@@ -215,7 +214,7 @@ public sealed partial class TunnelClient : IDisposable
                 ConsoleHelper.WriteLine($"[CLIENT] Starting backend request: Stream={frame.StreamId}, Request={requestLine}");
 
                 if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
-                    _tunnelClientOptions.InspectLevel >= InspectLevel.Meta &&
+                    _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
                     _eventBus != null)
                 {
                     // ParseRequest yields method and path, or no value when the bytes do not
@@ -276,7 +275,7 @@ public sealed partial class TunnelClient : IDisposable
                 _metrics.RecordStreamCompleted();
 
                 if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
-                    _tunnelClientOptions.InspectLevel >= InspectLevel.Meta &&
+                    _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
                     _eventBus != null)
                 {
                     var metadata = HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -351,7 +350,7 @@ public sealed partial class TunnelClient : IDisposable
                 }
 
                 if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
-                    _tunnelClientOptions.InspectLevel >= InspectLevel.Meta &&
+                    _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
                     _eventBus != null)
                 {
                     // When ReadBuffer threw, rawRequest is null and the event falls back to "?"

@@ -368,7 +368,7 @@ public sealed partial class TunnelClient : IDisposable
         {
             ConsoleHelper.WriteLine($"[CLIENT LIMIT] Stream creation denied: {limitCheck.Reason}");
             if (_limitEnforcer.Limits.EnableLimitEnforcement
-                && _limitEnforcer.Limits.ViolationAction != LimitViolationAction.LogWarning)
+                && _limitEnforcer.Limits.ViolationAction != LimitViolationAction.LogOnly)
             {
                 return;
             }

@@ -636,7 +636,7 @@ public sealed partial class TunnelClient : IDisposable
         // OldState comes from the state machine when one is injected; otherwise it is Running.
         bus?.Publish(new TunnelStateChanged
         {
-            OldState = _stateMachine is null ? TunnelState.Connected : (TunnelState)_stateMachine.CurrentState,
+            OldState = _stateMachine is null ? TunnelState.Running : (TunnelState)_stateMachine.CurrentState,
             NewState = TunnelState.Stopped,
             Reason = envelope.Reason,
             DisconnectReason = DisconnectedReason.ControlPlaneStop,

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using Tunnel.ClientCore.Http;
-using Tunnel.ClientCore.Inspection;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Tcp;
 using Tunnel.ClientCore.Transport;
@@ -61,7 +60,7 @@ public sealed partial class TunnelClient
 
             await connectionPool.SendFrameAsync(frame.StreamId, new TunnelFrame
             {
-                Type = TunnelFrameType.CloseRequestAck,
+                Type = TunnelFrameType.CloseResponse,
                 SessionId = sessionId,
                 StreamId = frame.StreamId
             }, ct);
@@ -70,8 +69,8 @@ public sealed partial class TunnelClient
             var cancellationToken = streamState.CancellationTokenSource?.Token ?? ct;
 
             ConsoleHelper.WriteLine($"[CLIENT] Starting backend request: Stream={frame.StreamId}, Request={methodPath}");
-            if (_tunnelClientOptions.Protocol == SessionProtocol.Http
-                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
+            if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
+                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
                 && _eventBus != null)
             {
                 var meta = HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -102,7 +101,7 @@ public sealed partial class TunnelClient
 
             await connectionPool.SendFrameAsync(frame.StreamId, new TunnelFrame
             {
-                Type = TunnelFrameType.CloseResponse,
+                Type = TunnelFrameType.CloseRequest,
                 SessionId = sessionId,
                 StreamId = frame.StreamId
             }, ct);
@@ -114,8 +113,8 @@ public sealed partial class TunnelClient
             _metrics.RecordStreamCompleted();
 
             // HTTP request terminal event (completed path).
-            if (_tunnelClientOptions.Protocol == SessionProtocol.Http
-                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
+            if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
+                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
                 && _eventBus != null)
             {
                 var meta = HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -154,7 +153,7 @@ public sealed partial class TunnelClient
 
             // Semantic classification.
             var cancelReason = ct.IsCancellationRequested
-                ? Tunnel.ClientCore.Observability.CancellationReason.CliShutdown
+                ? Tunnel.ClientCore.Observability.CancellationReason.HostShutdown
                 : Tunnel.ClientCore.Observability.CancellationReason.None;
             var outcome = Tunnel.ClientCore.Observability.RequestOutcomeClassifier.FromException(
                 ex, _tunnelClientOptions.BackendHost, _tunnelClientOptions.BackendPort,
@@ -173,8 +172,8 @@ public sealed partial class TunnelClient
             }
 
             // Semantic outcome event (error path).
-            if (_tunnelClientOptions.Protocol == SessionProtocol.Http
-                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
+            if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
+                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
                 && _eventBus != null)
             {
                 var parsed = rawRequest is null ? null : HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -190,7 +189,7 @@ public sealed partial class TunnelClient
 
             _metrics.RecordStreamFailed(ex.Message);
 
-            var errorFrame = TunnelFrameFactory.CreateErrorFrame(sessionId, frame.StreamId, StreamErrorCode.BackendError, $"Failed to forward request: {ex.Message}");
+            var errorFrame = TunnelFrameFactory.CreateErrorFrame(sessionId, frame.StreamId, StreamErrorCode.UpstreamFailed, $"Failed to forward request: {ex.Message}");
 
             try
             {
@@ -228,7 +227,7 @@ public sealed partial class TunnelClient
             ConsoleHelper.WriteLine($"[CLIENT] Metadata parse failed: {ex.Message}");
         }
 
-        if (metadata?.Kind == StreamKind.Tcp)
+        if (metadata?.Kind == StreamKind.TcpConnect)
         {
             ConsoleHelper.WriteLine($"[CLIENT] TCP OpenStream: stream={frame.StreamId}");
             if (tcpStreamHandler != null)
@@ -246,7 +245,7 @@ public sealed partial class TunnelClient
             if (!limitCheck.IsAllowed)
             {
                 ConsoleHelper.WriteLine($"[CLIENT LIMIT] Stream creation denied: {limitCheck.Reason}");
-                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != LimitViolationAction.LogWarning)
+                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != ConnectionPoolViolationAction.Log)
                 {
                     return;
                 }
@@ -284,7 +283,7 @@ public sealed partial class TunnelClient
 
                     var errorFrame = new TunnelFrame
                     {
-                        Type = TunnelFrameType.Error,
+                        Type = TunnelFrameType.StreamError,
                         SessionId = sessionId,
                         StreamId = frame.StreamId,
                         Payload = Encoding.UTF8.GetBytes($"Backend connection failed: {ex.Message}"),
