@@ -16,6 +16,7 @@ using Tunnel.ClientCore.Configuration;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Exceptions;
 using Tunnel.ClientCore.Http;
+using Tunnel.ClientCore.Inspection;
 using Tunnel.ClientCore.Observability;
 using Tunnel.ClientCore.Supervision;
 using Tunnel.ClientCore.Tcp;

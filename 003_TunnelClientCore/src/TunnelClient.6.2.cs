@@ -616,7 +616,7 @@ public sealed partial class TunnelClient : IDisposable
         // Phase 80 (B5): Capture public TCP endpoint for L4 sessions.
         // Needed for FR-PUBLIC-ENDPOINT-DELIVERY-3: show actual public endpoint, not ClusterAddress.
         string? capturedTcpPublicEndpoint = null;
-        if (!_tunnelClientOptions.IsPrivateSsh && metadata.Protocol == SessionProtocol.Tcp && metadata.TcpPort.HasValue)
+        if (!_tunnelClientOptions.IsPrivateSsh && metadata.Protocol == SessionProtocol.PlainTcp && metadata.TcpPort.HasValue)
         {
             capturedTcpPublicEndpoint = FormatPublicTcpEndpoint(bootstrapResponse, metadata);
             capturedTcpUrl2 = capturedTcpPublicEndpoint;
@@ -807,7 +807,7 @@ public sealed partial class TunnelClient : IDisposable
         TcpStreamHandler? tcpHandler = null;
         
         // Detect TCP mode from the requested protocol BEFORE creating any handlers
-        if (handshakePayload.Protocol == SessionProtocol.Tcp)
+        if (handshakePayload.Protocol == SessionProtocol.PlainTcp)
         {
             // Create TcpStreamHandler for TCP streams using connection pool
             tcpHandler = new TcpStreamHandler(

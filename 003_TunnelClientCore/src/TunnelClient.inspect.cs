@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using Tunnel.ClientCore.Http;
+using Tunnel.ClientCore.Inspection;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Tcp;
 using Tunnel.ClientCore.Transport;
@@ -70,7 +71,7 @@ public sealed partial class TunnelClient
 
             ConsoleHelper.WriteLine($"[CLIENT] Starting backend request: Stream={frame.StreamId}, Request={methodPath}");
             if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
-                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
+                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
                 && _eventBus != null)
             {
                 var meta = HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -114,7 +115,7 @@ public sealed partial class TunnelClient
 
             // HTTP request terminal event (completed path).
             if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
-                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
+                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
                 && _eventBus != null)
             {
                 var meta = HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -173,7 +174,7 @@ public sealed partial class TunnelClient
 
             // Semantic outcome event (error path).
             if (_tunnelClientOptions.Protocol == SessionProtocol.HttpProxy
-                && _tunnelClientOptions.InspectLevel >= InspectionLevel.HttpOnly
+                && _tunnelClientOptions.InspectLevel >= InspectLevel.Meta
                 && _eventBus != null)
             {
                 var parsed = rawRequest is null ? null : HttpRequestMetadataParser.ParseRequest(rawRequest);
@@ -245,7 +246,7 @@ public sealed partial class TunnelClient
             if (!limitCheck.IsAllowed)
             {
                 ConsoleHelper.WriteLine($"[CLIENT LIMIT] Stream creation denied: {limitCheck.Reason}");
-                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != ConnectionPoolViolationAction.Log)
+                if (_limitEnforcer.Limits.EnableLimitEnforcement && _limitEnforcer.Limits.ViolationAction != LimitViolationAction.LogWarning)
                 {
                     return;
                 }
