@@ -717,7 +717,7 @@ public sealed partial class TunnelClient : IDisposable
 
         // Completing the writer lets ReadAllAsync drain the queued frames and then end normally,
         // which runs the loop's stream cleanup.
-        _frameQueue.Writer.Complete(null);
+        _frameQueue.Writer.TryComplete();
         // Wraps the failure in an IOException for whoever awaits the connection's outcome.
         _connectionFailedTcs?.TrySetException(new IOException($"Connection {connectionId} failed: {ex.Message}", ex));
     }
