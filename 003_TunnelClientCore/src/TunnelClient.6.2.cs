@@ -16,7 +16,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Polly;
 using Polly.Retry;
-using Sentry;
 using Tunnel.ClientCore.Access;
 using Tunnel.ClientCore.Degraded;
 using Tunnel.ClientCore.Events;

@@ -24,18 +24,11 @@ using Tunnel.ClientCore.Transport.Mux;
 using Tunnel.ClientCore.WebSocket;
 using Tunnel2.ProxyEntry.Client;
 using Tunnel2.ProxyEntry.Infrastructure.Contracts;
-using Tunnel2.ProxyEntry.Infrastructure.Contracts.Ports;
-using Tunnel2.ProxyEntry.Infrastructure.Contracts.Records;
 using Tunnel2.TunnelServer.Client;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Exceptions;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Extensions;
-using Tunnel2.TunnelServer.Infrastructure.Contracts.Records;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Validation;
-using Tunnel2.TunnelServer.PublicContracts.Contracts.Ports;
-using Tunnel2.TunnelServer.PublicContracts.Contracts.Records;
-using Tunnel2.TunnelServer.PublicContracts.Contracts.Tunnel;
-using Tunnel2.TunnelServer.PublicContracts.Contracts.Zero;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Controls;
 
 namespace Tunnel.ClientCore;
