@@ -45,7 +45,6 @@ using Tunnel2.TunnelServer.Infrastructure.Contracts.Extensions;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads;
 using ControlEnvelope = Tunnel2.TunnelServer.Infrastructure.Contracts.Controls.ControlEnvelope;
 using GoAwayPayload = Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads.GoAwayPayload;
-using WebSocketMessageType = Tunnel.ClientCore.WebSocket.WebSocketMessageType;
 using WebSocketProxy = Tunnel.ClientCore.WebSocket.WebSocketProxy;
 
 namespace Tunnel.ClientCore;

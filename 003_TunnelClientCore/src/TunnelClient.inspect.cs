@@ -134,7 +134,7 @@ public sealed partial class TunnelClient
                         });
                         // Semantic outcome event alongside the completion event.
                         var outcome = Tunnel.ClientCore.Observability.RequestOutcomeClassifier
-                            .FromStatusCode(proxyStream.StatusCode.Value, proxyStream.TotalBytesWritten);
+                            .FromStatusCode(proxyStream.StatusCode.Value, proxyStream.TotalBytesWritten, false);
                         _eventBus.Publish(new Tunnel.ClientCore.Events.HttpRequestOutcomeReported
                         {
                             RequestId = frame.StreamId, Method = meta.Value.Method, Path = meta.Value.Path,
@@ -279,7 +279,7 @@ public sealed partial class TunnelClient
                 {
                     ConsoleHelper.WriteLine($"[CLIENT WS] Failed to connect to backend: {ex.Message}");
                     wsContext.Dispose();
-                    _metrics.RecordStreamFailed();
+                    _metrics.RecordStreamFailed(null);
                     CleanupStream(frame.StreamId);
 
                     var errorFrame = new TunnelFrame
