@@ -8,6 +8,7 @@
  * stale-session event clears the tunnel id and faults the pending connection task.
  */
 using Microsoft.Extensions.Logging;
+using NReco.Logging.File;
 using Polly.Retry;
 using Tunnel.ClientCore.Configuration;
 using Tunnel.ClientCore.Events;
@@ -327,7 +328,7 @@ public sealed partial class TunnelClient : IDisposable
     private static void ConfigureFileLogging(ILoggingBuilder builder, LogLevel logLevel, string logFilePath)
     {
         builder.SetMinimumLevel(logLevel);
-        builder.AddProvider(new SimpleFileLoggerProvider(logFilePath, logLevel));
+        builder.AddProvider(new FileLoggerProvider(logFilePath, new FileLoggerOptions { MinLevel = logLevel }));
     }
 
     private async ValueTask<BootstrapResponse> GetUplinkBootstrapAsync(

@@ -14,6 +14,7 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using NReco.Logging.File;
 using Polly;
 using Polly.Retry;
 using Tunnel.ClientCore.Access;
@@ -498,7 +499,7 @@ public sealed partial class TunnelClient : IDisposable
             : string.Empty;
         var logFilePath = Environment.GetEnvironmentVariable("XTUNNEL_LOG_FILE") ?? $"/tmp/xtunnel-debug{tunnelSuffix}.log";
         
-        using var loggerFactory = LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(logFilePath, logLevel)));
+        using var loggerFactory = LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(logFilePath, new FileLoggerOptions { MinLevel = logLevel })));
         ConsoleHelper.WriteLine($"[CLIENT] 📝 File logging enabled: {logFilePath} (level={logLevel})");
 
         // Phase 4+MUX: Create MuxConnectionPool with unified IConnectionPool interface
