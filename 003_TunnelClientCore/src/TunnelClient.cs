@@ -19,6 +19,7 @@ using Tunnel.ClientCore.CircuitBreaker;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Handshake;
 using Tunnel.ClientCore.Identity;
+using Tunnel.ClientCore.Licensing;
 using Tunnel.ClientCore.Lifecycle;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Monitoring;
