@@ -13,23 +13,15 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
 using DeviceId;
-using DeviceId.Linux;
-using DeviceId.Mac;
-using DeviceId.Windows;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Polly;
 using Polly.Retry;
-using Tunnel.Client;
 using Tunnel.ClientCore;
 using Tunnel.ClientCore.Access;
-using Tunnel.ClientCore.Caching;
-using Tunnel.ClientCore.Composition;
 using Tunnel.ClientCore.Events;
-using Tunnel.ClientCore.Events.Publishers;
 using Tunnel.ClientCore.Exceptions;
-using Tunnel.ClientCore.Executable;
 using Tunnel.ClientCore.Handshake;
 using Tunnel.ClientCore.Infrastructure;
 using Tunnel.ClientCore.Lifecycle;
@@ -40,36 +32,19 @@ using Tunnel.ClientCore.Supervision;
 using Tunnel.ClientCore.Telemetry;
 using Tunnel.ClientCore.Tcp;
 using Tunnel.ClientCore.Transport;
-using Tunnel.ClientCore.Webhook;
 using Tunnel.ClientCore.WebSocket;
 using Tunnel.ClientCore.Wire;
-using Tunnel2.Client;
 using Tunnel2.Contracts.Access;
 using Tunnel2.ProxyEntry.Client;
 using Tunnel2.ProxyEntry.Infrastructure.Contracts;
-using Tunnel2.ProxyEntry.Infrastructure.Contracts.Access;
-using Tunnel2.ProxyEntry.Infrastructure.Contracts.Endpoints;
-using Tunnel2.ProxyEntry.Infrastructure.Contracts.Extensions;
-using Tunnel2.ProxyEntry.Infrastructure.Contracts.Tcp.Services;
-using Tunnel2.ProxyEntry.Infrastructure.Contracts.V2;
 using Tunnel2.Protocol.Mux;
 using Tunnel2.TunnelServer.Client;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Controls;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Extensions;
-using Tunnel2.TunnelServer.Infrastructure.Contracts.Handshake;
 using Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads;
-using Tunnel2.TunnelServer.PublicContracts;
-using Tunnel2.TunnelServer.PublicContracts.Models;
-using AccountSshCommand = Tunnel2.TunnelServer.Client.AccountSshCommand;
 using ControlEnvelope = Tunnel2.TunnelServer.Infrastructure.Contracts.Controls.ControlEnvelope;
-using EndChallengePayload = Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads.EndChallengePayload;
-using EndHandshakePayload = Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads.EndHandshakePayload;
-using EndPreRegisterPayload = Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads.EndPreRegisterPayload;
 using GoAwayPayload = Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads.GoAwayPayload;
-using HandshakePayload = Tunnel2.TunnelServer.Infrastructure.Contracts.Payloads.HandshakePayload;
-using ProxyProtocolHeader = Tunnel.ClientCore.ProxyProtocolHeader;
-using WebSocketMessageType = Tunnel.ClientCore.WebSocket.WebSocketMessageType;
 using WebSocketProxy = Tunnel.ClientCore.WebSocket.WebSocketProxy;
 
 namespace Tunnel.ClientCore;
@@ -111,76 +86,6 @@ public sealed partial class TunnelClient : IDisposable
             "running" => StartupIntent.Running,
             _ => StartupIntent.Unreadable
         };
-    }
-
-    /// <summary>
-    /// Applies the startup intent and returns it.
-    /// </summary>
-    internal async Task<StartupIntent> ApplyStartupIntentAsync(
-        IReadOnlyList<DesiredTunnelState>? desiredTunnelStates, Guid tunnelId, Guid licenseId,
-        CancellationToken cancellationToken)
-    {
-        // The intent is computed outside the try, so it is returned even when applying it throws.
-        StartupIntent intent = TunnelClient.ReadStartupIntent(desiredTunnelStates, tunnelId);
-        string action;
-
-        try
-        {
-            switch (intent)
-            {
-                case StartupIntent.Stopped:
-                {
-                    // The stopped marker is built and verified before anything is written, so a
-                    // failed verification leaves the stored flag untouched and is reported by the
-                    // catch below.
-                    StoppedState stoppedMarker = await StoppedState
-                        .CreateVerifyingAsync(licenseId, _tunnelServerPayloadReader, tunnelId,
-                            cancellationToken)
-                        .ConfigureAwait(false);
-                    // The marker is written only after it has been verified.
-                    await StoppedState.AtomicWriteAsync(licenseId, stoppedMarker, cancellationToken).ConfigureAwait(false);
-                    action = "flag=stopped written";
-                    break;
-                }
-
-                case StartupIntent.Running:
-                {
-                    // Running clears both the pause flags and the stopped marker for this licence,
-                    // so neither leftover blocks the tunnel from starting.
-                    PauseRuntime.ClearFlags();
-                    StoppedState.Clear(licenseId);
-                    action = "flag=running written";
-                    break;
-                }
-
-                case StartupIntent.Unreadable:
-                {
-                    // Nothing is written or cleared for Unreadable, so whatever startup state was
-                    // stored before stays in force.
-                    action = "READ FAILED";
-                    ConsoleHelper.WriteLine(
-                        "[CLIENT STARTUP] Control Plane could not be read — startup state unchanged.",
-                        ConsoleColor.Yellow);
-                    break;
-                }
-
-                default:
-                    // Any enum value not handled above ends up in the catch below, which logs it.
-                    throw new InvalidOperationException($"Unhandled startup intent: {intent}");
-            }
-        }
-        catch (Exception ex)
-        {
-            // Every failure is logged and swallowed, and the caller still receives the intent, not
-            // an exception.
-            action = $"apply failed: {ex.Message}";
-            ConsoleHelper.WriteLine($"[CLIENT STARTUP] Startup intent apply failed: {ex.Message}",
-                ConsoleColor.Yellow);
-        }
-
-        // One summary line is always printed, whichever branch ran or failed.
-        ConsoleHelper.WriteLine($"[CLIENT STARTUP] desired_state={intent} ({action})", ConsoleColor.DarkGray);
-        return intent;
     }
 
     /// <summary>
@@ -502,6 +407,7 @@ public sealed partial class TunnelClient : IDisposable
     private async Task HandleOpenRequestStreamFrameAsync(
         TunnelFrame frame,
         IConnectionPool? connectionPool,
+        ReverseProxyService? reverseProxy,
         ConcurrentDictionary<Guid, StreamState> activeStreams,
         Guid sessionId,
         TcpStreamHandler? tcpStreamHandler,
@@ -551,8 +457,8 @@ public sealed partial class TunnelClient : IDisposable
 
         // WebSocketBridge.TryOpen registers into the shared _webSocketStreams table, so later data
         // frames for this id take the WebSocket branch in the data handler.
-        if (!activeEntry && WebSocketBridge.TryOpen(frame.StreamId, frame.Payload,
-                connectionPool, sessionId, tcpStreamHandler!.Services, _webSocketStreams) is { } wsBridge)
+        if (!activeEntry && tcpStreamHandler is not null && WebSocketBridge.TryOpen(frame.StreamId, frame.Payload,
+                connectionPool, sessionId, tcpStreamHandler.Services, _webSocketStreams) is { } wsBridge)
         {
             await tcpStreamHandler.OpenBridgedAsync(wsBridge, frame.StreamId);
             return;
@@ -633,7 +539,7 @@ public sealed partial class TunnelClient : IDisposable
                 StreamId = frame.StreamId,
                 Priority = 1,
                 EnqueuedAt = DateTime.UtcNow,
-                ExecuteAsync = () => reverseProxy.ProcessBackendRequestAsync(localPayload, connection, ct)
+                ExecuteAsync = () => reverseProxy!.ProcessBackendRequestAsync(localPayload, connection, ct)
             },
             ct);
     }
@@ -908,6 +814,12 @@ public sealed partial class TunnelClient : IDisposable
         }
         ConsoleHelper.WriteLine($"[CLIENT] Started {_maxConcurrentBackendRequests} backend workers");
     }
+
+    /// <summary>
+    /// Queues a backend request for the workers; waits only while the queue is full.
+    /// </summary>
+    private ValueTask EnqueueBackendTask(BackendTask task, CancellationToken ct)
+        => _backendQueue.Writer.WriteAsync(task, ct);
 
     /// <summary>
     /// Backend worker that processes requests from the queue.

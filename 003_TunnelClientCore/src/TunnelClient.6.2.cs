@@ -14,9 +14,9 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using NReco.Logging.File;
 using Polly;
 using Polly.Retry;
-using Sentry;
 using Tunnel.ClientCore.Access;
 using Tunnel.ClientCore.Degraded;
 using Tunnel.ClientCore.Events;
@@ -52,6 +52,7 @@ public sealed partial class TunnelClient : IDisposable
     {
         _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(externalToken);
         var cancellationToken = _cancellationTokenSource.Token;
+        ResetSessionQueues();
 
         // Log that TunnelClient started
         _eventBus?.Publish(new LogMessageReceived { Level = "INFO", Message = $"TunnelClient started (EventBus={(_eventBus != null ? "OK" : "NULL")})" });
@@ -183,7 +184,7 @@ public sealed partial class TunnelClient : IDisposable
 
         ThrowIfHandshakeRejected(response);
 
-        SessionNegotiationResponse? sessionNegotiationResponse = null;
+        SessionNegotiationResponseV2? sessionNegotiationResponse = null;
         try
         {
             ConsoleHelper.WriteLine("[DIAGNOSTIC] Attempting to deserialize handshake response...", ConsoleColor.Yellow);
@@ -418,8 +419,8 @@ public sealed partial class TunnelClient : IDisposable
 
         // Apply startup intent (regardless of online state)
         await ApplyStartupIntentAsync(
-            sessionNegotiationResponse.DesiredTunnelStates,
             metadata.TunnelId,
+            sessionNegotiationResponse.DesiredTunnelStates,
             metadata.LicenseId,
             cancellationToken).ConfigureAwait(false);
         
@@ -498,7 +499,7 @@ public sealed partial class TunnelClient : IDisposable
             : string.Empty;
         var logFilePath = Environment.GetEnvironmentVariable("XTUNNEL_LOG_FILE") ?? $"/tmp/xtunnel-debug{tunnelSuffix}.log";
         
-        using var loggerFactory = LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(logFilePath, logLevel)));
+        using var loggerFactory = LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(logFilePath, new FileLoggerOptions { MinLevel = logLevel })));
         ConsoleHelper.WriteLine($"[CLIENT] 📝 File logging enabled: {logFilePath} (level={logLevel})");
 
         // Phase 4+MUX: Create MuxConnectionPool with unified IConnectionPool interface
@@ -712,6 +713,9 @@ public sealed partial class TunnelClient : IDisposable
         // Start all loops for all connections (heartbeat + reader)
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 5: Starting background loops for all connections...");
         await connectionPool.StartAllLoopsAsync(cancellationToken);
+        _authenticatedSessionId = sessionId;
+        _authenticatedProtocol = metadata.Protocol;
+        _managedUplinksReady = true;
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 5: All background loops started");
         ConsoleHelper.WriteLine($"[CLIENT] Full reconnect sequence complete. Client ready.");
 
@@ -826,6 +830,8 @@ public sealed partial class TunnelClient : IDisposable
             tcpHandler, 
             cancellationToken);  // ✅ ARCH FIX: Use connectionPool for all stream handling
         var healthCheckTask = HealthCheckLoopAsync(cancellationToken);
+        // A managed run learns that this session forwards (published once per client).
+        PublishManagedForwardingReady(framesLoopTask, tcpHandler, sessionId, cancellationToken);
         
         // === Task 14: Degraded Client Behaviour ===
         // Create DegradedHealthCoordinator to manage Connected ↔ Degraded transitions
@@ -870,6 +876,7 @@ public sealed partial class TunnelClient : IDisposable
             });
         }
 
+        _wakeWatchedPool = muxConnectionPool;
         if (_wakeSignal != null)
         {
             _wakeSignal.OnWakeUp += OnSystemWakeUp;
@@ -911,6 +918,10 @@ public sealed partial class TunnelClient : IDisposable
             {
                 _wakeSignal.OnWakeUp -= OnSystemWakeUp;
             }
+            _wakeWatchedPool = null;
+            _managedUplinksReady = false;
+            // Ends this session's frame loop; frames still queued are drained first.
+            _frameQueue.Writer.TryComplete();
             
             // Cancel control-plane beacon before proceeding data-plane teardown.
             await serverContactBeaconCts.CancelAsync();
