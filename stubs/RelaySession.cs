@@ -77,7 +77,9 @@ public sealed class RelaySession
     internal async Task<Stream> OpenStreamAsync(byte[] openPayload, CancellationToken cancellationToken)
     {
         var mux = _mux ?? throw new InvalidOperationException("The client's uplink is not attached.");
-        var channel = await mux.OfferChannelAsync(MuxDefaults.StreamChannelName, cancellationToken);
+        using var offer = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        offer.CancelAfter(TimeSpan.FromSeconds(30)); // a client that never accepts the stream does not hold the caller forever
+        var channel = await mux.OfferChannelAsync(MuxDefaults.StreamChannelName, offer.Token);
         var stream = channel.AsStream();
         await MuxEnvelopeIo.WriteAsync(stream, MuxFrameBridge.ToEnvelope(new TunnelFrame
         {
