@@ -46,8 +46,8 @@ internal static class CliCommandRegistration
         config.AddCommand<LogoutCommand>("logout")
             .WithDescription("Forget the licence keys stored on this computer for starting tunnels from the cabinet");
 
-        // config.AddCommand<TunnelsCommand>("tunnels")
-        //     .WithDescription("List the tunnels of your licences with their ids (for --tunnel-id)");
+        config.AddCommand<TunnelsCommand>("tunnels")
+            .WithDescription("List the tunnels of your licences with their ids (for --tunnel-id)");
 
         // config.AddCommand<StartCommand>("start")
         //     .WithDescription("Start every tunnel in the configured tunnel set (tunnels.yml)");

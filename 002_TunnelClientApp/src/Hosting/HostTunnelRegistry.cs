@@ -29,6 +29,7 @@ internal sealed class HostTunnelRegistry : IDisposable
     {
         _host = CancellationTokenSource.CreateLinkedTokenSource(hostToken);
         _wake.Start();
+        Configuration.CliAutoTunnel.RegisterContainerNodeId();
     }
 
     /// <summary>Cancelled on shutdown, or when a refusal ends the host.</summary>
