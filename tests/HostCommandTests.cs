@@ -1,4 +1,5 @@
 using Tunnel.ClientApp;
+using Tunnel.Stubs;
 using Xunit;
 
 namespace Tunnel.Tests;
@@ -26,6 +27,94 @@ public sealed class HostCommandTests
         {
             Console.SetOut(stdout);
             Console.SetError(stderr);
+        }
+    }
+
+    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(90);
+
+    private static async Task<TunnelServerStandIn> TunnelServer()
+    {
+        var server = new TunnelServerStandIn(SelfSignedCertificate.Create(), 0, 0);
+        await server.StartAsync();
+        return server;
+    }
+
+    private static string[] Server(TunnelServerStandIn server) =>
+        ["--tunnel-host", "127.0.0.1", "--tunnel-port", server.ControlPort.ToString()];
+
+    [Fact]
+    public async Task Http_runs_to_the_licence_refusal_and_ends_with_it()
+    {
+        await using var server = await TunnelServer();
+        using var _ = AppCommandRun.Environment(("XTUNNEL_HEALTH_PORT", null));
+
+        var (code, output) = await Run(["http", "8080", .. Server(server), "--insecure-tls", "--license", "KEY-1"]).WaitAsync(Bound);
+
+        Assert.Equal(1, code);
+        Assert.Contains("The licence is not active on this server.", output);
+    }
+
+    [Fact]
+    public async Task Tcp_in_plain_mode_logs_the_refusal_and_ends_with_it()
+    {
+        await using var server = await TunnelServer();
+        using var _ = AppCommandRun.Environment(("TUNNEL_ENV", "Development"), ("XTUNNEL_INSECURE_TLS", "1"));
+
+        var (code, output) = await Run(["tcp", "5432", .. Server(server), "--license", "KEY-1", "--output-mode", "plain"]).WaitAsync(Bound);
+
+        Assert.Equal(1, code);
+        Assert.Contains("[REFUSED] tcp:localhost:5432:", output);
+        Assert.DoesNotContain("XTUNNEL_PUBLIC_URL=", output);
+    }
+
+    [Fact]
+    public async Task Tunnels_reports_that_this_computer_has_no_licence()
+    {
+        await using var server = await TunnelServer();
+
+        var (code, output) = await Run(["tunnels", .. Server(server), "--insecure-tls"]).WaitAsync(Bound);
+
+        Assert.Equal(1, code);
+        Assert.Contains("This computer has no licence on this server.", output);
+    }
+
+    [Fact]
+    public async Task Start_starts_the_enabled_tunnels_of_the_set_and_not_the_stopped_one()
+    {
+        await using var server = await TunnelServer();
+        var dir = Directory.CreateTempSubdirectory("xtunnel-start-").FullName;
+        try
+        {
+            var config = Path.Combine(dir, "tunnels.yml");
+            File.WriteAllText(config, $"""
+                version: 1
+                defaults:
+                  license: KEY-1
+                  tunnel-host: 127.0.0.1
+                  tunnel-port: {server.ControlPort}
+                tunnels:
+                - name: web
+                  backend: localhost:3000
+                - name: db
+                  protocol: tcp
+                  backend: localhost:5432
+                - name: old
+                  backend: localhost:4000
+                  enabled: false
+                """);
+            using var _ = AppCommandRun.Environment(("TUNNEL_ENV", "Development"), ("XTUNNEL_INSECURE_TLS", "1"));
+
+            var (code, output) = await Run("start", "--config", config).WaitAsync(Bound);
+
+            Assert.Equal(1, code);
+            Assert.Contains("[REFUSED] web:", output);
+            Assert.Contains("[REFUSED] db:", output);
+            Assert.Contains("[STOPPED] old is stopped and not started", output);
+            Assert.DoesNotContain("[old]", output);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
         }
     }
 
