@@ -1,4 +1,3 @@
-using Tunnel.ClientApp;
 using Tunnel.Stubs;
 using Xunit;
 
@@ -140,7 +139,7 @@ public sealed class HostCommandTests
         Console.SetError(captured);
         try
         {
-            Assert.Equal(1, Program.Main(["http", "8080", "--regoin", "eu"]));
+            Assert.Equal(1, Tunnel.ClientApp.Program.Main(["http", "8080", "--regoin", "eu"]));
         }
         finally
         {
