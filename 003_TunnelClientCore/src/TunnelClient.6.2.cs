@@ -18,6 +18,7 @@ using NReco.Logging.File;
 using Polly;
 using Polly.Retry;
 using Tunnel.ClientCore.Access;
+using Tunnel.ClientCore.Configuration;
 using Tunnel.ClientCore.Degraded;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Exceptions;
@@ -147,6 +148,13 @@ public sealed partial class TunnelClient : IDisposable
         // Loopback account-agent attach manufactures hardware identity from the
         // configured MachineId instead of reading the selected legacy binding.
         var accountMachineId = _tunnelClientOptions.AccountPrivateSsh?.MachineId;
+        // The handshake advertises what this client serves: control commands when a supervisor
+        // dispatches them, remote configuration when the managed launch lets this run advertise it.
+        var controlReady = _eventBus?.GetSubscriberCount<StopRequested>() > 0;
+        var managedConfigurationReady = _tunnelClientOptions.ManagedRunContext is { } managedRun
+            && _tunnelClientOptions.ManagedConfiguration is IManagedConfigurationEligibility eligibility
+            && tunnelId is { } managedTunnelId
+            && eligibility.CanAdvertise(managedRun, managedTunnelId);
 
         var handshakePayload = HandshakePayloadFactory.Create(
             hardwareThumbprint,
@@ -160,7 +168,9 @@ public sealed partial class TunnelClient : IDisposable
             requestedTunnelId,
             privateSshKeyHash,
             accountLicenseSecret,
-            accountMachineId);
+            accountMachineId,
+            managedConfigurationReady: managedConfigurationReady,
+            controlReady: controlReady);
 
         var frame = new TunnelFrame
         {
@@ -295,7 +305,9 @@ public sealed partial class TunnelClient : IDisposable
                 flagResilienceVersion2,
                 requestedPrimaryHost2,
                 requestedTunnelId2,
-                privateSshKeyHash2);
+                privateSshKeyHash2,
+                managedConfigurationReady: managedConfigurationReady,
+                controlReady: controlReady);
 
             var frame2 = new TunnelFrame
             {
