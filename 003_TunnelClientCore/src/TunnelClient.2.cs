@@ -1018,4 +1018,41 @@ public sealed partial class TunnelClient : IDisposable
         // Delegates entirely to HardwareThumbprintProvider and adds nothing of its own.
         return HardwareThumbprintProvider.GetThumbprint();
     }
+
+    /// <summary>
+    /// Creates handshake payload for testing purposes.
+    /// </summary>
+    internal HandshakePayload CreateHandshakePayloadForTesting(string hardwareThumbprint, Guid? tunnelId)
+    {
+        return Handshake.HandshakePayloadFactory.Create(
+            hardwareThumbprint,
+            _tunnelClientOptions.SecretToken,
+            _tunnelClientOptions.Protocol,
+            tunnelId);
+    }
+
+    private bool ShouldAttemptReconnect()
+    {
+        // Circuit breaker: don't reconnect too frequently
+        var timeSinceLastReconnect = DateTime.UtcNow - _lastReconnectTime;
+        if (timeSinceLastReconnect.TotalMinutes > 5)
+        {
+            _reconnectAttempts = 0; // Reset counter after 5 minutes
+        }
+
+        if (_reconnectAttempts >= 5)
+        {
+            ConsoleHelper.WriteLine(
+                $"[HEALTH] ⛔ Max reconnect attempts ({5}) exceeded. Manual intervention required.", ConsoleColor.Red);
+            return false;
+        }
+
+        // Check if minimum time has passed since last attempt
+        if (_reconnectAttempts > 0 && timeSinceLastReconnect.TotalSeconds < 30)
+        {
+            return false; // Still in backoff period
+        }
+
+        return true;
+    }
 }

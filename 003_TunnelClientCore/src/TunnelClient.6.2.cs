@@ -26,6 +26,7 @@ using Tunnel.ClientCore.Handshake;
 using Tunnel.ClientCore.Identity;
 using Tunnel.ClientCore.Infrastructure;
 using Tunnel.ClientCore.Licensing;
+using Tunnel.ClientCore.Reconnect;
 using Tunnel.ClientCore.Lifecycle;
 using Tunnel.ClientCore.Ssh;
 using Tunnel.ClientCore.StateMachine;
@@ -976,5 +977,43 @@ public sealed partial class TunnelClient : IDisposable
                 ConsoleHelper.WriteLine($"[CLIENT] Backend workers shutdown timeout (10s) - {_backendWorkers.Count(t => !t.IsCompleted)}/{_backendWorkers.Length} still running");
             }
         }
+    }
+
+    public async Task RunAsync(CancellationToken externalToken = default)
+    {
+        _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(externalToken);
+        var ct = _cancellationTokenSource.Token;
+
+        await OuterReconnectLoopAsync(ct);
+    }
+
+    /// <summary>
+    /// Runs sessions until the token is cancelled or one fails for good: each attempt is a full
+    /// StartAsync (handshake, bootstrap, uplink), retried with back-off as the default policy
+    /// says. Stop cancels the running session and ends the loop with it.
+    /// </summary>
+    private Task OuterReconnectLoopAsync(CancellationToken ct)
+    {
+        var run = _cancellationTokenSource!;
+        return ReconnectLoop.RunAsync(
+            async token =>
+            {
+                try
+                {
+                    await StartAsync(token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!ReferenceEquals(_cancellationTokenSource, run)
+                                                         && _cancellationTokenSource?.IsCancellationRequested == true)
+                {
+                    // Stop() cancelled this session's source, not the run's.
+                    run.Cancel();
+                    throw;
+                }
+            },
+            _wakeSignal,
+            DefaultRetryPolicy.ShouldRetry,
+            null,
+            _tunnelClientOptions.AutoTunnelIdentity,
+            ct);
     }
 }
