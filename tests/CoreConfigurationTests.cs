@@ -107,29 +107,44 @@ public sealed class CoreConfigurationTests : IDisposable
     }
 
     [Fact]
-    public void Remote_configure_changes_the_backend_once_and_refuses_stale_or_late_commands()
+    public async Task Remote_configure_swaps_the_backend_through_the_coordinator_and_refuses_stale_or_late_commands()
     {
-        var db = Db("L-1") with { Enabled = true };
-        var store = new TunnelSetStore(SetPath);
-        store.Save(new TunnelSetSpec { Tunnels = [db] });
-        var journal = new RemoteConfigurationJournal(store);
-        var revision = store.LoadSnapshot().Revision;
-        var now = DateTimeOffset.UtcNow;
+        new TunnelSetStore(SetPath).Save(new TunnelSetSpec { Tunnels = [Db("L-1") with { Enabled = true }] });
+        var launch = ManagedTunnelSetLaunch.Load(SetPath);
+        var spec = launch.Set.Tunnels.Single();
+        var source = launch.ForTunnel(spec)!;
+        var backends = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        Func<TunnelSpec, IManagedConfigurationSource, Func<CancellationToken, Task>> work =
+            (s, _) => async ct => { backends.Enqueue(s.Backend); await Task.Delay(Timeout.Infinite, ct); };
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await using var supervisor = TunnelSupervisor.FromSpec(launch.Set, s => work(s, source), _ => true, _ => null!);
+        var run = supervisor.RunUntilCancelledAsync(cts.Token);
+        await using var coordinator = launch.Bind(source, supervisor, "db", work, cts.Token)!;
+        await WaitUntil(() => backends.Count == 1);
+        var (slot, license, now) = (Guid.NewGuid(), Guid.NewGuid(), DateTimeOffset.UtcNow);
 
-        RemoteConfigurationCommand Configure(string expected, DateTimeOffset issued, string backend = "127.0.0.1:6543") =>
-            new(Guid.NewGuid(), Guid.CreateVersion7(issued), Guid.NewGuid(), db.TunnelId!.Value, issued, issued.AddSeconds(20), "operator",
-                new RemoteConfigurationRequest { Version = 1, ExpectedRevision = expected, Backend = backend, Protocol = SessionProtocol.Tcp, MaxConcurrentTcpConnections = 2 });
+        async Task<ManagedConfigurationReceipt> Configure(string expected, DateTimeOffset issued)
+        {
+            var command = new RemoteConfigurationCommand(slot, Guid.CreateVersion7(issued), license, spec.TunnelId!.Value, issued,
+                issued.AddSeconds(20), "operator", new RemoteConfigurationRequest
+                {
+                    Version = 1, ExpectedRevision = expected, Backend = "127.0.0.1:6543", Protocol = SessionProtocol.Tcp, MaxConcurrentTcpConnections = 2,
+                });
+            var binding = new ManagedConfigurationBinding(slot, license, spec.TunnelId!.Value, Guid.NewGuid(), supervisor.FindRunner("db")!.RunId);
+            return await coordinator.DispatchAsync(command, binding, (_, _) => Task.CompletedTask, cts.Token);
+        }
 
-        var accepted = journal.Apply(Configure(revision, now));
-        Assert.Equal(TunnelConfigurationStoreStatus.Stored, accepted.Status);
-        var changed = new TunnelSetStore(SetPath).LoadForEdit().Tunnels.Single();
-        Assert.Equal(("127.0.0.1:6543", 2), (changed.Backend, changed.MaxConcurrentTcpConnections));
+        var stale = await Configure("0123", now);
+        Assert.Equal(("rejected", "revision_conflict"), (stale.State, stale.ReasonCode));
+        Assert.Equal("unknown", (await Configure(source.LaunchRevision, now.AddSeconds(-40))).State);
+        Assert.Equal("reconnecting", (await Configure(source.LaunchRevision, now.AddMilliseconds(1))).State);
+        await WaitUntil(() => backends.Count == 2);
+        Assert.Equal(["localhost:5432", "127.0.0.1:6543"], backends);
+        var stored = new TunnelSetStore(SetPath).LoadForEdit().Tunnels.Single();
+        Assert.Equal(("127.0.0.1:6543", 2), (stored.Backend, stored.MaxConcurrentTcpConnections));
 
-        var stale = journal.Apply(Configure(revision, now.AddMilliseconds(1), "127.0.0.1:7000"));
-        Assert.Equal((TunnelConfigurationStoreStatus.Conflict, TunnelConfigurationConflictReason.Revision), (stale.Status, stale.ConflictReason));
-        var late = journal.Apply(Configure(accepted.Revision!, now.AddSeconds(-40), "127.0.0.1:7000"));
-        Assert.Equal(TunnelConfigurationStoreStatus.Unknown, late.Status);
-        Assert.Equal("127.0.0.1:6543", new TunnelSetStore(SetPath).LoadForEdit().Tunnels.Single().Backend);
+        await cts.CancelAsync();
+        await run.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     private static async Task WaitUntil(Func<bool> condition)
