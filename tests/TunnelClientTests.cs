@@ -15,10 +15,13 @@ public sealed class TunnelClientTests
 {
     /// <summary>
     /// A stop pushed on the control plane of a handshaken session reaches the supervisor, ends the
-    /// supervised session, and is answered with an ack and a status report for that command.
+    /// supervised session, and is answered with an ack and a status report for that command; a stop
+    /// addressed to another tunnel is answered as rejected and leaves the session running.
     /// </summary>
-    [Fact]
-    public async Task ControlStopIsAckedAndStopsTheSession()
+    [Theory]
+    [InlineData(true, "applied", "stopped")]
+    [InlineData(false, "rejected", "running")]
+    public async Task ControlStopIsAnsweredAndStopsOnlyItsOwnSession(bool ownTunnel, string result, string state)
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var tunnelId = Guid.NewGuid();
@@ -41,22 +44,31 @@ public sealed class TunnelClientTests
         var now = DateTimeOffset.UtcNow;
         var stop = new ControlEnvelope
         {
-            V = 1, Op = "stop", CommandId = Guid.NewGuid(), TunnelId = tunnelId, LicenseId = Guid.NewGuid(),
-            IssuedBy = "dashboard", IssuedAtUtc = now, DeadlineUtc = now.AddSeconds(30), Reason = "operator",
+            V = 1, Op = "stop", CommandId = Guid.NewGuid(), TunnelId = ownTunnel ? tunnelId : Guid.NewGuid(),
+            LicenseId = Guid.NewGuid(), IssuedBy = "dashboard", IssuedAtUtc = now, DeadlineUtc = now.AddSeconds(30),
+            Reason = "operator",
         };
 
         await client.HandleFrameAsync(TunnelFrameFactory.CreateTunnelControlFrame(sessionId, stop), pool, null,
             new ConcurrentDictionary<Guid, StreamState>(), sessionId, null!, timeout.Token);
 
-        await sessionEnded.Task.WaitAsync(timeout.Token);
-        await supervising.WaitAsync(timeout.Token);
+        if (ownTunnel)
+        {
+            await sessionEnded.Task.WaitAsync(timeout.Token);
+            await supervising.WaitAsync(timeout.Token);
+        }
+        else
+        {
+            Assert.False(sessionEnded.Task.IsCompleted);
+            Assert.Equal("running", supervisor.ReportedStateOf("edge"));
+        }
         var answers = pool.Sent.Select(frame => frame.TryReadControlEnvelope(out var answer) ? answer! : null).ToList();
         Assert.Equal(["ack", "status-report"], answers.Select(answer => answer?.Op));
         Assert.All(answers, answer =>
         {
             Assert.Equal(stop.CommandId, answer!.CommandId);
-            Assert.Equal("applied", answer.Result);
-            Assert.Equal("stopped", answer.DesiredState);
+            Assert.Equal(result, answer.Result);
+            Assert.Equal(state, answer.DesiredState);
         });
     }
 
