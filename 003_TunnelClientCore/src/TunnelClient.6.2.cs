@@ -590,7 +590,7 @@ public sealed partial class TunnelClient : IDisposable
         var bootstrapResponse = await bootstrapPipeline.ExecuteAsync(
             async (ct) => await bootstrapClient.CallAsync(
                 sessionNegotiationResponse.BootstrapEndpoint,
-                tunnelId ?? Guid.Empty,
+                metadata.TunnelId,
                 licenseId ?? string.Empty,
                 ct),
             cancellationToken);
