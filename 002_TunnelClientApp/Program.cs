@@ -1,5 +1,8 @@
 using Tunnel.ClientApp.Cli;
 using Tunnel.ClientApp.Commands;
+using Tunnel.ClientApp.Configuration;
+using Tunnel.ClientCore.Identity;
+using Tunnel.ClientCore.Infrastructure;
 
 namespace Tunnel.ClientApp;
 
@@ -16,6 +19,17 @@ internal static class Program
             return 1;
         }
 
+        PrepareContainerIdentity();
         return CliCommandRegistration.Build().Run(args);
+    }
+
+    /// <summary>
+    /// In a container the hardware thumbprint is derived from a node id that the program must register before the
+    /// first thumbprint is read; this CLI's node id is its machine identity in the state directory.
+    /// </summary>
+    internal static void PrepareContainerIdentity()
+    {
+        if (HardwareThumbprintProvider.IsContainerContext() && !HardwareThumbprintProvider.IsInitialized)
+            HardwareThumbprintProvider.SetContainerNodeId(MachineIdentity.GetOrCreate(CliAutoTunnel.StateDirectory).ToString());
     }
 }

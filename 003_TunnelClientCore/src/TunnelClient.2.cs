@@ -507,6 +507,8 @@ public sealed partial class TunnelClient : IDisposable
                 req.Headers["Host"] = $"{req.Host}:{req.Port}";
 
             ConsoleHelper.WriteLine($"[CLIENT] WebSocket upgrade on stream {frame.StreamId}, delegating to WebSocketBridge");
+            // The upgrade goes to this tunnel's backend, not to the public host the request names.
+            (req.Host, req.Port) = (_tunnelClientOptions.BackendHost, _tunnelClientOptions.BackendPort);
             await WebSocketBridge.RelayUpgradeAsync(req, frame.StreamId, connectionPool, sessionId, _webSocketStreams, ct);
             return;
         }
@@ -746,6 +748,8 @@ public sealed partial class TunnelClient : IDisposable
         {
             // A CLOSE for an id that no table holds is only logged. Nothing is sent back.
             ConsoleHelper.WriteLine($"[CLIENT] Received CLOSE for unknown stream {frame.StreamId}");
+            // A plain HTTP request holds its slot in no table: its end frees the slot.
+            if (hadSlot) _limitEnforcer.RecordStreamClosed(frame.StreamId);
         }
     }
 

@@ -830,7 +830,8 @@ public sealed partial class TunnelClient : IDisposable
                 sessionId: sessionId,
                 metrics: _metrics,
                 eventBus: _eventBus!,
-                correlation: _correlation);
+                correlation: _correlation,
+                maxConcurrentConnections: _tunnelClientOptions.MaxConcurrentTcpConnections);
 
             ConsoleHelper.WriteLine($"[CLIENT] TCP mode enabled: backend={_tunnelClientOptions.BackendHost}:{_tunnelClientOptions.BackendPort}");
         }
