@@ -507,6 +507,8 @@ public sealed partial class TunnelClient : IDisposable
                 req.Headers["Host"] = $"{req.Host}:{req.Port}";
 
             ConsoleHelper.WriteLine($"[CLIENT] WebSocket upgrade on stream {frame.StreamId}, delegating to WebSocketBridge");
+            // The upgrade goes to this tunnel's backend, not to the public host the request names.
+            (req.Host, req.Port) = (_tunnelClientOptions.BackendHost, _tunnelClientOptions.BackendPort);
             await WebSocketBridge.RelayUpgradeAsync(req, frame.StreamId, connectionPool, sessionId, _webSocketStreams, ct);
             return;
         }
@@ -746,6 +748,8 @@ public sealed partial class TunnelClient : IDisposable
         {
             // A CLOSE for an id that no table holds is only logged. Nothing is sent back.
             ConsoleHelper.WriteLine($"[CLIENT] Received CLOSE for unknown stream {frame.StreamId}");
+            // A plain HTTP request holds its slot in no table: its end frees the slot.
+            if (hadSlot) _limitEnforcer.RecordStreamClosed(frame.StreamId);
         }
     }
 
@@ -1017,5 +1021,42 @@ public sealed partial class TunnelClient : IDisposable
     {
         // Delegates entirely to HardwareThumbprintProvider and adds nothing of its own.
         return HardwareThumbprintProvider.GetThumbprint();
+    }
+
+    /// <summary>
+    /// Creates handshake payload for testing purposes.
+    /// </summary>
+    internal HandshakePayload CreateHandshakePayloadForTesting(string hardwareThumbprint, Guid? tunnelId)
+    {
+        return Handshake.HandshakePayloadFactory.Create(
+            hardwareThumbprint,
+            _tunnelClientOptions.SecretToken,
+            _tunnelClientOptions.Protocol,
+            tunnelId);
+    }
+
+    private bool ShouldAttemptReconnect()
+    {
+        // Circuit breaker: don't reconnect too frequently
+        var timeSinceLastReconnect = DateTime.UtcNow - _lastReconnectTime;
+        if (timeSinceLastReconnect.TotalMinutes > 5)
+        {
+            _reconnectAttempts = 0; // Reset counter after 5 minutes
+        }
+
+        if (_reconnectAttempts >= 5)
+        {
+            ConsoleHelper.WriteLine(
+                $"[HEALTH] ⛔ Max reconnect attempts ({5}) exceeded. Manual intervention required.", ConsoleColor.Red);
+            return false;
+        }
+
+        // Check if minimum time has passed since last attempt
+        if (_reconnectAttempts > 0 && timeSinceLastReconnect.TotalSeconds < 30)
+        {
+            return false; // Still in backoff period
+        }
+
+        return true;
     }
 }

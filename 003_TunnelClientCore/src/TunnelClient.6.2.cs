@@ -18,6 +18,7 @@ using NReco.Logging.File;
 using Polly;
 using Polly.Retry;
 using Tunnel.ClientCore.Access;
+using Tunnel.ClientCore.Configuration;
 using Tunnel.ClientCore.Degraded;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Exceptions;
@@ -25,6 +26,7 @@ using Tunnel.ClientCore.Handshake;
 using Tunnel.ClientCore.Identity;
 using Tunnel.ClientCore.Infrastructure;
 using Tunnel.ClientCore.Licensing;
+using Tunnel.ClientCore.Reconnect;
 using Tunnel.ClientCore.Lifecycle;
 using Tunnel.ClientCore.Ssh;
 using Tunnel.ClientCore.StateMachine;
@@ -147,6 +149,13 @@ public sealed partial class TunnelClient : IDisposable
         // Loopback account-agent attach manufactures hardware identity from the
         // configured MachineId instead of reading the selected legacy binding.
         var accountMachineId = _tunnelClientOptions.AccountPrivateSsh?.MachineId;
+        // The handshake advertises what this client serves: control commands when a supervisor
+        // dispatches them, remote configuration when the managed launch lets this run advertise it.
+        var controlReady = _eventBus?.GetSubscriberCount<StopRequested>() > 0;
+        var managedConfigurationReady = _tunnelClientOptions.ManagedRunContext is { } managedRun
+            && _tunnelClientOptions.ManagedConfiguration is IManagedConfigurationEligibility eligibility
+            && tunnelId is { } managedTunnelId
+            && eligibility.CanAdvertise(managedRun, managedTunnelId);
 
         var handshakePayload = HandshakePayloadFactory.Create(
             hardwareThumbprint,
@@ -160,7 +169,9 @@ public sealed partial class TunnelClient : IDisposable
             requestedTunnelId,
             privateSshKeyHash,
             accountLicenseSecret,
-            accountMachineId);
+            accountMachineId,
+            managedConfigurationReady: managedConfigurationReady,
+            controlReady: controlReady);
 
         var frame = new TunnelFrame
         {
@@ -295,7 +306,9 @@ public sealed partial class TunnelClient : IDisposable
                 flagResilienceVersion2,
                 requestedPrimaryHost2,
                 requestedTunnelId2,
-                privateSshKeyHash2);
+                privateSshKeyHash2,
+                managedConfigurationReady: managedConfigurationReady,
+                controlReady: controlReady);
 
             var frame2 = new TunnelFrame
             {
@@ -577,7 +590,7 @@ public sealed partial class TunnelClient : IDisposable
         var bootstrapResponse = await bootstrapPipeline.ExecuteAsync(
             async (ct) => await bootstrapClient.CallAsync(
                 sessionNegotiationResponse.BootstrapEndpoint,
-                tunnelId ?? Guid.Empty,
+                metadata.TunnelId,
                 licenseId ?? string.Empty,
                 ct),
             cancellationToken);
@@ -817,7 +830,8 @@ public sealed partial class TunnelClient : IDisposable
                 sessionId: sessionId,
                 metrics: _metrics,
                 eventBus: _eventBus!,
-                correlation: _correlation);
+                correlation: _correlation,
+                maxConcurrentConnections: _tunnelClientOptions.MaxConcurrentTcpConnections);
 
             ConsoleHelper.WriteLine($"[CLIENT] TCP mode enabled: backend={_tunnelClientOptions.BackendHost}:{_tunnelClientOptions.BackendPort}");
         }
@@ -964,5 +978,43 @@ public sealed partial class TunnelClient : IDisposable
                 ConsoleHelper.WriteLine($"[CLIENT] Backend workers shutdown timeout (10s) - {_backendWorkers.Count(t => !t.IsCompleted)}/{_backendWorkers.Length} still running");
             }
         }
+    }
+
+    public async Task RunAsync(CancellationToken externalToken = default)
+    {
+        _cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(externalToken);
+        var ct = _cancellationTokenSource.Token;
+
+        await OuterReconnectLoopAsync(ct);
+    }
+
+    /// <summary>
+    /// Runs sessions until the token is cancelled or one fails for good: each attempt is a full
+    /// StartAsync (handshake, bootstrap, uplink), retried with back-off as the default policy
+    /// says. Stop cancels the running session and ends the loop with it.
+    /// </summary>
+    private Task OuterReconnectLoopAsync(CancellationToken ct)
+    {
+        var run = _cancellationTokenSource!;
+        return ReconnectLoop.RunAsync(
+            async token =>
+            {
+                try
+                {
+                    await StartAsync(token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) when (!ReferenceEquals(_cancellationTokenSource, run)
+                                                         && _cancellationTokenSource?.IsCancellationRequested == true)
+                {
+                    // Stop() cancelled this session's source, not the run's.
+                    run.Cancel();
+                    throw;
+                }
+            },
+            _wakeSignal,
+            DefaultRetryPolicy.ShouldRetry,
+            null,
+            _tunnelClientOptions.AutoTunnelIdentity,
+            ct);
     }
 }
