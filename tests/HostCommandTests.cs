@@ -33,6 +33,7 @@ public sealed class HostCommandTests
 
     private static async Task<TunnelServerStandIn> TunnelServer()
     {
+        Tunnel.ClientApp.Program.PrepareContainerIdentity();
         var server = new TunnelServerStandIn(SelfSignedCertificate.Create(), 0, 0);
         await server.StartAsync();
         return server;

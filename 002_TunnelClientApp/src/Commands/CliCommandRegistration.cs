@@ -12,11 +12,11 @@ internal static class CliCommandRegistration
         config.UseStrictParsing();
 
         // Not yet in the build: each registration below comes back as its command class joins the build.
-        // config.AddCommand<HttpCommand>("http")
-        //     .WithDescription("Forward local HTTP port to the internet (HTTP tunneling)");
+        config.AddCommand<HttpCommand>("http")
+            .WithDescription("Forward local HTTP port to the internet (HTTP tunneling)");
 
-        // config.AddCommand<TcpCommand>("tcp")
-        //     .WithDescription("Forward local TCP port to the internet (TCP tunneling)");
+        config.AddCommand<TcpCommand>("tcp")
+            .WithDescription("Forward local TCP port to the internet (TCP tunneling)");
 
         // config.AddCommand<SshCommand>("ssh")
         //     .WithDescription("Connect to user@machine, or share SSH (public by default; --private for legacy file access)");
@@ -49,8 +49,8 @@ internal static class CliCommandRegistration
         config.AddCommand<TunnelsCommand>("tunnels")
             .WithDescription("List the tunnels of your licences with their ids (for --tunnel-id)");
 
-        // config.AddCommand<StartCommand>("start")
-        //     .WithDescription("Start every tunnel in the configured tunnel set (tunnels.yml)");
+        config.AddCommand<StartCommand>("start")
+            .WithDescription("Start every tunnel in the configured tunnel set (tunnels.yml)");
 
         config.AddBranch<TunnelSetCommandSettings>("tunnel", tunnel =>
         {

@@ -1,5 +1,4 @@
 using Tunnel.ClientCore.Identity;
-using Tunnel.ClientCore.Infrastructure;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
 
 namespace Tunnel.ClientApp.Configuration;
@@ -24,22 +23,4 @@ internal static class CliAutoTunnel
     /// </summary>
     public static IAutoTunnelIdentity ForTarget(string? name, SessionProtocol protocol, string host, int port) =>
         new FileAutoTunnelIdentity(StateDirectory, name ?? $"{protocol.ToString().ToLowerInvariant()}:{host}:{port}");
-
-    private static readonly object ContainerGate = new();
-
-    /// <summary>
-    /// In a container the hardware thumbprint the server binds licences to is derived from a registered node id;
-    /// this computer's is its machine id under <see cref="StateDirectory"/>. Registered once, before the first
-    /// thumbprint is taken; outside a container nothing happens.
-    /// </summary>
-    public static void RegisterContainerNodeId()
-    {
-        lock (ContainerGate)
-        {
-            if (HardwareThumbprintProvider.IsContainerContext() && !HardwareThumbprintProvider.IsInitialized)
-            {
-                HardwareThumbprintProvider.SetContainerNodeId(MachineIdentity.GetOrCreate(StateDirectory).ToString());
-            }
-        }
-    }
 }

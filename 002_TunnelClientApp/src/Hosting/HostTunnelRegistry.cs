@@ -29,7 +29,6 @@ internal sealed class HostTunnelRegistry : IDisposable
     {
         _host = CancellationTokenSource.CreateLinkedTokenSource(hostToken);
         _wake.Start();
-        Configuration.CliAutoTunnel.RegisterContainerNodeId();
     }
 
     /// <summary>Cancelled on shutdown, or when a refusal ends the host.</summary>

@@ -18,7 +18,6 @@ internal sealed class LicenseResolver
     public LicenseResolver(TunnelClientOptions options)
     {
         _options = options ?? throw new ArgumentNullException(nameof(options));
-        CliAutoTunnel.RegisterContainerNodeId();
     }
 
     /// <summary>The licences the server offers this computer; null when the server refused the discovery.</summary>
