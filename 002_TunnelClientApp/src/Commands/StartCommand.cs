@@ -144,11 +144,11 @@ internal sealed class StartCommand : AsyncCommand<StartCommandSettings>
     /// <summary>One tunnel's client options: its entry of the set over the set's defaults.</summary>
     internal static TunnelClientOptions OptionsFor(TunnelSpec spec, TunnelSetSpec set, IManagedConfigurationSource? managed)
     {
-        var isDevelopment = Environment.GetEnvironmentVariable("TUNNEL_ENV") == "Development";
+        var server = ServerConfigurationFactory.Create();
         var (host, port) = BackendAddress.Parse(spec.Backend, spec.Protocol, spec.TcpPort);
         return new TunnelClientOptions(
-            set.Defaults?.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example"),
-            set.Defaults?.TunnelPort ?? 12006,
+            set.Defaults?.TunnelHost ?? server.TunnelServerHost,
+            set.Defaults?.TunnelPort ?? server.TunnelServerPort,
             host,
             port,
             false,

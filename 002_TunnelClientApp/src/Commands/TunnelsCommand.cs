@@ -14,10 +14,10 @@ internal sealed class TunnelsCommand : AsyncCommand<TunnelsCommandSettings>
 {
     public override async Task<int> ExecuteAsync(CommandContext context, TunnelsCommandSettings settings)
     {
-        var isDevelopment = Environment.GetEnvironmentVariable("TUNNEL_ENV") == "Development";
+        var server = ServerConfigurationFactory.Create();
         var options = new TunnelClientOptions(
-            settings.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example"),
-            settings.TunnelPort ?? 12006,
+            settings.TunnelHost ?? server.TunnelServerHost,
+            settings.TunnelPort ?? server.TunnelServerPort,
             "localhost",
             80,
             InsecureTls: settings.InsecureTls || DevTls.InsecureFromEnvironment());
