@@ -51,9 +51,9 @@ internal static class TunnelCommandHost
                 options = await preSelect(options, new LicenseResolver(options), userStop.Token);
             }
 
-            name ??= $"{options.Protocol.ToString().ToLowerInvariant()}:{options.BackendHost}:{options.BackendPort}";
+            var tunnelName = name ?? $"{options.Protocol.ToString().ToLowerInvariant()}:{options.BackendHost}:{options.BackendPort}";
             var eventBus = new EventBus();
-            var launch = new HostTunnelLaunch(name, options, HostTunnelSource.CommandLine,
+            var launch = new HostTunnelLaunch(tunnelName, options, HostTunnelSource.CommandLine,
                 new TunnelRunOptions(
                     backendTimeout is { } seconds ? TimeSpan.FromSeconds(seconds) : null,
                     new InteractiveLicenseSelector(options.RequestedTunnelId)))
@@ -68,8 +68,8 @@ internal static class TunnelCommandHost
             using var health = new TunnelHealthState(tunnel.EventBus);
             var runner = registry.CreateRunner(tunnel, launch.RunOptions, () => health.IsHealthy);
             await using var supervisor = new TunnelSupervisor([runner]);
-            using var dispatcher = new TunnelControlDispatcher(supervisor, name, tunnel.EventBus);
-            using var poller = new StoppedTunnelIntentPoller(supervisor, name, tunnel.EventBus,
+            using var dispatcher = new TunnelControlDispatcher(supervisor, tunnelName, tunnel.EventBus);
+            using var poller = new StoppedTunnelIntentPoller(supervisor, tunnelName, tunnel.EventBus,
                 ControlPlaneIntentPoll.For(options), options.AutoTunnelIdentity, line => ConsoleHelper.WriteLine(line), registry.Token);
             await using var healthEndpoint = await StartHealthEndpointAsync(health, null, registry.Token);
             using var recorder = InspectorHistoryRecorder.TryCreate(tunnel.EventBus, options.InspectLevel,
