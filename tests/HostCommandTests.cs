@@ -11,16 +11,16 @@ namespace Tunnel.Tests;
 public sealed class HostCommandTests
 {
     /// <summary>Runs the command table with the process console captured, as the tunnel's log writes to it.</summary>
-    private static async Task<(int Code, string Output)> Run(params string[] args)
+    private static async Task<(int Code, string Output, string Error)> Run(params string[] args)
     {
         var (stdout, stderr) = (Console.Out, Console.Error);
-        var captured = new StringWriter();
+        var (captured, error) = (new StringWriter(), new StringWriter());
         Console.SetOut(captured);
-        Console.SetError(captured);
+        Console.SetError(error);
         try
         {
             var (code, output) = await AppCommandRun.RunAsync(args);
-            return (code, output + captured);
+            return (code, output + captured, error.ToString());
         }
         finally
         {
@@ -48,10 +48,12 @@ public sealed class HostCommandTests
         await using var server = await TunnelServer();
         using var _ = AppCommandRun.Environment(("XTUNNEL_HEALTH_PORT", null));
 
-        var (code, output) = await Run(["http", "8080", .. Server(server), "--insecure-tls", "--license", "KEY-1"]).WaitAsync(Bound);
+        var (code, output, error) = await Run(["http", "8080", .. Server(server), "--insecure-tls", "--license", "KEY-1"]).WaitAsync(Bound);
 
+        // The monitor owns the terminal: the refusal shows in its log, and once it has stopped, on stderr.
         Assert.Equal(1, code);
-        Assert.Contains("The licence is not active on this server.", output);
+        Assert.Contains("LicenseNotActive: The licence is not active on", output);
+        Assert.Contains("[REFUSED] http:localhost:8080: Server rejected connection: The licence is not active on this server.", error);
     }
 
     [Fact]
@@ -60,11 +62,12 @@ public sealed class HostCommandTests
         await using var server = await TunnelServer();
         using var _ = AppCommandRun.Environment(("TUNNEL_ENV", "Development"), ("XTUNNEL_INSECURE_TLS", "1"));
 
-        var (code, output) = await Run(["tcp", "5432", .. Server(server), "--license", "KEY-1", "--output-mode", "plain"]).WaitAsync(Bound);
+        var (code, output, error) = await Run(["tcp", "5432", .. Server(server), "--license", "KEY-1", "--output-mode", "plain"]).WaitAsync(Bound);
 
         Assert.Equal(1, code);
-        Assert.Contains("[REFUSED] tcp:localhost:5432:", output);
-        Assert.DoesNotContain("XTUNNEL_PUBLIC_URL=", output);
+        Assert.Contains("[tcp:localhost:5432] Error: The licence is not active on this server.", error);
+        Assert.Contains("[REFUSED] tcp:localhost:5432:", error);
+        Assert.DoesNotContain("The licence is not active", output);
     }
 
     [Fact]
@@ -72,7 +75,7 @@ public sealed class HostCommandTests
     {
         await using var server = await TunnelServer();
 
-        var (code, output) = await Run(["tunnels", .. Server(server), "--insecure-tls"]).WaitAsync(Bound);
+        var (code, output, _) = await Run(["tunnels", .. Server(server), "--insecure-tls"]).WaitAsync(Bound);
 
         Assert.Equal(1, code);
         Assert.Contains("This computer has no licence on this server.", output);
@@ -104,11 +107,13 @@ public sealed class HostCommandTests
                 """);
             using var _ = AppCommandRun.Environment(("TUNNEL_ENV", "Development"), ("XTUNNEL_INSECURE_TLS", "1"));
 
-            var (code, output) = await Run("start", "--config", config).WaitAsync(Bound);
+            var (code, output, error) = await Run("start", "--config", config).WaitAsync(Bound);
 
             Assert.Equal(1, code);
-            Assert.Contains("[REFUSED] web:", output);
-            Assert.Contains("[REFUSED] db:", output);
+            Assert.Contains("[web] Error: The licence is not active on this server.", output);
+            Assert.Contains("[db] Error: The licence is not active on this server.", output);
+            Assert.Contains("[REFUSED] web:", error);
+            Assert.Contains("[REFUSED] db:", error);
             Assert.Contains("[STOPPED] old is stopped and not started", output);
             Assert.DoesNotContain("[old]", output);
         }
@@ -126,10 +131,10 @@ public sealed class HostCommandTests
     [InlineData(-1, "--force cannot be combined with --tunnel-id", "tcp", "5432", "--force", "--tunnel-id", "3f2504e0-4f89-11d3-9a0c-0305e82c3301")]
     public async Task Options_the_tunnel_cannot_run_with_are_refused_before_any_server_is_asked(int exitCode, string message, params string[] args)
     {
-        var (code, output) = await Run(args);
+        var (code, output, error) = await Run(args);
 
         Assert.Equal(exitCode, code);
-        Assert.Contains(message, output);
+        Assert.Contains(message, output + error);
     }
 
     [Fact]
