@@ -139,7 +139,6 @@ internal sealed class SshCommand : AsyncCommand<SshCommandSettings>
             PrivateSsh = settings.Private ? new PrivateSshHost(settings.AccessFile, settings.Name ?? $"{host}-{port}") : null,
         };
 
-        await TunnelCommandHost.RunAsync(options, monitor, settings.LogFormat, 15, name: settings.Name);
-        return 0;
+        return await TunnelCommandHost.RunAsync(options, monitor, settings.LogFormat, 15, name: settings.Name);
     }
 }
