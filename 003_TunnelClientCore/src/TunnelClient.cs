@@ -19,6 +19,7 @@ using Tunnel.ClientCore.CircuitBreaker;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Handshake;
 using Tunnel.ClientCore.Identity;
+using Tunnel.ClientCore.Licensing;
 using Tunnel.ClientCore.Lifecycle;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Monitoring;
@@ -277,7 +278,6 @@ public sealed partial class TunnelClient : IDisposable
     private readonly ILicenseSelector _licenseSelector;
     private readonly TunnelServerPayloadReader _tunnelServerPayloadReader;
     private readonly TunnelServerPayloadWriter _tunnelServerPayloadWriter;
-    private readonly ProxyEntryPayloadReader _proxyEntryPayloadReader;
     private readonly LimitEnforcer _limitEnforcer;
     private readonly TunnelMetrics _metrics;
     /// <summary>
@@ -289,7 +289,7 @@ public sealed partial class TunnelClient : IDisposable
     /// The bounded, single-reader queue between the pool's receive callbacks and
     /// ProcessFramesLoopAsync. Completing its writer ends the session's processing loop.
     /// </summary>
-    private readonly Channel<TunnelFrame> _frameQueue;
+    private Channel<TunnelFrame> _frameQueue;
     /// <summary>
     /// Set in the constructor; it is 60 seconds when no value is passed.
     /// </summary>
@@ -307,7 +307,7 @@ public sealed partial class TunnelClient : IDisposable
 
     // Backend worker pools
     // Legacy High-Performance Backend Queue
-    private readonly Channel<BackendTask> _backendQueue;
+    private Channel<BackendTask> _backendQueue;
     /// <summary>
     /// Empty until workers are started, so code that enumerates it before then finds nothing.
     /// </summary>
@@ -321,9 +321,6 @@ public sealed partial class TunnelClient : IDisposable
     private readonly ConcurrentDictionary<Guid, WebSocketStreamContext> _webSocketStreams = new();
     private HealthCheckClient? _healthCheckClient;
     private string? _publicHealthUrl;
-
-    private readonly object _managedReadSendGate = new();
-    private Task _managedReadReplyTail = Task.CompletedTask;
 
     /// <summary>
     /// Internal and settable so another TimeProvider can replace the system clock.
@@ -360,9 +357,6 @@ public sealed partial class TunnelClient : IDisposable
     /// un-granted session - never a legacy start/stop where a versioned command is expected.
     /// </summary>
     private bool _versionedIntentGranted;
-
-    // The managed read session on the current connection, if any.
-    private volatile ManagedReadSession? _managedReadSession;
 
     // The identity of the WebSocket upgrade this client actually completed: the
     // upgrade-authenticated session id and the negotiated protocol.
@@ -446,6 +440,29 @@ public sealed partial class TunnelClient : IDisposable
             SingleWriter = false
         };
         _backendQueue = Channel.CreateBounded<BackendTask>(backendQueueOptions);
+    }
+
+    /// <summary>
+    /// Gives each session fresh frame and backend queues: the previous session completed its
+    /// writers when it ended, so a reused instance would otherwise end its next session at once.
+    /// </summary>
+    private void ResetSessionQueues()
+    {
+        _frameQueue = Channel.CreateBounded<TunnelFrame>(new BoundedChannelOptions(5000)
+        {
+            FullMode = BoundedChannelFullMode.Wait,
+            SingleReader = true,
+            SingleWriter = false
+        });
+        _backendQueue = Channel.CreateBounded<BackendTask>(new BoundedChannelOptions(5000)
+        {
+            FullMode = BoundedChannelFullMode.Wait,
+            SingleReader = false,
+            SingleWriter = false
+        });
+        _backendWorkers = [];
+        _managedReadSession = null;
+        _managedUplinksReady = false;
     }
 
     // Public accessors for sub-services
@@ -701,7 +718,7 @@ public sealed partial class TunnelClient : IDisposable
 
         // Completing the writer lets ReadAllAsync drain the queued frames and then end normally,
         // which runs the loop's stream cleanup.
-        _frameQueue.Writer.Complete(null);
+        _frameQueue.Writer.TryComplete();
         // Wraps the failure in an IOException for whoever awaits the connection's outcome.
         _connectionFailedTcs?.TrySetException(new IOException($"Connection {connectionId} failed: {ex.Message}", ex));
     }
@@ -739,6 +756,13 @@ public sealed partial class TunnelClient : IDisposable
                     // every other stream.
                     await HandleFrameAsync(frame, connectionPool, reverseProxy, activeStreams,
                         sessionId, tcpStreamHandler, ct);
+                }
+                catch (Exception ex) when (frame.Type == TunnelFrameType.GoAway)
+                {
+                    // GOAWAY ends the session: its typed exception reaches the reconnect loop
+                    // through the connection task instead of being answered as a stream error.
+                    _frameQueue.Writer.TryComplete();
+                    _connectionFailedTcs?.TrySetException(ex);
                 }
                 catch (Exception ex)
                 {
@@ -807,7 +831,7 @@ public sealed partial class TunnelClient : IDisposable
                 break;
 
             case TunnelFrameType.OpenRequestStream:
-                await HandleOpenRequestStreamFrameAsync(frame, connectionPool, activeStreams, sessionId, tcpStreamHandler, ct);
+                await HandleOpenRequestStreamFrameAsync(frame, connectionPool, reverseProxy, activeStreams, sessionId, tcpStreamHandler, ct);
                 break;
 
             case TunnelFrameType.DataRequestStream:
@@ -848,7 +872,7 @@ public sealed partial class TunnelClient : IDisposable
 
             // ControlPlane: a correlated control message from the server.
             case TunnelFrameType.ControlPlane:
-                await HandleTunnelControlFrameAsync(frame, connectionPool, sessionId, ct);
+                await HandleControlCommandFrameAsync(frame, connectionPool, sessionId, ct);
                 break;
 
             default:
