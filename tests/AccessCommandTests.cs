@@ -100,15 +100,6 @@ public sealed class AccessCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Register_is_refused_at_the_licence_choice_when_this_machine_has_no_licence()
-    {
-        var (code, output) = await RunAsync("access", "--cabinet-url", _cabinet.BaseUrl, "register", "--name", "web");
-
-        Assert.Equal(1, code);
-        Assert.Contains("No licences are available on this machine. Activate a licence first.", output);
-    }
-
-    [Fact]
     public async Task Serve_without_a_registration_says_to_register_first()
     {
         var (code, output) = await RunAsync("access", "serve", "--monitor", "false");

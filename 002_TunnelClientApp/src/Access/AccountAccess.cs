@@ -71,7 +71,7 @@ internal sealed class AccountAccess : IDisposable
         var nameResult = AccessVocabulary.NormalizeName(name);
         var token = await TokenAsync(ct, console: console);
         await Api.EnsureAccountAsync(token, ct);
-        var licenses = await new LicenseResolver(new TunnelClientOptions(tunnelHost, tunnelPort, host, port)).GetAvailableLicensesAsync(ct);
+        var licenses = await new LicenseResolver(new TunnelClientOptions(tunnelHost, tunnelPort, host, port, InsecureTls: DevTls.InsecureFromEnvironment())).GetAvailableLicensesAsync(ct);
         var license = licenses?.FirstOrDefault(l => l.LicenseSecret == licenseSecret)
                       ?? throw new AccessSetupException(AccessSetupError.LicenceNotActivated);
         var registration = Store.Registration

@@ -21,15 +21,15 @@ internal static class CliCommandRegistration
         // config.AddCommand<SshCommand>("ssh")
         //     .WithDescription("Connect to user@machine, or share SSH (public by default; --private for legacy file access)");
 
-        // config.AddBranch<AccessSettings>("access", access =>
-        // {
-        //     access.SetDescription("Manage private SSH access to your account machines");
-        //     access.AddCommand<AccessLoginCommand>("login").WithDescription("Sign in to your xtunnel account");
-        //     access.AddCommand<AccessRegisterCommand>("register").WithDescription("Register this machine for private SSH");
+        config.AddBranch<AccessSettings>("access", access =>
+        {
+            access.SetDescription("Manage private SSH access to your account machines");
+            access.AddCommand<AccessLoginCommand>("login").WithDescription("Sign in to your xtunnel account");
+            access.AddCommand<AccessRegisterCommand>("register").WithDescription("Register this machine for private SSH");
         //     access.AddCommand<AccessServeCommand>("serve").WithDescription("Serve the registered private SSH service");
-        //     access.AddCommand<AccessListCommand>("list").WithDescription("List machines available to your account");
-        //     access.AddCommand<AccessSshConfigCommand>("ssh-config").WithDescription("Print a stable OpenSSH profile for ssh, scp, sftp and rsync");
-        // });
+            access.AddCommand<AccessListCommand>("list").WithDescription("List machines available to your account");
+            access.AddCommand<AccessSshConfigCommand>("ssh-config").WithDescription("Print a stable OpenSSH profile for ssh, scp, sftp and rsync");
+        });
 
         config.AddCommand<VersionCommand>("version")
             .WithDescription("Show client and protocol version")
