@@ -19,7 +19,6 @@ public sealed class AccessCommandTests : IDisposable
     private readonly IDisposable _environment;
     private readonly LoopbackHttpServer _cabinet;
     private readonly int _relayPort = LoopbackHttpServer.FreePort();
-    private string _machines = "[]";
 
     public AccessCommandTests()
     {
@@ -35,7 +34,7 @@ public sealed class AccessCommandTests : IDisposable
                 "/oidc/.well-known/openid-configuration" => (200, $"{{\"device_authorization_endpoint\":\"{oidc}/device\",\"token_endpoint\":\"{oidc}/token\"}}"),
                 "/oidc/device" => (200, $"{{\"device_code\":\"dc\",\"user_code\":\"WXYZ-1234\",\"verification_uri\":\"{oidc}/activate\",\"expires_in\":60,\"interval\":1}}"),
                 "/oidc/token" => (200, "{\"access_token\":\"account-token\",\"expires_in\":300}"),
-                "/access/machines" => (200, $"{{\"machines\":{_machines}}}"),
+                "/access/machines" => (200, "{\"machines\":[{\"name\":\"web\",\"presence\":\"online\",\"services\":[{\"kind\":\"ssh\"}]}]}"),
                 var path when path == $"/access/services/{WebTunnel}/connect" => (200, $"{{\"relayUrl\":\"ws://127.0.0.1:{_relayPort}/ssh/{WebTunnel}\",\"ticket\":\"ticket-1\"}}"),
                 "/access/machines/web" => (200, $"{{\"name\":\"web\",\"services\":[{{\"serviceKey\":\"ssh\",\"kind\":\"ssh\",\"tunnelId\":\"{WebTunnel}\"}}]}}"),
                 _ => (404, "{\"errorCode\":\"MACHINE_NOT_FOUND\"}"),
@@ -90,8 +89,6 @@ public sealed class AccessCommandTests : IDisposable
     [Fact]
     public async Task List_prints_each_machine_with_its_presence_and_services()
     {
-        _machines = "[{\"name\":\"web\",\"presence\":\"online\",\"services\":[{\"kind\":\"ssh\"}]}]";
-
         var (code, output) = await RunAsync("access", "--cabinet-url", _cabinet.BaseUrl, "list");
 
         Assert.Equal(0, code);
