@@ -31,8 +31,8 @@ public sealed class AccessApiClient(HttpClient http, Uri baseUri)
         SendAsync<AuthConfigResult>(AccessOperation.AuthConfiguration, HttpMethod.Get, "access/auth-config", null, null, ct);
 
     /// <summary>Links the signed-in user to a cabinet account, creating it on first use.</summary>
-    public Task EnsureAccountAsync(string token, CancellationToken ct) =>
-        SendAsync<object>(AccessOperation.Link, HttpMethod.Post, "access/account", token, null, ct);
+    public async Task EnsureAccountAsync(string token, CancellationToken ct) =>
+        (await SendAsync(AccessOperation.Link, HttpMethod.Post, "access/account", token, null, ct)).Dispose();
 
     public Task<ListAccessMachinesResponse> ListAsync(string token, CancellationToken ct) =>
         SendAsync<ListAccessMachinesResponse>(AccessOperation.ListServices, HttpMethod.Get, "access/machines", token, null, ct);
@@ -53,6 +53,13 @@ public sealed class AccessApiClient(HttpClient http, Uri baseUri)
 
     private async Task<T> SendAsync<T>(AccessOperation operation, HttpMethod method, string path, string? token, object? body, CancellationToken ct)
     {
+        using var response = await SendAsync(operation, method, path, token, body, ct);
+        return await response.Content.ReadFromJsonAsync<T>(Json, ct)
+               ?? throw new InvalidDataException($"Empty access {operation} response.");
+    }
+
+    private async Task<HttpResponseMessage> SendAsync(AccessOperation operation, HttpMethod method, string path, string? token, object? body, CancellationToken ct)
+    {
         using var request = new HttpRequestMessage(method, new Uri(baseUri, path));
         if (token is not null)
         {
@@ -64,8 +71,13 @@ public sealed class AccessApiClient(HttpClient http, Uri baseUri)
             request.Content = JsonContent.Create(body, body.GetType(), options: Json);
         }
 
-        using var response = await http.SendAsync(request, ct);
-        if (!response.IsSuccessStatusCode)
+        var response = await http.SendAsync(request, ct);
+        if (response.IsSuccessStatusCode)
+        {
+            return response;
+        }
+
+        using (response)
         {
             string? code = null;
             try
@@ -79,13 +91,5 @@ public sealed class AccessApiClient(HttpClient http, Uri baseUri)
 
             throw new AccessApiException(operation, response.StatusCode, string.IsNullOrEmpty(code) ? null : code);
         }
-
-        if (typeof(T) == typeof(object))
-        {
-            return default!;
-        }
-
-        return await response.Content.ReadFromJsonAsync<T>(Json, ct)
-               ?? throw new InvalidDataException($"Empty access {operation} response.");
     }
 }
