@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Tunnel.ClientCore.Identity;
 
 namespace Tunnel.ClientCore.Access;
 
@@ -52,21 +53,10 @@ public sealed class AccessStateStore
 
     private void Write<T>(string fileName, T value)
     {
-        var directory = Directory.CreateDirectory(DirectoryPath);
-        if (!OperatingSystem.IsWindows())
-        {
-            directory.UnixFileMode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
-        }
-
+        FileAutoTunnelIdentity.EnsurePrivateDirectory(DirectoryPath);
         var path = Path.Combine(DirectoryPath, fileName);
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = FileAccess.Write, Share = FileShare.None };
-        if (!OperatingSystem.IsWindows())
-        {
-            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-        }
-
-        using (var stream = new FileStream(temporary, options))
+        using (var stream = FileAutoTunnelIdentity.OpenPrivate(temporary, FileMode.CreateNew))
         {
             JsonSerializer.Serialize(stream, value, Json);
         }
