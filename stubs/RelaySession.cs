@@ -73,6 +73,9 @@ public sealed class RelaySession
         }
     }
 
+    /// <summary>Drops the client's uplink, as a relay restart or a broken network would.</summary>
+    public ValueTask DropUplinkAsync() => _mux?.DisposeAsync() ?? ValueTask.CompletedTask;
+
     /// <summary>Offers a stream channel to the client and writes its OPEN envelope.</summary>
     internal async Task<Stream> OpenStreamAsync(byte[] openPayload, CancellationToken cancellationToken)
     {

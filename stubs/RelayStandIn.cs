@@ -349,6 +349,17 @@ public sealed class RelayStandIn(
         var open = JsonSerializer.SerializeToUtf8Bytes(
             new RequestPayload { HttpRequestBase64 = Convert.ToBase64String(request), ProxyType = "Http" }, JsonOptions.Default);
         await using var channel = await session.OpenStreamAsync(open, _stopping.Token);
+        if (Header("Upgrade") is not null)
+        {
+            // An upgraded connection (WebSocket) is carried both ways until either side ends.
+            await BridgeAsync(channel, network, () =>
+            {
+                client.Client.Shutdown(SocketShutdown.Send);
+                return Task.CompletedTask;
+            });
+            return;
+        }
+
         await MuxChunkIo.WriteEndAsync(channel, _stopping.Token);
         var answered = false;
         if (await ReadResponseOpenAsync(channel))

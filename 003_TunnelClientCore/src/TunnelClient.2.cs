@@ -802,7 +802,7 @@ public sealed partial class TunnelClient : IDisposable
     /// <summary>
     /// Starts the backend workers that process requests from the queue.
     /// </summary>
-    private void StartBackendWorkers(CancellationToken ct)
+    internal void StartBackendWorkers(CancellationToken ct)
     {
         // The worker count fixes how many backend requests run at once. Every worker reads the
         // same queue.

@@ -712,7 +712,7 @@ public sealed partial class TunnelClient : IDisposable
         }
     }
 
-    private void OnConnectionFailedFromPool(int connectionId, Exception ex)
+    internal void OnConnectionFailedFromPool(int connectionId, Exception ex)
     {
         ConsoleHelper.WriteLine($"[CLIENT] Connection {connectionId} failed: {ex.Message}");
 
@@ -723,7 +723,7 @@ public sealed partial class TunnelClient : IDisposable
         _connectionFailedTcs?.TrySetException(new IOException($"Connection {connectionId} failed: {ex.Message}", ex));
     }
 
-    private async Task ProcessFramesLoopAsync(
+    internal async Task ProcessFramesLoopAsync(
         IConnectionPool connectionPool,
         Guid sessionId,
         ReverseProxyService? reverseProxy,
