@@ -1,4 +1,4 @@
-using Tunnel.ClientApp;
+using Tunnel.Stubs;
 using Xunit;
 
 namespace Tunnel.Tests;
@@ -11,21 +11,115 @@ namespace Tunnel.Tests;
 public sealed class HostCommandTests
 {
     /// <summary>Runs the command table with the process console captured, as the tunnel's log writes to it.</summary>
-    private static async Task<(int Code, string Output)> Run(params string[] args)
+    private static async Task<(int Code, string Output, string Error)> Run(params string[] args)
     {
         var (stdout, stderr) = (Console.Out, Console.Error);
-        var captured = new StringWriter();
+        var (captured, error) = (new StringWriter(), new StringWriter());
         Console.SetOut(captured);
-        Console.SetError(captured);
+        Console.SetError(error);
         try
         {
             var (code, output) = await AppCommandRun.RunAsync(args);
-            return (code, output + captured);
+            return (code, output + captured, error.ToString());
         }
         finally
         {
             Console.SetOut(stdout);
             Console.SetError(stderr);
+        }
+    }
+
+    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(90);
+
+    private static async Task<TunnelServerStandIn> TunnelServer()
+    {
+        Tunnel.ClientApp.Program.PrepareContainerIdentity();
+        var server = new TunnelServerStandIn(SelfSignedCertificate.Create(), 0, 0);
+        await server.StartAsync();
+        return server;
+    }
+
+    private static string[] Server(TunnelServerStandIn server) =>
+        ["--tunnel-host", "127.0.0.1", "--tunnel-port", server.ControlPort.ToString()];
+
+    [Fact]
+    public async Task Http_runs_to_the_licence_refusal_and_ends_with_it()
+    {
+        await using var server = await TunnelServer();
+        using var _ = AppCommandRun.Environment(("XTUNNEL_HEALTH_PORT", null));
+
+        var (code, output, error) = await Run(["http", "8080", .. Server(server), "--insecure-tls", "--license", "KEY-1"]).WaitAsync(Bound);
+
+        // The monitor owns the terminal: the refusal shows in its log, and once it has stopped, on stderr.
+        Assert.Equal(1, code);
+        Assert.Contains("LicenseNotActive: The licence is not active on", output);
+        Assert.Contains("[REFUSED] http:localhost:8080: Server rejected connection: The licence is not active on this server.", error);
+    }
+
+    [Fact]
+    public async Task Tcp_in_plain_mode_logs_the_refusal_and_ends_with_it()
+    {
+        await using var server = await TunnelServer();
+        using var _ = AppCommandRun.Environment(("TUNNEL_ENV", "Development"), ("XTUNNEL_INSECURE_TLS", "1"));
+
+        var (code, output, error) = await Run(["tcp", "5432", .. Server(server), "--license", "KEY-1", "--output-mode", "plain"]).WaitAsync(Bound);
+
+        Assert.Equal(1, code);
+        Assert.Contains("[tcp:localhost:5432] Error: The licence is not active on this server.", error);
+        Assert.Contains("[REFUSED] tcp:localhost:5432:", error);
+        Assert.DoesNotContain("The licence is not active", output);
+    }
+
+    [Fact]
+    public async Task Tunnels_reports_that_this_computer_has_no_licence()
+    {
+        await using var server = await TunnelServer();
+
+        var (code, output, _) = await Run(["tunnels", .. Server(server), "--insecure-tls"]).WaitAsync(Bound);
+
+        Assert.Equal(1, code);
+        Assert.Contains("This computer has no licence on this server.", output);
+    }
+
+    [Fact]
+    public async Task Start_starts_the_enabled_tunnels_of_the_set_and_not_the_stopped_one()
+    {
+        await using var server = await TunnelServer();
+        var dir = Directory.CreateTempSubdirectory("xtunnel-start-").FullName;
+        try
+        {
+            var config = Path.Combine(dir, "tunnels.yml");
+            File.WriteAllText(config, $"""
+                version: 1
+                defaults:
+                  license: KEY-1
+                  tunnel-host: 127.0.0.1
+                  tunnel-port: {server.ControlPort}
+                tunnels:
+                - name: web
+                  backend: localhost:3000
+                - name: db
+                  protocol: tcp
+                  backend: localhost:5432
+                - name: old
+                  backend: localhost:4000
+                  enabled: false
+                """);
+            using var _ = AppCommandRun.Environment(("TUNNEL_ENV", "Development"), ("XTUNNEL_INSECURE_TLS", "1"));
+
+            var (code, output, error) = await Run("start", "--config", config).WaitAsync(Bound);
+
+            Assert.Equal(1, code);
+            Assert.Contains("[web] Error: The licence is not active on this server.", output);
+            Assert.Contains("[db] Error: The licence is not active on this server.", output);
+            Assert.Contains("[REFUSED] web:", error);
+            Assert.Contains("[REFUSED] db:", error);
+            Assert.Contains("[STOPPED] old is stopped and not started", output);
+            Assert.DoesNotContain("[old]", output);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
         }
     }
 
@@ -37,10 +131,10 @@ public sealed class HostCommandTests
     [InlineData(-1, "--force cannot be combined with --tunnel-id", "tcp", "5432", "--force", "--tunnel-id", "3f2504e0-4f89-11d3-9a0c-0305e82c3301")]
     public async Task Options_the_tunnel_cannot_run_with_are_refused_before_any_server_is_asked(int exitCode, string message, params string[] args)
     {
-        var (code, output) = await Run(args);
+        var (code, output, error) = await Run(args);
 
         Assert.Equal(exitCode, code);
-        Assert.Contains(message, output);
+        Assert.Contains(message, output + error);
     }
 
     [Fact]
@@ -51,7 +145,7 @@ public sealed class HostCommandTests
         Console.SetError(captured);
         try
         {
-            Assert.Equal(1, Program.Main(["http", "8080", "--regoin", "eu"]));
+            Assert.Equal(1, Tunnel.ClientApp.Program.Main(["http", "8080", "--regoin", "eu"]));
         }
         finally
         {
