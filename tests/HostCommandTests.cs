@@ -1,3 +1,6 @@
+using Tunnel.ClientApp.Inspection;
+using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Inspection;
 using Tunnel.Stubs;
 using Xunit;
 
@@ -116,6 +119,37 @@ public sealed class HostCommandTests
             Assert.Contains("[REFUSED] db:", error);
             Assert.Contains("[STOPPED] old is stopped and not started", output);
             Assert.DoesNotContain("[old]", output);
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task The_inspector_history_keeps_each_completed_request_without_its_query_below_headers()
+    {
+        var dir = Directory.CreateTempSubdirectory("xtunnel-history-").FullName;
+        try
+        {
+            var bus = new EventBus();
+            Assert.Null(InspectorHistoryRecorder.TryCreate(bus, InspectLevel.Off, () => "web"));
+
+            var store = new InspectorHistoryStore(Path.Combine(dir, "history.jsonl"));
+            using (var recorder = InspectorHistoryRecorder.TryCreate(bus, InspectLevel.Meta, () => "web", store)!)
+            {
+                bus.Publish(new HttpRequestCompletedMeta
+                {
+                    Method = "GET", Path = "/orders?token=secret", StatusCode = 200, DurationMs = 12, BytesIn = 3, BytesOut = 5
+                });
+                var deadline = DateTime.UtcNow.AddSeconds(10);
+                while (recorder.QueuedCount == 0 && !File.Exists(store.FilePath) && DateTime.UtcNow < deadline)
+                    await Task.Delay(20);
+            }
+
+            var line = Assert.Single(File.ReadAllLines(store.FilePath));
+            Assert.Contains("\"tunnel\":\"web\"", line);
+            Assert.Contains("\"path\":\"/orders\"", line);
         }
         finally
         {
