@@ -1,5 +1,9 @@
+using System.Net;
+using System.Net.Sockets;
+using Tunnel.ClientApp.Health;
 using Tunnel.ClientApp.Inspection;
 using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Health;
 using Tunnel.ClientCore.Inspection;
 using Tunnel.Stubs;
 using Xunit;
@@ -124,6 +128,31 @@ public sealed class HostCommandTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task The_health_endpoint_is_alive_at_once_and_ready_only_while_the_tunnel_is_connected()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var _ = AppCommandRun.Environment(("XTUNNEL_HEALTH_PORT", port.ToString()));
+        var bus = new EventBus();
+        using var state = new TunnelHealthState(bus);
+        await using var endpoint = await CliHealthEndpointHost.TryStartAsync(state);
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(10) };
+
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/healthz")).StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await http.GetAsync("/health/ready")).StatusCode);
+
+        bus.Publish(new TunnelStateChanged { OldState = TunnelState.Connecting, NewState = TunnelState.Connected });
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!state.IsHealthy && DateTime.UtcNow < deadline)
+            await Task.Delay(20);
+        var ready = await http.GetAsync("/health/ready");
+        Assert.Equal(HttpStatusCode.OK, ready.StatusCode);
+        Assert.Contains("\"state\":\"Connected\"", await ready.Content.ReadAsStringAsync());
     }
 
     [Fact]
