@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Spectre.Console;
 using Spectre.Console.Cli;
 using Tunnel.ClientApp.Commands.Settings;
@@ -46,6 +47,8 @@ internal sealed class StartCommand : AsyncCommand<StartCommandSettings>
 
         using var userStop = new CancellationTokenSource();
         ConsoleCancelEventHandler cancel = (_, e) => { e.Cancel = true; userStop.Cancel(); };
+        // A service manager's stop (SIGTERM) ends the run as Ctrl-C does; the health endpoint's web host would otherwise hold it.
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; userStop.Cancel(); });
         Console.CancelKeyPress += cancel;
         try
         {

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Spectre.Console;
 using Tunnel.ClientApp.Configuration;
 using Tunnel.ClientApp.Health;
@@ -39,6 +40,8 @@ internal static class TunnelCommandHost
     {
         using var userStop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         ConsoleCancelEventHandler cancel = (_, e) => { e.Cancel = true; userStop.Cancel(); };
+        // A service manager's stop (SIGTERM) ends the run as Ctrl-C does; the health endpoint's web host would otherwise hold it.
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; userStop.Cancel(); });
         Console.CancelKeyPress += cancel;
         var (wasQuiet, wasStandardError, wasJson) = (ConsoleHelper.Quiet, ConsoleHelper.UseStandardError, ConsoleHelper.Json);
         ConsoleHelper.Quiet = quiet;
