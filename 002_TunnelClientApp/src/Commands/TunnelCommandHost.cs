@@ -54,6 +54,8 @@ internal static class TunnelCommandHost
                 options = await preSelect(options, new LicenseResolver(options), userStop.Token);
             }
 
+            // While the monitor owns the terminal the client prompts for nothing (the licence is chosen for it).
+            options = options with { SuppressConsoleOutput = quiet };
             var tunnelName = name ?? $"{options.Protocol.ToString().ToLowerInvariant()}:{options.BackendHost}:{options.BackendPort}";
             var eventBus = new EventBus();
             var launch = new HostTunnelLaunch(tunnelName, options, HostTunnelSource.CommandLine,
