@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using Spectre.Console;
 using Tunnel.ClientApp.Configuration;
 using Tunnel.ClientApp.Health;
@@ -39,6 +40,8 @@ internal static class TunnelCommandHost
     {
         using var userStop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         ConsoleCancelEventHandler cancel = (_, e) => { e.Cancel = true; userStop.Cancel(); };
+        // A service manager's stop (SIGTERM) ends the run as Ctrl-C does; the health endpoint's web host would otherwise hold it.
+        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; userStop.Cancel(); });
         Console.CancelKeyPress += cancel;
         var (wasQuiet, wasStandardError, wasJson) = (ConsoleHelper.Quiet, ConsoleHelper.UseStandardError, ConsoleHelper.Json);
         ConsoleHelper.Quiet = quiet;
@@ -51,6 +54,8 @@ internal static class TunnelCommandHost
                 options = await preSelect(options, new LicenseResolver(options), userStop.Token);
             }
 
+            // While the monitor owns the terminal the client prompts for nothing (the licence is chosen for it).
+            options = options with { SuppressConsoleOutput = quiet };
             var tunnelName = name ?? $"{options.Protocol.ToString().ToLowerInvariant()}:{options.BackendHost}:{options.BackendPort}";
             var eventBus = new EventBus();
             var launch = new HostTunnelLaunch(tunnelName, options, HostTunnelSource.CommandLine,
