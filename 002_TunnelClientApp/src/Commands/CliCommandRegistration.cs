@@ -18,15 +18,15 @@ internal static class CliCommandRegistration
         config.AddCommand<TcpCommand>("tcp")
             .WithDescription("Forward local TCP port to the internet (TCP tunneling)");
 
-        // config.AddCommand<SshCommand>("ssh")
-        //     .WithDescription("Connect to user@machine, or share SSH (public by default; --private for legacy file access)");
+        config.AddCommand<SshCommand>("ssh")
+            .WithDescription("Connect to user@machine, or share SSH (public by default; --private for legacy file access)");
 
         config.AddBranch<AccessSettings>("access", access =>
         {
             access.SetDescription("Manage private SSH access to your account machines");
             access.AddCommand<AccessLoginCommand>("login").WithDescription("Sign in to your xtunnel account");
             access.AddCommand<AccessRegisterCommand>("register").WithDescription("Register this machine for private SSH");
-        //     access.AddCommand<AccessServeCommand>("serve").WithDescription("Serve the registered private SSH service");
+            access.AddCommand<AccessServeCommand>("serve").WithDescription("Serve the registered private SSH service");
             access.AddCommand<AccessListCommand>("list").WithDescription("List machines available to your account");
             access.AddCommand<AccessSshConfigCommand>("ssh-config").WithDescription("Print a stable OpenSSH profile for ssh, scp, sftp and rsync");
         });
