@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
+using Tunnel.ClientCore.Access;
+using Tunnel.Stubs;
 using Tunnel2.Protocol.Mux;
 using Xunit;
 
@@ -103,6 +105,22 @@ public sealed class AccessCommandTests : IDisposable
 
         Assert.Equal(1, code);
         Assert.Contains("Register this machine first: xtunnel access register.", output);
+    }
+
+    [Fact]
+    public async Task Serve_ends_when_the_cabinet_refuses_the_machines_bind_permit()
+    {
+        Tunnel.ClientApp.Program.PrepareContainerIdentity();
+        await using var server = new TunnelServerStandIn(SelfSignedCertificate.Create(), 0, 0);
+        await server.StartAsync();
+        using var _ = AppCommandRun.Environment(("XTUNNEL_INSECURE_TLS", "1"));
+        new AccessStateStore(Path.Combine(_home, ".xtunnel")).SaveRegistration(new AccessRegistration(Guid.NewGuid(), Guid.NewGuid(),
+            "secret", _cabinet.BaseUrl + "/", "web", WebTunnel, "localhost", 22, "127.0.0.1", server.ControlPort));
+
+        var (code, output) = await RunAsync("access", "serve", "--monitor", "false").WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal(1, code);
+        Assert.Contains("web: The cabinet refused this machine (HTTP 404, MACHINE_NOT_FOUND).", output);
     }
 
     [Fact]

@@ -27,17 +27,28 @@ public sealed class AccountPrivateSshHost(AccessRegistration registration, Acces
             AccountPrivateSsh = new AccountPrivateSshHost(registration, new AccessApiClient(http, AccessApiClient.ValidateBaseUri(registration.CabinetUrl))),
         };
 
-    /// <summary>Asks the cabinet for the permit this handshake binds with (<see cref="AccessOperation.AgentConnection"/>).</summary>
+    /// <summary>
+    /// Asks the cabinet for the permit this handshake binds with (<see cref="AccessOperation.AgentConnection"/>). The
+    /// cabinet refusing the machine ends the run; an unreachable or busy cabinet is retried like any connection.
+    /// </summary>
     public async Task<string?> BindPermitAsync(CancellationToken cancellationToken)
     {
-        var response = await api.AgentPermitAsync(new AccessAgentPermitRequest
+        try
         {
-            MachineId = registration.MachineId,
-            CredentialId = registration.CredentialId,
-            CredentialSecret = registration.CredentialSecret,
-            TunnelId = TunnelId,
-        }, cancellationToken);
-        return response.Permit;
+            var response = await api.AgentPermitAsync(new AccessAgentPermitRequest
+            {
+                MachineId = registration.MachineId,
+                CredentialId = registration.CredentialId,
+                CredentialSecret = registration.CredentialSecret,
+                TunnelId = TunnelId,
+            }, cancellationToken);
+            return response.Permit;
+        }
+        catch (AccessApiException ex) when ((int)ex.StatusCode is >= 400 and < 500 and not 408 and not 429)
+        {
+            throw new ConfigurationException(
+                $"The cabinet refused this machine (HTTP {(int)ex.StatusCode}{(ex.ErrorCode is null ? "" : ", " + ex.ErrorCode)}). Run xtunnel access register to enroll it again.", ex);
+        }
     }
 
     /// <summary>
