@@ -37,7 +37,7 @@ internal static class OpenSsh
         }
         catch (Win32Exception)
         {
-            throw new FileNotFoundException("OpenSSH (ssh) was not found. Install the OpenSSH client and try again.");
+            throw new IOException("OpenSSH (ssh) was not found. Install the OpenSSH client and try again.");
         }
 
         using (process)
