@@ -124,6 +124,21 @@ public sealed class AccessCommandTests : IDisposable
     }
 
     [Fact]
+    public async Task Register_reaches_the_licence_choice_and_the_licence_server_has_none()
+    {
+        Tunnel.ClientApp.Program.PrepareContainerIdentity();
+        await using var server = new TunnelServerStandIn(SelfSignedCertificate.Create(), TunnelServerStandIn.DefaultControlPort, 0);
+        await server.StartAsync();
+        using var _ = AppCommandRun.Environment(("XTUNNEL_INSECURE_TLS", "1"));
+
+        var (code, output) = await RunAsync("access", "--cabinet-url", _cabinet.BaseUrl, "register", "--name", "web")
+            .WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal(1, code);
+        Assert.Contains("No licences are available", output);
+    }
+
+    [Fact]
     public async Task Ssh_config_prints_the_profile_of_an_account_machine()
     {
         var (code, output) = await RunAsync("access", "--cabinet-url", _cabinet.BaseUrl, "ssh-config", "alice@web");
