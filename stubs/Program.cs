@@ -49,6 +49,8 @@ var cabinet = roles.Contains("cabinet") ? new CabinetStandIn(Port("cabinet-port"
 
 using var stop = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Cancel(); };
+using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(
+    System.Runtime.InteropServices.PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.Cancel(); });
 
 if (signIn is not null)
 {
@@ -74,7 +76,7 @@ if (cabinet is not null)
     Console.WriteLine($"cabinet    {cabinet.BaseUrl}");
 }
 
-Console.WriteLine("Stand-ins running; Ctrl+C stops them.");
+Console.WriteLine("Stand-ins running; Ctrl+C (or SIGTERM) stops them.");
 try
 {
     await Task.Delay(Timeout.Infinite, stop.Token);
