@@ -5,7 +5,12 @@ using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging.Abstractions;
+using Tunnel.ClientApp.Inspection;
 using Tunnel.ClientCore;
+using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Inspection;
+using Tunnel.ClientCore.StateMachine;
+using Tunnel.ClientCore.ViewModel;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Reconnect;
 using Tunnel.ClientCore.Supervision;
@@ -36,7 +41,12 @@ public sealed class ForwardingTests
         await using var relay = new RelayStandIn(0, 0, 0);
         await relay.StartAsync(timeout.Token);
         var session = relay.AddSession(SessionProtocol.Http);
-        await using var served = await ServeAsync(relay, session, backend.Port, timeout.Token);
+        var bus = new EventBus();
+        var history = new InspectorHistoryStore(Path.Combine(Directory.CreateTempSubdirectory("xtunnel-history-").FullName, "history.jsonl"));
+        using var recorder = InspectorHistoryRecorder.TryCreate(bus, InspectLevel.Meta, () => "web", history)!;
+        var monitor = new TunnelStatusAggregator(new TunnelStateMachine(bus), bus, new TunnelClientOptions("127.0.0.1", 1, "127.0.0.1", backend.Port));
+        monitor.Start();
+        await using var served = await ServeAsync(relay, session, backend.Port, timeout.Token, bus);
 
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
         using var response = await http.PostAsync($"http://127.0.0.1:{relay.PublicHttpPort}/orders?id=7",
@@ -46,6 +56,11 @@ public sealed class ForwardingTests
         Assert.Equal("application/json", response.Content.Headers.ContentType?.MediaType);
         Assert.Equal("echo:order", await response.Content.ReadAsStringAsync(timeout.Token));
         Assert.Equal(["POST /orders"], backend.Requests);
+        while (monitor.GetSnapshot().RecentRequests.Count == 0) await Task.Delay(20, timeout.Token);
+        var row = Assert.Single(monitor.GetSnapshot().RecentRequests);
+        Assert.Equal(("POST", 201), (row.Method, row.StatusCode));
+        recorder.Flush();
+        Assert.Contains("\"path\":\"/orders\"", Assert.Single(File.ReadAllLines(history.FilePath)));
     }
 
     [Fact]
@@ -149,12 +164,12 @@ public sealed class ForwardingTests
     /// the relay's token, backend workers and the frame dispatch loop (TCP sessions with a TCP stream handler).
     /// </summary>
     private static async Task<ServedSession> ServeAsync(RelayStandIn relay, RelaySession session, int backendPort,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken, IEventBus? eventBus = null)
     {
         var negotiation = relay.Negotiation(session);
         var metadata = negotiation.TunnelMetadata!;
         var client = new TunnelClient(new TunnelClientOptions("127.0.0.1", 1, "127.0.0.1", backendPort,
-            Protocol: metadata.Protocol));
+            Protocol: metadata.Protocol, InspectLevel: InspectLevel.Meta), eventBus: eventBus);
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         var bootstrap = await new BootstrapClient(http, NullLogger<BootstrapClient>.Instance)
             .CallAsync(negotiation.BootstrapEndpoint!, metadata.TunnelId, string.Empty, cancellationToken);

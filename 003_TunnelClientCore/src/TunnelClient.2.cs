@@ -541,7 +541,8 @@ public sealed partial class TunnelClient : IDisposable
                 StreamId = frame.StreamId,
                 Priority = 1,
                 EnqueuedAt = DateTime.UtcNow,
-                ExecuteAsync = () => reverseProxy!.ProcessBackendRequestAsync(localPayload, connection, ct)
+                ExecuteAsync = () => ServeHttpRequestAsync(frame.StreamId, httpReqBytes,
+                    () => reverseProxy!.ProcessBackendRequestAsync(localPayload, connection, ct), ct)
             },
             ct);
     }

@@ -214,23 +214,7 @@ public sealed partial class TunnelClient : IDisposable
 
                 ConsoleHelper.WriteLine($"[CLIENT] Starting backend request: Stream={frame.StreamId}, Request={requestLine}");
 
-                if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
-                    _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
-                    _eventBus != null)
-                {
-                    // ParseRequest yields method and path, or no value when the bytes do not
-                    // parse, in which case no start event is published.
-                    var metadata = HttpRequestMetadataParser.ParseRequest(rawRequest);
-                    if (metadata.HasValue)
-                    {
-                        _eventBus.Publish(new HttpRequestStarted
-                        {
-                            RequestId = frame.StreamId,
-                            Method = metadata.Value.Item1,
-                            Path = metadata.Value.Item2,
-                        });
-                    }
-                }
+                PublishHttpRequestStarted(frame.StreamId, rawRequest);
 
                 if (_circuitBreaker != null)
                 {
@@ -275,42 +259,7 @@ public sealed partial class TunnelClient : IDisposable
                 stream.State = StreamStateEnum.Closed;
                 _metrics.RecordStreamCompleted();
 
-                if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
-                    _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
-                    _eventBus != null)
-                {
-                    var metadata = HttpRequestMetadataParser.ParseRequest(rawRequest);
-                    // Both completion events need a status code, so a reply for which the writer
-                    // recorded none publishes neither.
-                    if (metadata.HasValue && proxyStream.StatusCode.HasValue)
-                    {
-                        _eventBus.Publish(new HttpRequestCompletedMeta
-                        {
-                            Method = metadata.Value.Item1,
-                            Path = metadata.Value.Item2,
-                            StatusCode = proxyStream.StatusCode.Value,
-                            DurationMs = (long)duration.TotalMilliseconds,
-                            BytesIn = rawRequest.Length,
-                            BytesOut = proxyStream.TotalBytesWritten,
-                        });
-
-                        var outcome = RequestOutcomeClassifier.FromStatusCode(
-                            proxyStream.StatusCode.Value, proxyStream.TotalBytesWritten, false);
-
-                        _eventBus.Publish(new HttpRequestOutcomeReported
-                        {
-                            RequestId = frame.StreamId,
-                            Method = metadata.Value.Item1,
-                            Path = metadata.Value.Item2,
-                            Category = outcome.Category,
-                            Icon = outcome.Icon,
-                            StatusText = outcome.StatusText,
-                            Elapsed = duration,
-                            StatusCode = proxyStream.StatusCode.Value,
-                            BytesOut = proxyStream.TotalBytesWritten,
-                        });
-                    }
-                }
+                PublishHttpRequestCompleted(frame.StreamId, rawRequest, proxyStream, duration);
             }
             catch (Exception ex)
             {
@@ -321,18 +270,7 @@ public sealed partial class TunnelClient : IDisposable
                 // not.
                 var isTimeout = ex is TaskCanceledException || ex is TimeoutException ||
                                 ex.Message.Contains("timeout") || ex.Message.Contains("Timeout");
-                // Only the caller's ct marks a shutdown; a request cancelled through its stream
-                // token is classified with CancellationReason.None.
-                var cancellationReason = ct.IsCancellationRequested
-                    ? CancellationReason.Shutdown
-                    : CancellationReason.None;
-                var outcome = RequestOutcomeClassifier.FromException(
-                    ex,
-                    _tunnelClientOptions.BackendHost,
-                    _tunnelClientOptions.BackendPort,
-                    _backendReadTimeout,
-                    cancellationReason,
-                    ConsoleCapabilities.UseAsciiIcons);
+                var outcome = ClassifyForwardFailure(ex, ct);
 
                 ConsoleHelper.WriteLine(
                     $"[CLIENT] {outcome.Icon} {requestLine ?? "request"} — {outcome.StatusText} " +
@@ -350,27 +288,7 @@ public sealed partial class TunnelClient : IDisposable
                         $"[CLIENT CloseRequest] Error forwarding stream={frame.StreamId} after {duration.TotalMilliseconds:F0}ms: {exceptionType}: {ex.Message}");
                 }
 
-                if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
-                    _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
-                    _eventBus != null)
-                {
-                    // When ReadBuffer threw, rawRequest is null and the event falls back to "?"
-                    // for the method and to requestLine or "?" for the path.
-                    var metadata = rawRequest == null
-                        ? null
-                        : HttpRequestMetadataParser.ParseRequest(rawRequest);
-
-                    _eventBus.Publish(new HttpRequestOutcomeReported
-                    {
-                        RequestId = frame.StreamId,
-                        Method = metadata?.Item1 ?? "?",
-                        Path = metadata?.Item2 ?? requestLine ?? "?",
-                        Category = outcome.Category,
-                        Icon = outcome.Icon,
-                        StatusText = outcome.StatusText,
-                        Elapsed = duration,
-                    });
-                }
+                PublishHttpRequestFailed(frame.StreamId, rawRequest, requestLine, outcome, duration);
 
                 _metrics.RecordStreamFailed(ex.Message);
 
@@ -406,6 +324,127 @@ public sealed partial class TunnelClient : IDisposable
                 removed.SendController?.Dispose();
                 removed.CancellationTokenSource?.Dispose();
             }
+        }
+    }
+
+    /// <summary>
+    /// Serves a whole request through <paramref name="serve"/> (the reverse proxy, which answers the
+    /// stream itself) and publishes the same request events as the close handler above.
+    /// </summary>
+    private async Task ServeHttpRequestAsync(Guid streamId, byte[] rawRequest,
+        Func<Task<(ProxyStreamingWriter Writer, Exception? Failure)>> serve, CancellationToken ct)
+    {
+        var startTime = DateTimeOffset.UtcNow;
+        PublishHttpRequestStarted(streamId, rawRequest);
+        var (proxyStream, failure) = await serve();
+        var duration = DateTimeOffset.UtcNow - startTime;
+        if (failure == null)
+            PublishHttpRequestCompleted(streamId, rawRequest, proxyStream, duration);
+        else
+            PublishHttpRequestFailed(streamId, rawRequest, null, ClassifyForwardFailure(failure, ct), duration);
+    }
+
+    private void PublishHttpRequestStarted(Guid requestId, byte[] rawRequest)
+    {
+        if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
+            _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
+            _eventBus != null)
+        {
+            // ParseRequest yields method and path, or no value when the bytes do not
+            // parse, in which case no start event is published.
+            var metadata = HttpRequestMetadataParser.ParseRequest(rawRequest);
+            if (metadata.HasValue)
+            {
+                _eventBus.Publish(new HttpRequestStarted
+                {
+                    RequestId = requestId,
+                    Method = metadata.Value.Item1,
+                    Path = metadata.Value.Item2,
+                });
+            }
+        }
+    }
+
+    private void PublishHttpRequestCompleted(Guid requestId, byte[] rawRequest, ProxyStreamingWriter proxyStream,
+        TimeSpan duration)
+    {
+        if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
+            _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
+            _eventBus != null)
+        {
+            var metadata = HttpRequestMetadataParser.ParseRequest(rawRequest);
+            // Both completion events need a status code, so a reply for which the writer
+            // recorded none publishes neither.
+            if (metadata.HasValue && proxyStream.StatusCode.HasValue)
+            {
+                _eventBus.Publish(new HttpRequestCompletedMeta
+                {
+                    Method = metadata.Value.Item1,
+                    Path = metadata.Value.Item2,
+                    StatusCode = proxyStream.StatusCode.Value,
+                    DurationMs = (long)duration.TotalMilliseconds,
+                    BytesIn = rawRequest.Length,
+                    BytesOut = proxyStream.TotalBytesWritten,
+                });
+
+                var outcome = RequestOutcomeClassifier.FromStatusCode(
+                    proxyStream.StatusCode.Value, proxyStream.TotalBytesWritten, false);
+
+                _eventBus.Publish(new HttpRequestOutcomeReported
+                {
+                    RequestId = requestId,
+                    Method = metadata.Value.Item1,
+                    Path = metadata.Value.Item2,
+                    Category = outcome.Category,
+                    Icon = outcome.Icon,
+                    StatusText = outcome.StatusText,
+                    Elapsed = duration,
+                    StatusCode = proxyStream.StatusCode.Value,
+                    BytesOut = proxyStream.TotalBytesWritten,
+                });
+            }
+        }
+    }
+
+    private RequestOutcome ClassifyForwardFailure(Exception ex, CancellationToken ct)
+    {
+        // Only the caller's ct marks a shutdown; a request cancelled through its stream
+        // token is classified with CancellationReason.None.
+        var cancellationReason = ct.IsCancellationRequested
+            ? CancellationReason.Shutdown
+            : CancellationReason.None;
+        return RequestOutcomeClassifier.FromException(
+            ex,
+            _tunnelClientOptions.BackendHost,
+            _tunnelClientOptions.BackendPort,
+            _backendReadTimeout,
+            cancellationReason,
+            ConsoleCapabilities.UseAsciiIcons);
+    }
+
+    private void PublishHttpRequestFailed(Guid requestId, byte[]? rawRequest, string? requestLine,
+        RequestOutcome outcome, TimeSpan duration)
+    {
+        if (_tunnelClientOptions.Protocol == SessionProtocol.Http &&
+            _tunnelClientOptions.InspectLevel >= InspectLevel.Basic &&
+            _eventBus != null)
+        {
+            // When ReadBuffer threw, rawRequest is null and the event falls back to "?"
+            // for the method and to requestLine or "?" for the path.
+            var metadata = rawRequest == null
+                ? null
+                : HttpRequestMetadataParser.ParseRequest(rawRequest);
+
+            _eventBus.Publish(new HttpRequestOutcomeReported
+            {
+                RequestId = requestId,
+                Method = metadata?.Item1 ?? "?",
+                Path = metadata?.Item2 ?? requestLine ?? "?",
+                Category = outcome.Category,
+                Icon = outcome.Icon,
+                StatusText = outcome.StatusText,
+                Elapsed = duration,
+            });
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Tunnel.ClientCore.Transport;
 public sealed class ReverseProxyService(string backendHost, int backendPort)
 {
     /// <summary>A whole request carried in a stream's OPEN payload.</summary>
-    public Task ProcessBackendRequestAsync(RequestPayload? payload, ProxyConnectionInfo connection, CancellationToken cancellationToken)
+    public Task<(ProxyStreamingWriter Writer, Exception? Failure)> ProcessBackendRequestAsync(RequestPayload? payload, ProxyConnectionInfo connection, CancellationToken cancellationToken)
         => ServeAsync(
             Convert.FromBase64String(payload?.HttpRequestBase64 ?? string.Empty),
             connection.ConnectionPool,
@@ -25,9 +25,9 @@ public sealed class ReverseProxyService(string backendHost, int backendPort)
 
     /// <summary>
     /// Forwards <paramref name="rawRequest"/> and answers the stream with the response, or with a
-    /// backend error when forwarding fails.
+    /// backend error when forwarding fails. Returns the writer and the failure, if any.
     /// </summary>
-    internal async Task ServeAsync(
+    internal async Task<(ProxyStreamingWriter Writer, Exception? Failure)> ServeAsync(
         byte[] rawRequest,
         IConnectionPool connectionPool,
         Guid sessionId,
@@ -49,7 +49,10 @@ public sealed class ReverseProxyService(string backendHost, int backendPort)
             ConsoleHelper.WriteLine($"[CLIENT] {requestLine} on stream {streamId} failed: {ex.Message}");
             await BackendDrainService.SendErrorToClientAsync(
                 connectionPool, sessionId, streamId, $"Failed to forward request: {ex.Message}", cancellationToken);
+            return (writer, ex);
         }
+
+        return (writer, null);
     }
 
     /// <summary>
