@@ -15,8 +15,19 @@ namespace Tunnel.Tests;
 /// is asked, and how a refusal of the licence stand-in reaches the user.
 /// </summary>
 [Collection(AppCommandCollection.Name)]
-public sealed class HostCommandTests
+public sealed class HostCommandTests : IDisposable
 {
+    private readonly string _home = Directory.CreateTempSubdirectory("xtunnel-home-").FullName;
+    private readonly IDisposable _environment;
+
+    public HostCommandTests() => _environment = AppCommandRun.Environment(("HOME", _home));
+
+    public void Dispose()
+    {
+        _environment.Dispose();
+        Directory.Delete(_home, recursive: true);
+    }
+
     /// <summary>Runs the command table with the process console captured, as the tunnel's log writes to it.</summary>
     private static async Task<(int Code, string Output, string Error)> Run(params string[] args)
     {
@@ -75,6 +86,20 @@ public sealed class HostCommandTests
         Assert.Contains("[tcp:localhost:5432] Error: The licence is not active on this server.", error);
         Assert.Contains("[REFUSED] tcp:localhost:5432:", error);
         Assert.DoesNotContain("The licence is not active", output);
+    }
+
+    [Theory]
+    [InlineData("ssh", "2222")]
+    [InlineData("ssh", "2222", "--private")]
+    public async Task Ssh_share_runs_to_the_licence_refusal_and_ends_with_it(params string[] args)
+    {
+        await using var server = await TunnelServer();
+        using var _ = AppCommandRun.Environment(("TUNNEL_ENV", "Development"), ("XTUNNEL_INSECURE_TLS", "1"));
+
+        var (code, _, error) = await Run([.. args, .. Server(server), "--license", "KEY-1", "--output-mode", "plain"]).WaitAsync(Bound);
+
+        Assert.Equal(1, code);
+        Assert.Contains("The licence is not active on this server.", error);
     }
 
     [Fact]
