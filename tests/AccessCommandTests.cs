@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using Tunnel.ClientCore.Access;
+using Tunnel.ClientCore.Ssh;
 using Tunnel.Stubs;
 using Tunnel2.Protocol.Mux;
 using Xunit;
@@ -187,11 +188,13 @@ public sealed class AccessCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Proxy_carries_ssh_bytes_both_ways_through_the_relay()
+    public async Task Proxy_carries_ssh_bytes_both_ways_through_the_relay_with_the_access_file_the_private_host_wrote()
     {
-        var served = ServeRelayOnceAsync("Bearer file-key");
+        var host = new PrivateSshHost(Path.Combine(_home, "web.json"), "web");
+        host.Save(new Uri($"ws://127.0.0.1:{_relayPort}/"), WebTunnel);
+        var served = ServeRelayOnceAsync("Bearer " + PrivateSshAccessFile.Read(host.AccessFilePath!).Key);
 
-        var output = await RunProxyAsync("ssh", "--proxy", AccessFile($"ws://127.0.0.1:{_relayPort}/", "file-key"));
+        var output = await RunProxyAsync("ssh", "--proxy", host.AccessFilePath!);
 
         Assert.Equal("echo:SSH-2.0-test", output);
         await served;
