@@ -5,11 +5,7 @@ using Tunnel.ClientApp.Commands.Settings;
 using Tunnel.ClientApp.Configuration;
 using Tunnel.ClientApp.Safety;
 using Tunnel.ClientApp.Ssh;
-using Tunnel.ClientCore;
-using Tunnel.ClientCore.Cidr;
-using Tunnel.ClientCore.Inspection;
 using Tunnel.ClientCore.Ssh;
-using Tunnel2.TunnelServer.Infrastructure.Contracts;
 
 namespace Tunnel.ClientApp.Commands;
 
@@ -87,58 +83,7 @@ internal sealed class SshCommand : AsyncCommand<SshCommandSettings>
     }
 
     /// <summary>Publishes the local SSH server: a public TCP tunnel, or with --private a relay-only service with an access file.</summary>
-    private static async Task<int> ShareAsync(SshCommandSettings settings)
-    {
-        var isDevelopment = Environment.GetEnvironmentVariable("TUNNEL_ENV") == "Development";
-        var (host, port) = CommandRegistry.ParseLocalAddress(settings.Local, "localhost", settings.Port);
-        var serverHost = settings.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example");
-        var serverPort = settings.TunnelPort ?? 12006;
-        var inspect = settings.Inspect.ToLowerInvariant() switch
-        {
-            "off" => InspectLevel.Off,
-            "full" => InspectLevel.Full,
-            _ => InspectLevel.Meta
-        };
-        var outputMode = settings.OutputMode.ToLowerInvariant() == "plain" ? OutputMode.Plain : OutputMode.Human;
-        var monitor = settings.Monitor && outputMode == OutputMode.Human;
-
-        var parsedAllowlist = CidrValidator.Parse(settings.Allow);
-        if (parsedAllowlist.Invalid.Count > 0)
-        {
-            SafetyConsole.Emit(ConsoleColor.Red, "ERROR",
-                $"--allow rejected: not valid CIDR(s): {string.Join(", ", parsedAllowlist.Invalid)}");
-            return 1;
-        }
-        IReadOnlyList<string>? ipAllowlist = parsedAllowlist.Cidrs.Count > 0 ? parsedAllowlist.Cidrs : null;
-
-        var options = new TunnelClientOptions(
-            serverHost,
-            serverPort,
-            host,
-            port,
-            false,
-            12004,
-            TimeSpan.FromSeconds(10),
-            4,
-            settings.EnableCircuitBreaker,
-            SessionProtocol.Tcp,
-            null,
-            InspectLevel: inspect,
-            Monitor: monitor,
-            SelectedLicenseId: settings.License,
-            ForceReconnect: settings.Force,
-            OutputMode: outputMode,
-            IpAllowlist: ipAllowlist,
-            RequestedPrimaryHost: null,
-            InsecureTls: DevTls.InsecureFromEnvironment(),
-            LicenseCacheDirectory: null,
-            RequestedTunnelId: TunnelIdOption.Parse(settings.TunnelId),
-            AutoTunnel: CliAutoTunnel.ForTarget(settings.Name, SessionProtocol.Tcp, host, port),
-            LicenseKeyStore: CliAutoTunnel.LicenseKeys)
-        {
-            PrivateSsh = settings.Private ? new PrivateSshHost(settings.AccessFile, settings.Name ?? $"{host}-{port}") : null,
-        };
-
-        return await TunnelCommandHost.RunAsync(options, monitor, settings.LogFormat, 15, name: settings.Name);
-    }
+    private static Task<int> ShareAsync(SshCommandSettings settings) =>
+        TcpCommand.PublishAsync(settings, (host, port) =>
+            settings.Private ? new PrivateSshHost(settings.AccessFile, settings.Name ?? $"{host}-{port}") : null);
 }

@@ -5,6 +5,7 @@ using Tunnel.ClientApp.Safety;
 using Tunnel.ClientCore;
 using Tunnel.ClientCore.Cidr;
 using Tunnel.ClientCore.Inspection;
+using Tunnel.ClientCore.Ssh;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
 
 namespace Tunnel.ClientApp.Commands
@@ -15,7 +16,13 @@ namespace Tunnel.ClientApp.Commands
     /// </summary>
     internal sealed class TcpCommand : AsyncCommand<TcpCommandSettings>
     {
-        public override async Task<int> ExecuteAsync(CommandContext context, TcpCommandSettings settings)
+        public override Task<int> ExecuteAsync(CommandContext context, TcpCommandSettings settings) => PublishAsync(settings);
+
+        /// <summary>
+        /// Publishes <paramref name="settings"/>' local port as a TCP tunnel; <c>ssh</c> sharing publishes the local SSH
+        /// server through here too, with the private SSH host <paramref name="privateSsh"/> makes for the backend.
+        /// </summary>
+        internal static async Task<int> PublishAsync(TcpLikeCommandSettings settings, Func<string, int, PrivateSshHost?>? privateSsh = null)
         {
             // Refuse an unsupported --region loudly.
             if (UnsupportedOptionGuard.ValidateRegion(settings.Region) is { } regionError)
@@ -79,7 +86,10 @@ namespace Tunnel.ClientApp.Commands
                 LicenseCacheDirectory: null,
                 RequestedTunnelId: TunnelIdOption.Parse(settings.TunnelId),
                 AutoTunnel: CliAutoTunnel.ForTarget(settings.Name, SessionProtocol.Tcp, host, port),
-                LicenseKeyStore: CliAutoTunnel.LicenseKeys);
+                LicenseKeyStore: CliAutoTunnel.LicenseKeys)
+            {
+                PrivateSsh = privateSsh?.Invoke(host, port),
+            };
 
             // TCP has no aliases, so there is nothing to pre-select.
             return await TunnelCommandHost.RunAsync(options, monitor, settings.LogFormat, 15, name: settings.Name);
