@@ -21,18 +21,8 @@ internal static class ControlPlaneIntentPoll
             timeout.CancelAfter(bound);
             try
             {
-                await using var connection = await ControlPlaneConnectionFactory.ConnectWithRescueAsync(
-                    options.TunnelServerHost, options.TunnelServerPort, options.WssControlRescueUrl,
-                    options.InsecureSkipTlsVerification, _ => { }, timeout.Token);
                 var payload = HandshakePayloadFactory.CreateIntentPoll(HardwareThumbprintProvider.GetThumbprint(), options.Protocol);
-                await connection.WriteFrameAsync(new TunnelFrame
-                {
-                    Type = TunnelFrameType.Handshake,
-                    SessionId = Guid.Empty,
-                    StreamId = Guid.NewGuid(),
-                    Payload = new TunnelServerPayloadWriter(null).WriteHandshakePayload(payload)
-                }, timeout.Token);
-                var response = await ControlPlaneConnectionFactory.ReadHandshakeResponseAsync(connection, timeout.Token);
+                var response = await ControlPlaneConnectionFactory.ExchangeHandshakeAsync(options, payload, timeout.Token);
                 var reader = new TunnelServerPayloadReader(null);
                 if (response.Type == TunnelFrameType.GoAway)
                 {

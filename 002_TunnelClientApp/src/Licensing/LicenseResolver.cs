@@ -23,14 +23,6 @@ internal sealed class LicenseResolver
     /// <summary>The licences the server offers this computer; null when the server refused the discovery.</summary>
     public async Task<List<LicenseEndpointInfo>?> GetAvailableLicensesAsync(CancellationToken ct)
     {
-        await using var connection = await ControlPlaneConnectionFactory.ConnectWithRescueAsync(
-            _options.TunnelServerHost,
-            _options.TunnelServerPort,
-            _options.WssControlRescueUrl,
-            _options.InsecureSkipTlsVerification,
-            _ => { },
-            ct);
-
         var payload = HandshakePayloadFactory.Create(
             HardwareThumbprintProvider.GetThumbprint(),
             _options.SecretToken,
@@ -42,15 +34,7 @@ internal sealed class LicenseResolver
             null,
             null,
             null);
-        await connection.WriteFrameAsync(new TunnelFrame
-        {
-            Type = TunnelFrameType.Handshake,
-            SessionId = Guid.Empty,
-            StreamId = Guid.NewGuid(),
-            Payload = new TunnelServerPayloadWriter(null).WriteHandshakePayload(payload)
-        }, ct);
-
-        var response = await ControlPlaneConnectionFactory.ReadHandshakeResponseAsync(connection, ct);
+        var response = await ControlPlaneConnectionFactory.ExchangeHandshakeAsync(_options, payload, ct);
         if (response.Type == TunnelFrameType.GoAway)
         {
             return null;

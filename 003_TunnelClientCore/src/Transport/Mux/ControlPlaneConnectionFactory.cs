@@ -6,6 +6,7 @@ using Nerdbank.Streams;
 using Tunnel.ClientCore.Transport.Tls;
 using Tunnel.ClientCore.Transport.Wss;
 using Tunnel2.Protocol.Mux;
+using Tunnel2.TunnelServer.Client;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
 
 namespace Tunnel.ClientCore.Transport.Mux;
@@ -90,6 +91,27 @@ public static class ControlPlaneConnectionFactory
             tcpClient.Dispose();
             throw;
         }
+    }
+
+    /// <summary>
+    /// Sends one handshake on a control-plane connection of its own and returns the server's answer; the
+    /// connection is closed again (licence discovery and intent polls).
+    /// </summary>
+    public static async Task<TunnelFrame> ExchangeHandshakeAsync(
+        TunnelClientOptions options,
+        HandshakePayload payload,
+        CancellationToken cancellationToken)
+    {
+        await using var connection = await ConnectWithRescueAsync(options.TunnelServerHost, options.TunnelServerPort,
+            options.WssControlRescueUrl, options.InsecureSkipTlsVerification, _ => { }, cancellationToken);
+        await connection.WriteFrameAsync(new TunnelFrame
+        {
+            Type = TunnelFrameType.Handshake,
+            SessionId = Guid.Empty,
+            StreamId = Guid.NewGuid(),
+            Payload = new TunnelServerPayloadWriter(null).WriteHandshakePayload(payload)
+        }, cancellationToken);
+        return await ReadHandshakeResponseAsync(connection, cancellationToken);
     }
 
     /// <summary>Reads the server's single answer to a handshake, bounded by <see cref="HandshakeResponseTimeout"/>.</summary>
