@@ -101,8 +101,8 @@ namespace Tunnel.ClientApp.Commands
 
         /// <summary>
         /// When the licence has more than one alias and no `--domain` was given, render the
-        /// license menu for its aliases. The options are returned unchanged; single-alias
-        /// licences, a failed lookup or a cancelled prompt skip the menu.
+        /// license menu for its aliases and request the chosen host as the primary host; single-alias
+        /// licences, a failed lookup or a cancelled prompt leave the options unchanged.
         /// </summary>
         private static async Task<TunnelClientOptions> SelectAliasIfAmbiguousAsync(TunnelClientOptions options, LicenseResolver licenseResolver, CancellationToken ct)
         {
@@ -118,8 +118,10 @@ namespace Tunnel.ClientApp.Commands
                     return options;
 
                 var menu = WizardLicenseMenuModelBuilder.BuildForAliases(license!, "Select host for this license:");
-                new LicenseSelectionWizard().Select(menu);
-                return options;
+                var chosen = new LicenseSelectionWizard().Select(menu);
+                return chosen == null
+                    ? options
+                    : options with { RequestedPrimaryHost = chosenAliasForStart.First(a => a.ToDisplayString() == chosen.Label).Value };
             }
             catch (Exception ex)
             {
