@@ -100,7 +100,15 @@ internal sealed class CliHealthEndpointHost : IAsyncDisposable
         // Kestrel.StartAsync returns once the listen sockets are bound and
         // accepting; we don't need RunAsync because we drive shutdown via
         // DisposeAsync when the CLI exits.
-        await app.StartAsync(ct).ConfigureAwait(false);
+        try
+        {
+            await app.StartAsync(ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            await app.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         return new CliHealthEndpointHost(app);
     }
