@@ -226,7 +226,7 @@ internal sealed class RegisterCommand : AsyncCommand<RegisterCommandSettings>
             var form = new FormUrlEncodedContent([
                 new KeyValuePair<string, string>("client_id", clientId)
             ]);
-            var resp = await httpClient.PostAsync(deviceAuthEndpoint, form);
+            using var resp = await httpClient.PostAsync(deviceAuthEndpoint, form);
             resp.EnsureSuccessStatusCode();
             deviceAuth = await resp.Content.ReadFromJsonAsync<DeviceAuthResponse>();
         }
@@ -272,6 +272,7 @@ internal sealed class RegisterCommand : AsyncCommand<RegisterCommandSettings>
             {
                 continue;
             }
+            using var _ = tokenResp;
 
             if (tokenResp.IsSuccessStatusCode)
             {
