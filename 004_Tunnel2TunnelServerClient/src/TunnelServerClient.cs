@@ -14,6 +14,7 @@ public sealed class TunnelServerClient : IDisposable
 {
     private readonly TunnelClientOptions _options;
     private readonly HttpClient _httpClient;
+    private readonly bool _ownsHttpClient;
     private readonly ILogger<TunnelServerClient>? _logger;
     private bool _disposed;
 
@@ -27,6 +28,7 @@ public sealed class TunnelServerClient : IDisposable
     {
         _options = options ?? throw new ArgumentNullException(nameof(options));
         _httpClient = httpClient ?? new HttpClient();
+        _ownsHttpClient = httpClient is null;
         _logger = logger;
     }
 
@@ -253,7 +255,8 @@ public sealed class TunnelServerClient : IDisposable
     {
         if (_disposed) return;
         
-        _httpClient.Dispose();
+        if (_ownsHttpClient)
+            _httpClient.Dispose();
         _disposed = true;
     }
 }
