@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using Tunnel.ClientCore;
 using Tunnel.ClientCore.Events;
+using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Reconnect;
 using Tunnel.ClientCore.Supervision;
 using Tunnel.ClientCore.Transport;
@@ -70,6 +71,59 @@ public sealed class TunnelClientTests
             Assert.Equal(result, answer.Result);
             Assert.Equal(state, answer.DesiredState);
         });
+    }
+
+    /// <summary>
+    /// A stream the relay closes gives its slot back: with room for one stream, a second stream opened after
+    /// the first one's CLOSE is served rather than refused as over the limit.
+    /// </summary>
+    [Fact]
+    public async Task ClosedStreamFreesItsSlotForTheNextStream()
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var client = new TunnelClient(new TunnelClientOptions("127.0.0.1", 1, "127.0.0.1", 2),
+            new SessionLimits { MaxConcurrentStreams = 1, MaxFrameSizeBytes = 1024, EnableLimitEnforcement = true,
+                ViolationAction = LimitViolationAction.RejectNew });
+        var pool = new RecordingPool();
+        var sessionId = Guid.NewGuid();
+        client.StartBackendWorkers(timeout.Token);
+        var loop = client.ProcessFramesLoopAsync(pool, sessionId, null, null!, timeout.Token);
+
+        foreach (var streamId in new[] { Guid.NewGuid(), Guid.NewGuid() })
+        {
+            client.OnFrameReceivedFromPool(new TunnelFrame
+                { Type = TunnelFrameType.DataRequestStream, SessionId = sessionId, StreamId = streamId, Payload = [] });
+            client.OnFrameReceivedFromPool(new TunnelFrame
+                { Type = TunnelFrameType.CloseRequestStream, SessionId = sessionId, StreamId = streamId, Payload = [] });
+            while (!pool.Sent.Any(frame => frame.StreamId == streamId)) await Task.Delay(20, timeout.Token);
+            Assert.Equal(TunnelFrameType.ResponseOpenStream, pool.Sent.First(frame => frame.StreamId == streamId).Type);
+        }
+        await timeout.CancelAsync();
+        await loop;
+    }
+
+    /// <summary>
+    /// A frame over the size limit under TerminateSession ends the session's frame loop; a pool connection
+    /// failing after that (or after a reconnect request) is taken quietly, as is a second one.
+    /// </summary>
+    [Theory]
+    [InlineData(TunnelFrameType.DataRequestStream)]
+    [InlineData(TunnelFrameType.ReconnectRequest)]
+    public async Task SessionEndsOnTerminatingLimitOrReconnectAndLaterPoolFailuresAreQuiet(TunnelFrameType type)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        using var client = new TunnelClient(new TunnelClientOptions("127.0.0.1", 1, "127.0.0.1", 2),
+            new SessionLimits { MaxConcurrentStreams = 10, MaxFrameSizeBytes = 4, EnableLimitEnforcement = true,
+                ViolationAction = LimitViolationAction.TerminateSession });
+        var sessionId = Guid.NewGuid();
+        var loop = client.ProcessFramesLoopAsync(new RecordingPool(), sessionId, null, null!, timeout.Token);
+
+        client.OnFrameReceivedFromPool(new TunnelFrame
+            { Type = type, SessionId = sessionId, StreamId = Guid.NewGuid(), Payload = "hello"u8.ToArray() });
+        await loop.WaitAsync(TimeSpan.FromSeconds(10), timeout.Token);
+
+        client.OnConnectionFailedFromPool(0, new IOException("reset"));
+        client.OnConnectionFailedFromPool(1, new IOException("reset"));
     }
 
     private sealed class RecordingPool : IConnectionPool

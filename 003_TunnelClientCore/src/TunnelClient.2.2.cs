@@ -329,6 +329,9 @@ public sealed partial class TunnelClient : IDisposable
                         {
                             ConsoleHelper.WriteLine(
                                 $"[CLIENT LIMIT] Terminating session due to limit violation");
+                            _frameQueue.Writer.TryComplete();
+                            _connectionFailedTcs?.TrySetException(
+                                new IOException($"Session terminated: {frameLimitResult.Reason}"));
                             ct.ThrowIfCancellationRequested();
                         }
 

@@ -634,8 +634,10 @@ public sealed partial class TunnelClient : IDisposable
                     if (_limitEnforcer.Limits.ViolationAction == Limits.LimitViolationAction.TerminateSession)
                     {
                         ConsoleHelper.WriteLine($"[CLIENT LIMIT] Terminating session due to limit violation");
-                        // This throws only if the session token has already been cancelled.
-                        // Otherwise it falls through to the return and drops the frame.
+                        // The session ends as on a reconnect request: the frame queue is closed
+                        // and the connection task faulted. The frame itself is dropped below.
+                        _frameQueue.Writer.TryComplete();
+                        _connectionFailedTcs?.TrySetException(new IOException($"Session terminated: {frameLimitCheck.Reason}"));
                         ct.ThrowIfCancellationRequested();
                     }
 
@@ -701,6 +703,7 @@ public sealed partial class TunnelClient : IDisposable
         if (_webSocketStreams.TryRemove(frame.StreamId, out WebSocketStreamContext? wsContext))
         {
             if (hadSlot) _metrics.RecordStreamClosed();
+            _limitEnforcer.RecordStreamClosed(frame.StreamId);
             wsContext.Dispose();
             ConsoleHelper.WriteLine($"[CLIENT] WebSocket client closed for stream {frame.StreamId}");
             return;
@@ -709,6 +712,7 @@ public sealed partial class TunnelClient : IDisposable
         if (activeStreams.TryRemove(frame.StreamId, out StreamState? state))
         {
             if (hadSlot) _metrics.RecordStreamClosed();
+            _limitEnforcer.RecordStreamClosed(frame.StreamId);
             ConsoleHelper.WriteLine($"[CLIENT] Client initiated close on stream {frame.StreamId}, draining and cleaning up");
             // Closing marks the stream as shutting down while buffered data is still drained to
             // the backend.
