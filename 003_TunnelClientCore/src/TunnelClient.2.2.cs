@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Tunnel.ClientCore.Access;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Exceptions;
@@ -463,7 +464,8 @@ public sealed partial class TunnelClient : IDisposable
 
         app.MapGet("/status", () => "OK");
 
-        await app.RunAsync($"http://localhost:{_tunnelClientOptions.LocalAnalyzerPort}");
+        app.Urls.Add($"http://localhost:{_tunnelClientOptions.LocalAnalyzerPort}");
+        await app.RunAsync(ct);
     }
 
     // === Phase 1.7: V2 Multi-License Error Handling ===

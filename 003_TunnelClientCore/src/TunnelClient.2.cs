@@ -16,6 +16,7 @@ using DeviceId;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Hosting;
 using Polly;
 using Polly.Retry;
 using Tunnel.ClientCore;
@@ -883,8 +884,10 @@ public sealed partial class TunnelClient : IDisposable
 
         app.MapGet("/status", () => "OK");
 
-        // The returned task completes only when the web application shuts down.
-        await app.RunAsync($"http://localhost:{_tunnelClientOptions.LocalAnalyzerPort}");
+        // The returned task completes only when the web application shuts down, which the
+        // token asks for; the host is then stopped and disposed, freeing the port.
+        app.Urls.Add($"http://localhost:{_tunnelClientOptions.LocalAnalyzerPort}");
+        await app.RunAsync(ct);
     }
 
     /// <summary>
