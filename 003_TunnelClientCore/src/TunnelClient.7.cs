@@ -257,7 +257,7 @@ public sealed partial class TunnelClient : IDisposable
     private string? _rememberedLicenseSecret;
 
     /// <summary>Frames pending forwarding to the backend service.</summary>
-    private readonly Channel<TunnelFrame> _frameQueue;
+    private Channel<TunnelFrame> _frameQueue;
 
     /// <summary>Tracks all active streams.</summary>
     /// <summary>HTTP streams enumerate for cleanup; members cleaned only via CleanupStream.</summary>
@@ -471,7 +471,7 @@ public sealed partial class TunnelClient : IDisposable
     private void OnConnectionFailedFromPool(int connectionId, Exception ex)
     {
         ConsoleHelper.WriteLine($"[CLIENT] Connection {connectionId} failed: {ex.Message}");
-        _frameQueue.Writer.Complete();
+        _frameQueue.Writer.TryComplete();
         _connectionFailedTcs?.TrySetException(new IOException($"Connection {connectionId} failed: {ex.Message}", ex));
     }
 
@@ -479,6 +479,17 @@ public sealed partial class TunnelClient : IDisposable
     private async Task ProcessFramesLoopAsync(IConnectionPool connectionPool, Guid sessionId, ReverseProxyService? reverseProxy, TcpStreamHandler? tcpStreamHandler, CancellationToken ct)
     {
         ConsoleHelper.WriteLine("[CLIENT ProcessLoop] Started");
+
+        // A queue completed when the previous session ended is replaced, so this session's frames are read.
+        if (_frameQueue.Reader.Completion.IsCompleted)
+        {
+            _frameQueue = Channel.CreateBounded<TunnelFrame>(new BoundedChannelOptions(5000)
+            {
+                FullMode = BoundedChannelFullMode.Wait,
+                SingleReader = true,
+                SingleWriter = false
+            });
+        }
         
         // Local dictionary for frame processing
         var activeStreams = new ConcurrentDictionary<Guid, StreamState>(concurrencyLevel: 4, capacity: 256);
