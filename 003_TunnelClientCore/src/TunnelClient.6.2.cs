@@ -282,8 +282,9 @@ public sealed partial class TunnelClient : IDisposable
                 forceReplace,
                 cancellationToken);
 
-            // Bind the chosen license secret for the rest of the session.
+            // Bind the chosen license secret for the rest of the session (bootstrap included).
             _bindingLicenseSecret = selectedLicense.LicenseSecret;
+            licenseId = selectedLicense.LicenseSecret;
 
             var hardwareThumbprint2 = GetHardwareThumbprint();
             var secretToken2 = _tunnelClientOptions.SecretToken;
