@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Tunnel.ClientCore.Access;
 using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Exceptions;
@@ -329,6 +330,9 @@ public sealed partial class TunnelClient : IDisposable
                         {
                             ConsoleHelper.WriteLine(
                                 $"[CLIENT LIMIT] Terminating session due to limit violation");
+                            _frameQueue.Writer.TryComplete();
+                            _connectionFailedTcs?.TrySetException(
+                                new IOException($"Session terminated: {frameLimitResult.Reason}"));
                             ct.ThrowIfCancellationRequested();
                         }
 
@@ -460,7 +464,8 @@ public sealed partial class TunnelClient : IDisposable
 
         app.MapGet("/status", () => "OK");
 
-        await app.RunAsync($"http://localhost:{_tunnelClientOptions.LocalAnalyzerPort}");
+        app.Urls.Add($"http://localhost:{_tunnelClientOptions.LocalAnalyzerPort}");
+        await app.RunAsync(ct);
     }
 
     // === Phase 1.7: V2 Multi-License Error Handling ===
