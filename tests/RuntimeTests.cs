@@ -75,6 +75,22 @@ public class RuntimeTests
         Assert.False(called);
     }
 
+    [Fact]
+    public async Task CircuitBreakerCutsOffAndCountsACallPastItsOperationTimeout()
+    {
+        var breaker = new CircuitBreaker(new CircuitBreakerConfig
+        {
+            FailureThreshold = 1,
+            OpenDuration = TimeSpan.FromMinutes(1),
+            HalfOpenMaxRequests = 1,
+            OperationTimeout = TimeSpan.FromMilliseconds(100)
+        }, "test");
+
+        var call = breaker.ExecuteAsync(() => new TaskCompletionSource().Task);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => call.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(CircuitState.Open, breaker.State);
+    }
+
     [Theory]
     [InlineData(200, RequestOutcomeCategory.Success)]
     [InlineData(304, RequestOutcomeCategory.Success)]

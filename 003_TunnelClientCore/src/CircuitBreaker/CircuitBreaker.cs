@@ -126,7 +126,9 @@ public class CircuitBreaker
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             cts.CancelAfter(_config.OperationTimeout);
 
-            var result = await action().ConfigureAwait(false);
+            // The action takes no token, so the wait for it is what the timeout cuts off; the
+            // cancellation then counts as a failure below.
+            var result = await action().WaitAsync(cts.Token).ConfigureAwait(false);
 
             stopwatch.Stop();
             OnSuccess(stopwatch.Elapsed);
