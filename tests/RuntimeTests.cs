@@ -2,6 +2,7 @@ using System.Net.Sockets;
 using Tunnel.ClientCore.CircuitBreaker;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Observability;
+using Tunnel.ClientCore.Supervision;
 using Tunnel.ClientCore.Transport;
 using Xunit;
 
@@ -89,6 +90,23 @@ public class RuntimeTests
         var call = breaker.ExecuteAsync(() => new TaskCompletionSource().Task);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => call.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal(CircuitState.Open, breaker.State);
+    }
+
+    [Fact]
+    public async Task WorkReplacementEndedBeforeItsActivationIsDecidedStillResolvesTheActivation()
+    {
+        await using var runner = new TunnelRunner("web", ct => Task.Delay(Timeout.Infinite, ct), _ => true);
+        using var supervisor = new CancellationTokenSource();
+        runner.Start(supervisor.Token);
+        using var host = new CancellationTokenSource();
+        var operation = runner.PrepareWorkReplacement(Guid.NewGuid(), runner.RunId, "r2",
+            ct => Task.Delay(Timeout.Infinite, ct), host.Token, TimeSpan.FromSeconds(5), () => { }).Operation!;
+
+        await host.CancelAsync();
+        Assert.Equal(TunnelWorkReplacementOutcome.HostStopping, await operation.Completion.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(await operation.Activation.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(operation.BeginDrain());
+        await supervisor.CancelAsync();
     }
 
     [Theory]

@@ -233,8 +233,10 @@ public sealed class TunnelWorkReplacement
 
     internal void Finish(TunnelWorkReplacementOutcome result)
     {
-        // Forcing state 2 makes later BeginDrain and AbortBeforeDrain calls return false.
+        // Forcing state 2 makes later BeginDrain and AbortBeforeDrain calls return false; an
+        // activation still undecided then resolves as aborted.
         Interlocked.Exchange(ref _activationState, 2);
+        _activation.TrySetResult(false);
         _completion.TrySetResult(result);
         // Any outcome other than Started resolves retirement to null right away; a Started outcome
         // leaves that to ObserveRetirementAsync.
