@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using Tunnel.ClientCore.CircuitBreaker;
+using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Observability;
 using Tunnel.ClientCore.Supervision;
@@ -107,6 +108,23 @@ public class RuntimeTests
         Assert.False(await operation.Activation.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.False(operation.BeginDrain());
         await supervisor.CancelAsync();
+    }
+
+    [Fact]
+    public void EventBusKeepsEveryHandlerWhenSubscriptionsComeAndGoAtOnce()
+    {
+        for (var round = 0; round < 500; round++)
+        {
+            var bus = new EventBus();
+            var old = Enumerable.Range(0, 3).Select(i => bus.Subscribe<StopRequested>(_ => Task.FromResult(i))).ToArray();
+            using var start = new Barrier(3);
+            // Two subscriptions disposed and one added, all at the same moment.
+            Action[] steps = [old[0].Dispose, old[1].Dispose, () => bus.Subscribe<StopRequested>(_ => Task.FromResult(-1))];
+            var threads = steps.Select(step => new Thread(() => { start.SignalAndWait(); step(); })).ToArray();
+            Array.ForEach(threads, t => t.Start());
+            Array.ForEach(threads, t => t.Join());
+            Assert.Equal(2, bus.GetSubscriberCount<StopRequested>());
+        }
     }
 
     [Theory]

@@ -21,6 +21,11 @@ namespace Tunnel.ClientCore.Events;
 public sealed class EventBus : IEventBus
 {
 	private readonly ConcurrentDictionary<Type, ConcurrentBag<Delegate>> _subscriptions = new();
+	/// <summary>
+	/// Taken by every add and every removal, so a bag is never rebuilt while another change to it
+	/// is under way.
+	/// </summary>
+	private readonly object _gate = new();
 
 	public IDisposable Subscribe<T>(Func<T, Task> handler) where T : TunnelEvent
 	{
@@ -28,7 +33,10 @@ public sealed class EventBus : IEventBus
 
 		var eventType = typeof(T);
 		// Adding the same delegate twice makes it run twice per Publish.
-		_subscriptions.GetOrAdd(eventType, _ => []).Add(handler);
+		lock (_gate)
+		{
+			_subscriptions.GetOrAdd(eventType, _ => []).Add(handler);
+		}
 
 		return new Subscription(() => RemoveHandler(eventType, handler));
 	}
@@ -69,16 +77,22 @@ public sealed class EventBus : IEventBus
 
 	private void RemoveHandler(Type eventType, Delegate handler)
 	{
-		if (!_subscriptions.TryGetValue(eventType, out var handlers))
+		lock (_gate)
 		{
-			return;
-		}
+			if (!_subscriptions.TryGetValue(eventType, out var handlers))
+			{
+				return;
+			}
 
-		// Rebuild bag without the removed handler (bags don't support removal)
-		var filtered = new ConcurrentBag<Delegate>(handlers.Where(h => h != handler));
-		// The swap happens only if the bag is still the one read above, so a handler added in the
-		// meantime is not overwritten.
-		_ = _subscriptions.TryUpdate(eventType, filtered, handlers);
+			// Rebuild bag without the removed handler (bags don't support removal); only one
+			// registration goes, so the same delegate subscribed twice stays subscribed once.
+			var remaining = handlers.ToList();
+			remaining.Remove(handler);
+			var filtered = new ConcurrentBag<Delegate>(remaining);
+			// Adds and removals hold the gate, so the bag read above is still current and the swap
+			// cannot drop a handler added in the meantime.
+			_ = _subscriptions.TryUpdate(eventType, filtered, handlers);
+		}
 	}
 
 	private sealed class Subscription : IDisposable
