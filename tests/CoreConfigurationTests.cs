@@ -147,6 +147,28 @@ public sealed class CoreConfigurationTests : IDisposable
         await run.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
+    [Fact]
+    public void Journal_write_refused_before_its_rename_leaves_the_journal_usable()
+    {
+        var journal = SetPath + ".remote-config";
+        var refusals = 1;
+        // Storage is refused once, at the check just before the journal's temporary file is renamed.
+        bool Admit() => !Directory.Exists(journal) || !Directory.EnumerateFiles(journal, "state.tmp-*").Any() || Interlocked.Decrement(ref refusals) < 0;
+        var store = new TunnelSetStore(SetPath, policy: ManagedTunnelSetPolicy.ForCli(null, true).WithWriteAdmission(Admit));
+        store.Save(new TunnelSetSpec { Tunnels = [Db("L-1")] });
+        var issued = DateTimeOffset.UtcNow;
+        var command = new RemoteConfigurationCommand(Guid.NewGuid(), Guid.CreateVersion7(issued), Guid.NewGuid(),
+            store.LoadForEdit().Tunnels.Single().TunnelId!.Value, issued, issued.AddSeconds(20), "operator", new RemoteConfigurationRequest
+            {
+                Version = 1, ExpectedRevision = store.LoadSnapshot().Revision, Backend = "127.0.0.1:6543", Protocol = SessionProtocol.Tcp, MaxConcurrentTcpConnections = 2,
+            });
+        var remote = new RemoteConfigurationJournal(store);
+
+        Assert.Equal(TunnelConfigurationStoreStatus.Unknown, remote.Apply(command).Status);
+        Assert.Equal(TunnelConfigurationStoreStatus.Stored, remote.Apply(command).Status);
+        Assert.Equal("127.0.0.1:6543", new TunnelSetStore(SetPath).LoadForEdit().Tunnels.Single().Backend);
+    }
+
     private static async Task WaitUntil(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(10);

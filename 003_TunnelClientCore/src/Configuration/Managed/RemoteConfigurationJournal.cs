@@ -353,11 +353,14 @@ internal sealed partial class RemoteConfigurationJournal
         if(buffer.Length>MaximumBytes)throw new IOException("Journal capacity reached.");
         var temporary=Path.Combine(_directory,"state.tmp-"+Guid.NewGuid().ToString("N"));
         // The temporary file is created new with owner-only read/write mode and flushed through to
-        // disk before it is renamed over the state file.
-        using(var stream=new FileStream(temporary,new FileStreamOptions{Mode=FileMode.CreateNew,Access=FileAccess.Write,Share=FileShare.None,UnixCreateMode=UnixFileMode.UserRead|UnixFileMode.UserWrite})){stream.Write(buffer);stream.Flush(true);}
-        // The rename replaces the state file in one step, so readers see either the old journal or
-        // the new one.
-        _store.Policy.EnsureWriteAdmission();File.Move(temporary,_state,true);
+        // disk before it is renamed over the state file; a write that fails or is refused before the
+        // rename deletes it, so it does not block every later write at the directory check.
+        try{
+            using(var stream=new FileStream(temporary,new FileStreamOptions{Mode=FileMode.CreateNew,Access=FileAccess.Write,Share=FileShare.None,UnixCreateMode=UnixFileMode.UserRead|UnixFileMode.UserWrite})){stream.Write(buffer);stream.Flush(true);}
+            // The rename replaces the state file in one step, so readers see either the old journal
+            // or the new one.
+            _store.Policy.EnsureWriteAdmission();File.Move(temporary,_state,true);
+        }catch{try{File.Delete(temporary);}catch{}throw;}
     }
     /// <summary>
     /// Reads the journal. A missing directory reads as an empty journal, or is first created
