@@ -176,8 +176,9 @@ internal sealed class TunnelSetStore
             temp = _path + ".tmp-" + Guid.NewGuid().ToString("N");
             // With prepareCommit the temp file stays readable and shareable for reading, so a
             // commit proof can be taken from the stream and the file reopened by name before the
-            // move.
-            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = prepareCommit is null ? FileAccess.Write : FileAccess.ReadWrite, Share = prepareCommit is null ? FileShare.None : FileShare.Read };
+            // move; it also shares delete, because the handle is still open when the file is
+            // renamed.
+            var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = prepareCommit is null ? FileAccess.Write : FileAccess.ReadWrite, Share = prepareCommit is null ? FileShare.None : FileShare.Read | FileShare.Delete };
             if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
             FileStream stream2;
             try { stream2 = new(temp, options); }
