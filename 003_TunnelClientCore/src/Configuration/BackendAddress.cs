@@ -40,10 +40,13 @@ public static class BackendAddress
         }
 
         // The last colon splits the target: "db:5432" gives ("db", 5432). A separator at index 0
-        // (no host), a trailing colon, or a port outside 1–65535 falls through.
+        // (no host), a trailing colon, or a port outside 1–65535 falls through, and so does an
+        // unbracketed IPv6 address such as "fe80::1" when TCP supplies its port separately.
         var separator = target.LastIndexOf(':');
+        var separatePort = protocol == SessionProtocol.Tcp && tcpPortOverride is > 0 and <= 65535;
         if (separator > 0 &&
             separator < target.Length - 1 &&
+            !(separatePort && target[0] != '[' && target.IndexOf(':') != separator) &&
             int.TryParse(target.AsSpan(separator + 1), out var explicitPort) &&
             explicitPort > 0 && explicitPort <= 65535)
         {
