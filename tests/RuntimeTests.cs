@@ -1,7 +1,9 @@
 using System.Net.Sockets;
 using Tunnel.ClientCore.CircuitBreaker;
+using Tunnel.ClientCore.Events;
 using Tunnel.ClientCore.Limits;
 using Tunnel.ClientCore.Observability;
+using Tunnel.ClientCore.Supervision;
 using Tunnel.ClientCore.Transport;
 using Xunit;
 
@@ -73,6 +75,56 @@ public class RuntimeTests
             return Task.CompletedTask;
         }));
         Assert.False(called);
+    }
+
+    [Fact]
+    public async Task CircuitBreakerCutsOffAndCountsACallPastItsOperationTimeout()
+    {
+        var breaker = new CircuitBreaker(new CircuitBreakerConfig
+        {
+            FailureThreshold = 1,
+            OpenDuration = TimeSpan.FromMinutes(1),
+            HalfOpenMaxRequests = 1,
+            OperationTimeout = TimeSpan.FromMilliseconds(100)
+        }, "test");
+
+        var call = breaker.ExecuteAsync(() => new TaskCompletionSource().Task);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => call.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(CircuitState.Open, breaker.State);
+    }
+
+    [Fact]
+    public async Task WorkReplacementEndedBeforeItsActivationIsDecidedStillResolvesTheActivation()
+    {
+        await using var runner = new TunnelRunner("web", ct => Task.Delay(Timeout.Infinite, ct), _ => true);
+        using var supervisor = new CancellationTokenSource();
+        runner.Start(supervisor.Token);
+        using var host = new CancellationTokenSource();
+        var operation = runner.PrepareWorkReplacement(Guid.NewGuid(), runner.RunId, "r2",
+            ct => Task.Delay(Timeout.Infinite, ct), host.Token, TimeSpan.FromSeconds(5), () => { }).Operation!;
+
+        await host.CancelAsync();
+        Assert.Equal(TunnelWorkReplacementOutcome.HostStopping, await operation.Completion.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(await operation.Activation.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.False(operation.BeginDrain());
+        await supervisor.CancelAsync();
+    }
+
+    [Fact]
+    public void EventBusKeepsEveryHandlerWhenSubscriptionsComeAndGoAtOnce()
+    {
+        for (var round = 0; round < 500; round++)
+        {
+            var bus = new EventBus();
+            var old = Enumerable.Range(0, 3).Select(i => bus.Subscribe<StopRequested>(_ => Task.FromResult(i))).ToArray();
+            using var start = new Barrier(3);
+            // Two subscriptions disposed and one added, all at the same moment.
+            Action[] steps = [old[0].Dispose, old[1].Dispose, () => bus.Subscribe<StopRequested>(_ => Task.FromResult(-1))];
+            var threads = steps.Select(step => new Thread(() => { start.SignalAndWait(); step(); })).ToArray();
+            Array.ForEach(threads, t => t.Start());
+            Array.ForEach(threads, t => t.Join());
+            Assert.Equal(2, bus.GetSubscriberCount<StopRequested>());
+        }
     }
 
     [Theory]
