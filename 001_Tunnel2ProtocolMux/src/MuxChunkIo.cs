@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace Tunnel2.Protocol.Mux;
 
 /// <summary>
-/// Moves a Lane C stream across the single multiplex channel.
+/// Moves a stream across the single multiplex channel.
 /// </summary>
 public static class MuxChunkIo
 {
