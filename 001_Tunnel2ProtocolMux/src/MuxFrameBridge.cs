@@ -1,4 +1,5 @@
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
+using Tunnel2.TunnelServer.Infrastructure.Contracts.Validation;
 
 namespace Tunnel2.Protocol.Mux;
 
@@ -26,7 +27,7 @@ public static class MuxFrameBridge
 
         return new TunnelFrame
         {
-            ProtocolVersion = 2,
+            ProtocolVersion = FrameValidator.SupportedProtocolVersion,
             Type = type,
             SessionId = envelope.SessionId,
             StreamId = envelope.StreamId,

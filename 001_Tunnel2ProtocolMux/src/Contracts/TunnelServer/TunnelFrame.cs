@@ -5,7 +5,7 @@ namespace Tunnel2.TunnelServer.Infrastructure.Contracts;
 /// </summary>
 public sealed class TunnelFrame
 {
-    public int ProtocolVersion { get; init; } = 2;
+    public int ProtocolVersion { get; init; } = Validation.FrameValidator.SupportedProtocolVersion;
 
     public TunnelFrameType Type { get; init; }
 
