@@ -3,7 +3,7 @@ namespace Tunnel.ClientCore.Lifecycle;
 using Tunnel2.TunnelServer.Infrastructure.Contracts;
 
 /// <summary>
-/// Selects a license endpoint from a list (Specification 2.2).
+/// Selects a license endpoint from a list.
 /// </summary>
 public interface ILicenseSelector
 {
@@ -16,7 +16,7 @@ public interface ILicenseSelector
       bool suppressConsoleOutput = false);
 
   /// <summary>
-  /// Interactive confirmation for replacing an active tunnel (Spec 2.2.3.2).
+  /// Interactive confirmation for replacing an active tunnel.
   /// </summary>
   /// <param name="endpoint">Human-readable endpoint (host:port).</param>
   /// <returns>True if user confirms replacement.</returns>

@@ -1,7 +1,7 @@
 namespace Tunnel.ClientCore.Lifecycle;
 
 /// <summary>
-/// Lifecycle state of the tunnel client (Specification 2.0).
+/// Lifecycle state of the tunnel client.
 /// </summary>
 public enum TunnelLifecycleState
 {

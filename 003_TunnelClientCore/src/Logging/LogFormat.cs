@@ -1,7 +1,7 @@
 namespace Tunnel.ClientCore.Logging;
 
 /// <summary>
-/// Log output format (Specification 3.8).
+/// Log output format.
 /// </summary>
 public enum LogFormat
 {

@@ -1,7 +1,7 @@
 namespace Tunnel.ClientCore.RemoteStart;
 
 /// <summary>
-/// Classified outcome of one presence poll (55.19, SPEC §9 addendum) —
+/// Classified outcome of one presence poll —
 /// rate-limit-aware: a busy server is pressure and slows the poller down, never
 /// an automatic revoke.
 /// </summary>
