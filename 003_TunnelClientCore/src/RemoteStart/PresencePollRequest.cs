@@ -12,7 +12,7 @@ namespace Tunnel.ClientCore.RemoteStart;
 public sealed class PresencePollRequest
 {
     public static readonly TimeSpan Interval = TimeSpan.FromSeconds(5);
-    public static readonly TimeSpan Jitter = Interval * 0.2; // the ±20% jitter
+    public static readonly TimeSpan Jitter = Interval * JitterFraction; // the ±20% jitter
     public static readonly TimeSpan PollBound = TimeSpan.FromSeconds(3.5);
 
     public const double JitterFraction = 0.2;
