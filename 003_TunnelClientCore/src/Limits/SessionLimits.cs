@@ -1,3 +1,5 @@
+using Tunnel2.Protocol.Mux;
+
 namespace Tunnel.ClientCore.Limits;
 
 /// <summary>
@@ -23,7 +25,7 @@ public sealed class SessionLimits
     public static SessionLimits Default() => new()
     {
         MaxConcurrentStreams = 1000,
-        MaxFrameSizeBytes = 4 * 1024 * 1024,
+        MaxFrameSizeBytes = MuxChunkIo.MaxChunkBytes,
         EnableLimitEnforcement = true,
         ViolationAction = LimitViolationAction.RejectNew
     };
