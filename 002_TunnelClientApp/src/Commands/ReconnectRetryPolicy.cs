@@ -2,10 +2,10 @@ using Tunnel.ClientCore.Exceptions;
 
 namespace Tunnel.ClientApp.Commands;
 
-/// <summary>FR-128 pure predicate — unit-tested in isolation. See ADR-009 §FR-128.</summary>
+/// <summary>Pure predicate — unit-tested in isolation.</summary>
 internal static class ReconnectRetryPolicy
 {
-    /// <summary>True for transient network failures and retryable TunnelExceptions; false for LICENSE_NOT_FOUND (ADR-008 — permanent, no retry) and anything else.</summary>
+    /// <summary>True for transient network failures and retryable TunnelExceptions; false for LICENSE_NOT_FOUND (permanent, no retry) and anything else.</summary>
     public static bool ShouldRetry(Exception ex)
     {
         if (ex is TimeoutException or System.IO.IOException or System.Net.Sockets.SocketException)

@@ -1,7 +1,7 @@
 namespace Tunnel.ClientApp.Diagnostics;
 
 /// <summary>
-/// Outcome of the FR-110 DPI / firewall single-attempt probe. Carried as a
+/// Outcome of the DPI / firewall single-attempt probe. Carried as a
 /// <c>LogMessageReceived</c> line so headless operator scripts can grep the
 /// log stream without subscribing to a typed event.
 /// </summary>

@@ -14,14 +14,14 @@ namespace Tunnel.ClientApp.Diagnostics;
 /// <remarks>
 /// <para>
 /// Single-attempt only — the caller is responsible for invoking this at
-/// most once per CLI process lifetime (FR-110.3). Repeated invocations
+/// most once per CLI process lifetime. Repeated invocations
 /// re-run the probe; the caller is expected to memoise via
 /// <see cref="DpiProbeRunner"/>.
 /// </para>
 /// <para>
 /// Rescue-port probe runs on <see cref="RescueProbePort"/> (<c>:443</c>) —
-/// the default port of the WSS rescue transport that ADR-009 Phase 5 will
-/// ship. Even before Phase 5 lands, successful <c>:443</c> responses tell
+/// the default port of the WSS rescue transport still to
+/// ship. Even before it lands, successful <c>:443</c> responses tell
 /// the operator "switching ports is worth trying" without committing to
 /// any particular application protocol.
 /// </para>
@@ -31,7 +31,7 @@ public static class DpiBlockDetector
     /// <summary>Default probe timeout — 3 s.</summary>
     public static readonly TimeSpan DefaultProbeTimeout = TimeSpan.FromSeconds(3);
 
-    /// <summary>Port used for the rescue-probe leg — the default WSS transport port (ADR-009 Phase 5).</summary>
+    /// <summary>Port used for the rescue-probe leg — the default WSS transport port.</summary>
     public const int RescueProbePort = 443;
 
     /// <summary>

@@ -5,7 +5,7 @@ namespace Tunnel.ClientApp.Diagnostics;
 
 /// <summary>
 /// Process-scope orchestrator wrapping <see cref="DpiBlockDetector.ClassifyAsync"/>
-/// with the FR-110.3 single-attempt guard. Lives outside the per-tunnel
+/// with the single-attempt guard. Lives outside the per-tunnel
 /// reconnect loop on purpose — once it has run for a CLI process, it must
 /// not fire again even if the loop re-enters on a later failure.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Tunnel.ClientApp.Diagnostics;
 
 /// <summary>
-/// Lightweight, side-effect-free connectivity probe used by the FR-110 DPI
+/// Lightweight, side-effect-free connectivity probe used by the DPI
 /// detector. Returns <c>true</c> when a TCP connect succeeds within
 /// <paramref name="timeout"/> — never throws on caller-visible failure
 /// modes (DNS, refused, timeout); the caller treats those as <c>false</c>.

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 namespace Tunnel.ClientApp.Diagnostics;
 
 /// <summary>
-/// Plain TCP connect probe — used by FR-110's <see cref="DpiBlockDetector"/>
+/// Plain TCP connect probe — used by <see cref="DpiBlockDetector"/>
 /// to check whether the primary tunnel port (<c>9443</c> default) is
 /// reachable and whether a rescue port (<c>443</c>) is reachable. Caller
 /// classifies: primary fails + <c>:443</c> works ⇒ DPI suspected; both

@@ -8,7 +8,7 @@ using Tunnel.ClientCore.Health;
 namespace Tunnel.ClientApp.Health;
 
 /// <summary>
-/// Gap 2 (ADR-017 V1): out-of-process health endpoint for xtunnel.exe.
+/// Out-of-process health endpoint for xtunnel.exe.
 /// Kubernetes / systemd / docker-compose wrappers PID-poll the process,
 /// which breaks under atomic-swap updates — the new exe has a new PID
 /// even though the service is up. This class binds an ASP.NET Core

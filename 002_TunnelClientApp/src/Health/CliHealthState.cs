@@ -3,12 +3,12 @@ using Tunnel.ClientCore.Events;
 namespace Tunnel.ClientApp.Health;
 
 /// <summary>
-/// Gap 2 (ADR-017 V1): in-memory readiness tracker for the CLI xtunnel.exe
+/// In-memory readiness tracker for the CLI xtunnel.exe
 /// process. Subscribes to the same event-bus events that the legacy
 /// Tunnel.ClientService publishes (status + assigned-route) so that the CLI's
 /// out-of-process health probes see equivalent signals. A CLI consumer on a
 /// host that doesn't support the Windows Service wrapper gets exactly the
-/// same readiness contract — per END-USER REVIEW B1, V1 is CLI-first.
+/// same readiness contract — V1 is CLI-first.
 ///
 /// <para>
 /// The state transitions:
@@ -41,13 +41,13 @@ internal sealed class CliHealthState : IDisposable
     private string? _publicUrl;
 
     /// <summary>
-    /// Default Reconnecting-state grace window. Mirrors the landed W6
+    /// Default Reconnecting-state grace window. Mirrors the
     /// <c>TunnelService.HealthFlapGrace = 30 s</c> convention (see
     /// <c>src/Tunnel.ClientService/TunnelService.cs:44-72</c>) so both the
     /// legacy client-service and the CLI surface the same readiness
     /// contract. During the reconnecting window <c>/health/ready</c>
     /// continues to return 200 — tolerant-advisory during brief tunnel
-    /// drops (Core Value 1.1: connection-drop resilience).
+    /// drops (connection-drop resilience).
     /// </summary>
     public static readonly TimeSpan HealthFlapGrace = TimeSpan.FromSeconds(30);
 
@@ -99,8 +99,8 @@ internal sealed class CliHealthState : IDisposable
     /// True iff the current state is <see cref="TunnelState.Connected"/>,
     /// OR (state is <see cref="TunnelState.Reconnecting"/> AND the tunnel
     /// reported Connected within <see cref="HealthFlapGrace"/>). Tolerant-
-    /// advisory during brief drops aligns with Core Value 1.1
-    /// (connection-drop resilience). Mirrors the landed W6
+    /// advisory during brief drops aligns with
+    /// connection-drop resilience. Mirrors the
     /// <c>TunnelService.IsHealthy</c> shape verbatim at
     /// <c>src/Tunnel.ClientService/TunnelService.cs:78-95</c>.
     /// </summary>
