@@ -18,7 +18,7 @@ internal sealed class AccessRegisterCommand : AsyncCommand<AccessRegisterSetting
             var config = ServerConfigurationFactory.Create();
             var name = settings.Name ?? AnsiConsole.Prompt(new TextPrompt<string>("[bold]Machine name:[/]").DefaultValue(DefaultName()).Validate(AccessVocabulary.IsMachineName));
             if (!AccessVocabulary.IsMachineName(name)) throw new ArgumentException("Invalid machine name.");
-            var (host, port) = CommandRegistry.ParseLocalAddress(settings.Local, "localhost", 22);
+            var (host, port) = LocalAddressOption.ParseLocalAddress(settings.Local, "localhost", 22);
             using var access = new AccountAccess(settings.CabinetUrl);
             var licenseId = settings.License ?? await SelectLicenseAsync(config.TunnelServerHost, config.TunnelServerPort, ct);
             var registration = await access.RegisterAsync(name, licenseId, host, port, config.TunnelServerHost, config.TunnelServerPort, ct);

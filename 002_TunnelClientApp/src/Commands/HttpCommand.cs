@@ -31,7 +31,7 @@ namespace Tunnel.ClientApp.Commands
             }
             var isDevelopment = Environment.GetEnvironmentVariable("TUNNEL_ENV") == "Development";
 
-            var (host, port) = CommandRegistry.ParseLocalAddress(settings.Local, "localhost", settings.Port);
+            var (host, port) = LocalAddressOption.ParseLocalAddress(settings.Local, "localhost", settings.Port);
             if (!string.IsNullOrWhiteSpace(settings.Domain))
                 SafetyConsole.Emit(ConsoleColor.Cyan, "DOMAIN", $"Requesting primary host: {settings.Domain!.Trim()}");
 

@@ -32,7 +32,7 @@ namespace Tunnel.ClientApp.Commands
             }
             var isDevelopment = Environment.GetEnvironmentVariable("TUNNEL_ENV") == "Development";
 
-            var (host, port) = CommandRegistry.ParseLocalAddress(settings.Local, "localhost", settings.Port);
+            var (host, port) = LocalAddressOption.ParseLocalAddress(settings.Local, "localhost", settings.Port);
 
             var serverHost = settings.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example");
             var serverPort = settings.TunnelPort ?? 12006;

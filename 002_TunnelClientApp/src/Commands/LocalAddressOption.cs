@@ -1,6 +1,6 @@
 namespace Tunnel.ClientApp.Commands;
 
-internal static class CommandRegistry
+internal static class LocalAddressOption
 {
     internal static (string host, int port) ParseLocalAddress(string? local, string defaultHost, int defaultPort)
     {
