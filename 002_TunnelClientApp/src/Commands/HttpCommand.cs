@@ -90,13 +90,8 @@ namespace Tunnel.ClientApp.Commands
                 AutoTunnel: CliAutoTunnel.ForTarget(settings.Name, SessionProtocol.Http, host, port),
                 LicenseKeyStore: CliAutoTunnel.LicenseKeys);
 
-            bool quiet = monitor;
-            string logFormat = settings.LogFormat;
-            int history = settings.History;
-            int? backendTimeout = settings.BackendTimeout;
-
             // With no explicit `--domain`, show the alias menu when the licence has more than one.
-            return await TunnelCommandHost.RunAsync(options, quiet, logFormat, history, backendTimeout, preSelect: SelectAliasIfAmbiguousAsync, name: settings.Name);
+            return await TunnelCommandHost.RunAsync(options, monitor, settings.LogFormat, settings.History, settings.BackendTimeout, preSelect: SelectAliasIfAmbiguousAsync, name: settings.Name);
         }
 
         /// <summary>
@@ -113,15 +108,15 @@ namespace Tunnel.ClientApp.Commands
             {
                 var available = await licenseResolver.GetAvailableLicensesAsync(ct);
                 var license = available?.FirstOrDefault(l => l.LicenseSecret == options.SelectedLicenseId);
-                var chosenAliasForStart = license?.Addresses;
-                if (chosenAliasForStart == null || chosenAliasForStart.Count < 2)
+                var aliases = license?.Addresses;
+                if (aliases == null || aliases.Count < 2)
                     return options;
 
                 var menu = WizardLicenseMenuModelBuilder.BuildForAliases(license!, "Select host for this license:");
                 var chosen = new LicenseSelectionWizard().Select(menu);
                 return chosen == null
                     ? options
-                    : options with { RequestedPrimaryHost = chosenAliasForStart.First(a => a.ToDisplayString() == chosen.Label).Value };
+                    : options with { RequestedPrimaryHost = aliases.First(a => a.ToDisplayString() == chosen.Label).Value };
             }
             catch (Exception ex)
             {
