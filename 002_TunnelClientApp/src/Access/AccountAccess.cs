@@ -75,7 +75,7 @@ internal sealed class AccountAccess : IDisposable
         var license = licenses?.FirstOrDefault(l => l.LicenseSecret == licenseSecret)
                       ?? throw new AccessSetupException(AccessSetupError.LicenceNotActivated);
         var registration = Store.Registration
-                           ?? new AccessRegistration(MachineIdentity.GetOrCreate(Store.DirectoryPath), Guid.NewGuid(), NewCredential(), Cabinet.AbsoluteUri, nameResult, null, "localhost", 22, "relay.service.example", 12006);
+                           ?? new AccessRegistration(MachineIdentity.GetOrCreate(Store.DirectoryPath), Guid.NewGuid(), NewCredential(), Cabinet.AbsoluteUri, nameResult, null, "localhost", 22, "relay.service.example", ServerConfigurationFactory.DefaultTunnelServerPort);
         if (registration.CabinetUrl.TrimEnd('/') != Cabinet.AbsoluteUri.TrimEnd('/'))
             throw new AccessSetupException(AccessSetupError.CabinetMismatch);
         if (Store.Registration is null)

@@ -36,7 +36,7 @@ namespace Tunnel.ClientApp.Commands
                 SafetyConsole.Emit(ConsoleColor.Cyan, "DOMAIN", $"Requesting primary host: {settings.Domain!.Trim()}");
 
             var serverHost = settings.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example");
-            var serverPort = settings.TunnelPort ?? 12006;
+            var serverPort = settings.TunnelPort ?? ServerConfigurationFactory.DefaultTunnelServerPort;
             var inspect = settings.Verbose ? InspectLevel.Full : settings.Inspect.ToLowerInvariant() switch
             {
                 "off" => InspectLevel.Off,

@@ -35,7 +35,7 @@ namespace Tunnel.ClientApp.Commands
             var (host, port) = LocalAddressOption.ParseLocalAddress(settings.Local, "localhost", settings.Port);
 
             var serverHost = settings.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example");
-            var serverPort = settings.TunnelPort ?? 12006;
+            var serverPort = settings.TunnelPort ?? ServerConfigurationFactory.DefaultTunnelServerPort;
             var inspect = settings.Inspect.ToLowerInvariant() switch
             {
                 "off" => InspectLevel.Off,
