@@ -30,7 +30,7 @@ internal sealed class AccessRegisterCommand : AsyncCommand<AccessRegisterSetting
     internal static string DefaultName()
     {
         var name = new string(Environment.MachineName.ToLowerInvariant().Select(c => char.IsAsciiLetterOrDigit(c) ? c : '-').ToArray()).Trim('-');
-        if (name.Length > 63) name = name[..63].TrimEnd('-');
+        if (name.Length > AccessVocabulary.MaxNameLength) name = name[..AccessVocabulary.MaxNameLength].TrimEnd('-');
         return AccessVocabulary.IsMachineName(name) ? name : "my-server";
     }
 
