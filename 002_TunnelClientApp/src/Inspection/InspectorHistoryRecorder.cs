@@ -60,7 +60,7 @@ internal sealed class InspectorHistoryRecorder : IDisposable
         return new(
             eventBus,
             store ?? new InspectorHistoryStore(),
-            keepQueryString: (int)inspectLevel >= (int)InspectLevel.Headers,
+            keepQueryString: inspectLevel >= InspectLevel.Headers,
             tunnelIdentifier,
             maxQueuedRecords);
     }
