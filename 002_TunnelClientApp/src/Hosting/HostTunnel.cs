@@ -71,8 +71,7 @@ internal sealed class HostTunnel
         {
             lock (_tunnelIdGate)
             {
-                var id = _boundTunnelId ?? Options.RequestedTunnelId;
-                return id;
+                return _boundTunnelId ?? Options.RequestedTunnelId;
             }
         }
     }
