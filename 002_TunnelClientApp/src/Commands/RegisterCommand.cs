@@ -61,8 +61,7 @@ internal sealed class RegisterCommand : AsyncCommand<RegisterCommandSettings>
         AnsiConsole.WriteLine();
 
         // Generate thumbprint
-        var thumbprintGenerator = new HardwareThumbprintGenerator();
-        var thumbprint = thumbprintGenerator.Generate();
+        var thumbprint = new HardwareThumbprintGenerator().Generate();
 
         // Show system info
         AnsiConsole.MarkupLine("[bold]System Information:[/]");
