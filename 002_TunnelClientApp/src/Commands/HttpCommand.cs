@@ -31,12 +31,12 @@ namespace Tunnel.ClientApp.Commands
             }
             var isDevelopment = Environment.GetEnvironmentVariable("TUNNEL_ENV") == "Development";
 
-            var (host, port) = CommandRegistry.ParseLocalAddress(settings.Local, "localhost", settings.Port);
+            var (host, port) = LocalAddressOption.ParseLocalAddress(settings.Local, "localhost", settings.Port);
             if (!string.IsNullOrWhiteSpace(settings.Domain))
                 SafetyConsole.Emit(ConsoleColor.Cyan, "DOMAIN", $"Requesting primary host: {settings.Domain!.Trim()}");
 
             var serverHost = settings.TunnelHost ?? (isDevelopment ? "localhost" : "edge.example");
-            var serverPort = settings.TunnelPort ?? 12006;
+            var serverPort = settings.TunnelPort ?? ServerConfigurationFactory.DefaultTunnelServerPort;
             var inspect = settings.Verbose ? InspectLevel.Full : settings.Inspect.ToLowerInvariant() switch
             {
                 "off" => InspectLevel.Off,
@@ -90,13 +90,8 @@ namespace Tunnel.ClientApp.Commands
                 AutoTunnel: CliAutoTunnel.ForTarget(settings.Name, SessionProtocol.Http, host, port),
                 LicenseKeyStore: CliAutoTunnel.LicenseKeys);
 
-            bool quiet = monitor;
-            string logFormat = settings.LogFormat;
-            int history = settings.History;
-            int? backendTimeout = settings.BackendTimeout;
-
             // With no explicit `--domain`, show the alias menu when the licence has more than one.
-            return await TunnelCommandHost.RunAsync(options, quiet, logFormat, history, backendTimeout, preSelect: SelectAliasIfAmbiguousAsync, name: settings.Name);
+            return await TunnelCommandHost.RunAsync(options, monitor, settings.LogFormat, settings.History, settings.BackendTimeout, preSelect: SelectAliasIfAmbiguousAsync, name: settings.Name);
         }
 
         /// <summary>
@@ -113,15 +108,15 @@ namespace Tunnel.ClientApp.Commands
             {
                 var available = await licenseResolver.GetAvailableLicensesAsync(ct);
                 var license = available?.FirstOrDefault(l => l.LicenseSecret == options.SelectedLicenseId);
-                var chosenAliasForStart = license?.Addresses;
-                if (chosenAliasForStart == null || chosenAliasForStart.Count < 2)
+                var aliases = license?.Addresses;
+                if (aliases == null || aliases.Count < 2)
                     return options;
 
                 var menu = WizardLicenseMenuModelBuilder.BuildForAliases(license!, "Select host for this license:");
                 var chosen = new LicenseSelectionWizard().Select(menu);
                 return chosen == null
                     ? options
-                    : options with { RequestedPrimaryHost = chosenAliasForStart.First(a => a.ToDisplayString() == chosen.Label).Value };
+                    : options with { RequestedPrimaryHost = aliases.First(a => a.ToDisplayString() == chosen.Label).Value };
             }
             catch (Exception ex)
             {
