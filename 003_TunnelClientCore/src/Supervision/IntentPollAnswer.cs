@@ -8,8 +8,8 @@ public sealed record IntentPollAnswer(IntentPollOutcome Outcome, string? Detail 
 {
     public long? IntentVersion { get; init; }
 
-    // The VERSIONED answer of v4 §8.3 - {tunnelId,desiredState,state:{runtime:"not-running"},
+    // The VERSIONED answer - {tunnelId,desiredState,state:{runtime:"not-running"},
     // intentVersion} - accepted but UNGUARDED: it names no command id, so it proves a start is
-    // wanted but validates no dispatcher delivery and never authorises a hold (v4 §10.9.4).
+    // wanted but validates no dispatcher delivery and never authorises a hold.
     public bool VersionedIntentGranted { get; init; }
 }

@@ -1,14 +1,9 @@
 namespace Tunnel.ClientCore.Supervision;
 
 /// <summary>
-/// Outcome of one wanted-presence poll, reported per tunnel (55.21): 55.20's two
+/// Outcome of one wanted-presence poll, reported per tunnel: the two
 /// registration outcomes plus the signed intent the long-poll carries.
 /// </summary>
-///
-/// <remarks>
-/// Spec coverage: specs/lifecycle-intents.md §3.3 outcome taxonomy;
-/// specs/remote-start-tunnel.md §9.8 quota and refusal taxonomy.
-/// </remarks>
 public enum IntentPollOutcome
 {
   /// <summary>Poll answered: the stored intent is Running — run.</summary>
@@ -17,7 +12,7 @@ public enum IntentPollOutcome
   /// <summary>Poll answered: the stored intent is Stopped — stop.</summary>
   Stopped,
 
-  /// <summary>Poll answered but the signed body carried no intent — 55.4 applies.</summary>
+  /// <summary>Poll answered but the signed body carried no intent — nothing changes, and the poll asks again.</summary>
   NotStated,
 
   /// <summary>429 (ignored kind): reconnect debt bound exhausted — slow down.</summary>

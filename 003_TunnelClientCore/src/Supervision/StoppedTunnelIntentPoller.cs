@@ -14,8 +14,8 @@ using Tunnel.ClientCore.Identity;
 namespace Tunnel.ClientCore.Supervision;
 
 /// <summary>
-/// A server-directed start for a stopped tunnel: the questioning half of <c>write-protocol-v4</c>
-/// §8.4's restart-through-the-dispatcher.
+/// A server-directed start for a stopped tunnel: the questioning half of the
+/// restart through the dispatcher.
 /// </summary>
 /// <remarks>
 /// The dispatcher answers a control command while a tunnel is RUNNING; once a stop has been
@@ -97,7 +97,7 @@ public sealed class StoppedTunnelIntentPoller : IDisposable
             ? throw new ArgumentException("A poller must be bound to a tunnel name.", nameof(tunnelName))
             : tunnelName.Trim();
         _poll = poll ?? throw new ArgumentNullException(nameof(poll));
-        _leaseHolder = leaseHolder; // v4 §5.2 — declared before each ask, not only between runners
+        _leaseHolder = leaseHolder; // declared before each ask, not only between runners
         _notify = notify ?? throw new ArgumentNullException(nameof(notify));
         _sleep = sleep ?? ((wait, token) => Task.Delay(wait, token));
         _nextWait = nextWait ?? NextWait;
@@ -136,7 +136,7 @@ public sealed class StoppedTunnelIntentPoller : IDisposable
                 if (!runner.IsHeldByIntent)
                 {
                     // Anything else BUILT the stopped runner before this poller got a chance
-                    // to claim the hold (v4 rc1 P2a). While that runner is still stopped and
+                    // to claim the hold. While that runner is still stopped and
                     // live, keep asking; otherwise there is nothing left to hold.
                     if (runner.Desired == TunnelDesiredState.Stopped && !runner.Completion.IsCompleted)
                     {
@@ -145,7 +145,7 @@ public sealed class StoppedTunnelIntentPoller : IDisposable
                     return;
                 }
 
-                // v4 §5.2: the bounded ask can outlast the 15s a lease survives on the server, so
+                // The bounded ask can outlast the 15s a lease survives on the server, so
                 // the holder declares for the period it is about to block on.
                 LeaseDeclaringWait.Before(_leaseHolder, PollBound);
                 // An exception thrown by the ask ends the whole loop through the general catch
@@ -236,7 +236,7 @@ public sealed class StoppedTunnelIntentPoller : IDisposable
         }
         catch (Exception ex)
         {
-            // Loud rather than silent (transport.md §11): a poller that dies leaves the tunnel
+            // Loud rather than silent: a poller that dies leaves the tunnel
             // stopped with nothing retrying or telling the operator why, and the composition root
             // observes this task so an unhandled throw would be swallowed there.
             _notify($"[{_tunnelName}] polling for a server start failed ({ex.Message}) - restart the client to bring the tunnel back");
@@ -295,7 +295,7 @@ public sealed class StoppedTunnelIntentPoller : IDisposable
         };
     }
 
-    // v4 §5.2 — declare before the lease can die.
+    // Declare before the lease can die.
     private Task WaitDeclaringAsync(TimeSpan wait, CancellationToken cancellationToken)
     {
         // The lease is declared for the full wait before it begins, just as the ask declares for

@@ -12,14 +12,14 @@ namespace Tunnel.ClientCore.Supervision;
 
 /// <summary>
 /// Serves <see cref="StopRequested"/> and <see cref="StartRequested"/> for ONE supervised
-/// tunnel — the intent transport of <c>docs/specifications/write-protocol-v4.md</c> §6.6.
+/// tunnel — the intent transport.
 /// </summary>
 /// <remarks>
-/// v3 §15.5: a host answers three messages, and start/stop were the missing two. The
-/// <b>single-coordinator</b> discipline (v4 §6.1) is preserved by construction — the whole
+/// A host answers three messages, and start/stop were the missing two. The
+/// <b>single-coordinator</b> discipline is preserved by construction — the whole
 /// answer goes through <see cref="TunnelSupervisor.StopTunnelAsync"/> /
 /// <see cref="TunnelSupervisor.StartTunnel"/>, so the intent coordinator's desired state, the
-/// hold and the reconnect loop are exactly the ones v3 built, and nothing here opens a third
+/// hold and the reconnect loop are exactly the existing ones, and nothing here opens a third
 /// consumer or a second connection.
 /// </remarks>
 public sealed class TunnelControlDispatcher : IDisposable
@@ -113,7 +113,7 @@ public sealed class TunnelControlDispatcher : IDisposable
     /// <summary>
     /// A subscription snapshot passes through the SAME versions check and outcomes as the tunnel's own
     /// control commands, so a snapshot can never override a newer command or authorise a hold a
-    /// command may not (v4 2.0.7 §10.9.4).
+    /// command may not.
     /// </summary>
     private async Task OnSnapshotAsync(IntentVersionSnapshot snapshot)
     {
@@ -201,7 +201,7 @@ public sealed class TunnelControlDispatcher : IDisposable
             Reported(), $"no supervised tunnel named '{_tunnelName}' in this process"),
         TunnelControlOutcome.SupervisorNotRunning => ControlDispatchOutcome.Rejected(
             Reported(), "the supervisor is not running, so there is nothing to start under"),
-        // An unknown member can never masquerade as a known status (simplicity.md §3.1).
+        // An unknown member can never masquerade as a known status.
         _ => ControlDispatchOutcome.Rejected(Reported(), $"unmapped outcome '{outcome}'")
     };
 

@@ -19,7 +19,7 @@ public enum TunnelRunnerState
   Faulted
 }
 
-/// <summary>Why a runner's tunnel call ended (Specification 72 / 55.17).</summary>
+/// <summary>Why a runner's tunnel call ended.</summary>
 public enum TunnelRunnerEndReason
 {
   /// <summary>The tunnel call has not ended.</summary>
@@ -28,7 +28,7 @@ public enum TunnelRunnerEndReason
   /// <summary>The CLI shutdown cancel reached the runner.</summary>
   Shutdown,
 
-  /// <summary>A wanted-presence answer declared the tunnel's intent Stopped (55.20):
+  /// <summary>A wanted-presence answer declared the tunnel's intent Stopped:
   /// the tunnel ended and stays down until a Running signal.</summary>
   StoppedByIntent,
 
