@@ -164,18 +164,18 @@ public sealed class TunnelControlDispatcher : IDisposable
         }
 
         var key = (tunnel, license);
-        if (_versions.TryGetValue(key, out var state_))
+        if (_versions.TryGetValue(key, out var recorded))
         {
             // For example, if the map holds (5, "stopped"), a start at 4 is refused, and a start
             // at 5 is refused because it names a different state for the same version.
-            if (version < state_.Version ||
-                (version == state_.Version && state_.State is not null && state is not null && state != state_.State))
+            if (version < recorded.Version ||
+                (version == recorded.Version && recorded.State is not null && state is not null && state != recorded.State))
             {
                 return false;
             }
             // A state-less snapshot at the same version is accepted without overwriting the
             // recorded state.
-            if (version == state_.Version && state is null)
+            if (version == recorded.Version && state is null)
             {
                 return true;
             }

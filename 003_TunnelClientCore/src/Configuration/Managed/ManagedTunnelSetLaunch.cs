@@ -240,15 +240,15 @@ internal sealed class ManagedTunnelSetLaunch
                 // A missing or duplicated id and name pair withholds the projection.
                 if (matches.Length != 1) return null;
                 var spec = matches[0];
-                // `safe` is true when the backend contains '@', '?', '#' or a control character;
+                // `redacted` is true when the backend contains '@', '?', '#' or a control character;
                 // the backend text is then withheld as null.
-                var safe = spec.Backend.IndexOfAny(['@', '?', '#']) >= 0 ||
+                var redacted = spec.Backend.IndexOfAny(['@', '?', '#']) >= 0 ||
                     spec.Backend.Any(char.IsControl);
                 var raw = spec.Backend;
                 // A TCP backend that does not parse alone is rebuilt from its separate port, for
                 // example host h with port 5432 giving "h:5432", provided it has no "${" and the
                 // port is 1 to 65535.
-                if (!safe && spec.Protocol == SessionProtocol.Tcp &&
+                if (!redacted && spec.Protocol == SessionProtocol.Tcp &&
                     !raw.Contains("${", StringComparison.Ordinal) &&
                     spec.TcpPort is { } port && port > 0 && port <= ushort.MaxValue &&
                     !BackendAddress.IsParseable(raw, spec.Protocol)) {
@@ -266,7 +266,7 @@ internal sealed class ManagedTunnelSetLaunch
                 // Carries both the store's current revision and the launch revision it was proven
                 // against.
                 return new(_id, current.Revision, spec.Protocol,
-                    safe ? null : raw, safe, spec.MaxConcurrentTcpConnections,
+                    redacted ? null : raw, redacted, spec.MaxConcurrentTcpConnections,
                     _revision);
             }
             catch { return null; }

@@ -117,7 +117,7 @@ internal sealed class TunnelSetStore
     {
         // The flag turns true only after ValidateRawCandidate returns, so an exception after
         // validation maps to Unknown and anything earlier maps to Rejected.
-        var payloadLimitExceeded = false;
+        var validated = false;
         try
         {
             Policy.EnsureWriteAdmission();
@@ -134,10 +134,10 @@ internal sealed class TunnelSetStore
             // Entries are matched by reference, so only the selected entry is swapped, and tunnel
             // order and every other entry stay as they were.
             var candidate = current.Set with { Tunnels = current.Set.Tunnels.Select(x => ReferenceEquals(x, targets[0]) ? prepared.Candidate : x).ToArray() };
-            Policy.ValidateRawCandidate(candidate); payloadLimitExceeded = true;
+            Policy.ValidateRawCandidate(candidate); validated = true;
             return Commit(candidate, current.Revision, atomic: true, admission: admission, prepareCommit: prepareCommit);
         }
-        catch { return new(payloadLimitExceeded ? TunnelConfigurationStoreStatus.Unknown : TunnelConfigurationStoreStatus.Rejected); }
+        catch { return new(validated ? TunnelConfigurationStoreStatus.Unknown : TunnelConfigurationStoreStatus.Rejected); }
     }
 
     /// <summary>
