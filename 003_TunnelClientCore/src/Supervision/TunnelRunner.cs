@@ -91,8 +91,7 @@ public sealed class TunnelRunner : IAsyncDisposable
   {
     // Null, empty and whitespace-only names throw; others are trimmed, so "  edge " becomes
     // "edge".
-    var normalizedName = name is { Length: > 0 } value && !string.IsNullOrWhiteSpace(value) ? value.Trim() : throw new ArgumentException("Runner name is required.", nameof(name));
-    Name = normalizedName;
+    Name = name is { Length: > 0 } value && !string.IsNullOrWhiteSpace(value) ? value.Trim() : throw new ArgumentException("Runner name is required.", nameof(name));
     _work = work ?? throw new ArgumentNullException(nameof(work));
     _shouldRetry = shouldRetry ?? throw new ArgumentNullException(nameof(shouldRetry));
     _wake = wake;
