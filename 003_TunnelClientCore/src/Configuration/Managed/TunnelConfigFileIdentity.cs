@@ -154,7 +154,7 @@ internal static class TunnelConfigFileIdentity
         if (!OperatingSystem.IsMacOS() || !BitConverter.IsLittleEndian || IntPtr.Size != 8 || (RuntimeInformation.ProcessArchitecture != Architecture.X64 && RuntimeInformation.ProcessArchitecture != Architecture.Arm64)) throw new IOException("Unsupported native directory.");
         var fd = open(path, (writable ? O_RDWR : O_RDONLY) | DARWIN_O_NONBLOCK | DARWIN_O_NOFOLLOW | DARWIN_O_CLOEXEC | (directory ? DARWIN_O_DIRECTORY : 0));
         if (fd < 0) throw new IOException("Directory descriptor unavailable.");
-        return new SafeFileHandle((nint)fd, true);
+        return new SafeFileHandle(fd, true);
     }
 
     /// <summary>
@@ -214,7 +214,7 @@ internal static class TunnelConfigFileIdentity
         // keeps the no-follow and close-on-exec flags.
         var fd = open(path, LinuxOpenFlags(RuntimeInformation.ProcessArchitecture, directory) | (writable ? O_RDWR : 0));
         if (fd < 0) throw new IOException("Storage descriptor unavailable.");
-        return new SafeFileHandle((nint)fd, true);
+        return new SafeFileHandle(fd, true);
     }
 
     /// <summary>
@@ -334,7 +334,7 @@ internal static class TunnelConfigFileIdentity
     /// Regular file type, exactly one hard link so no other name shares the inode, and owned by the
     /// current uid.
     /// </summary>
-    private static bool Eligible(ushort mode, uint links, uint uid) => (mode & 0xF000) == 0x8000 && links == 1 && uid == getuid();
+    private static bool Eligible(ushort mode, uint links, uint uid) => (mode & S_IFMT) == 0x8000 && links == 1 && uid == getuid();
 
     /// <summary>
     /// Constructor order differs from offset order: Uid comes from offset 20 and Links from 16.
