@@ -53,7 +53,7 @@ public static class ControlPlaneConnectionFactory
                 var sslStream = new SslStream(
                     tcpClient.GetStream(),
                     leaveInnerStreamOpen: false,
-                    userCertificateValidationCallback: ServerCertificateValidation.ForPinnedListener(insecureSkipTlsVerify));
+                    userCertificateValidationCallback: ServerCertificateValidation.ForTlsListener(insecureSkipTlsVerify));
                 await sslStream.AuthenticateAsClientAsync(
                     new SslClientAuthenticationOptions
                     {

@@ -78,7 +78,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
     /// </summary>
     public bool WssInsecureSkipTlsVerify { get; set; }
 
-    /// <summary>Session-derived TLS pinning posture for the raw uplink.</summary>
+    /// <summary>Session-derived TLS verification posture for the raw uplink.</summary>
     public bool InsecureSkipTlsVerify { get; set; }
 
     internal RemoteCertificateValidationCallback? UplinkCertificateValidation { get; set; }
@@ -179,7 +179,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
                         stream,
                         leaveInnerStreamOpen: false,
                         userCertificateValidationCallback: UplinkCertificateValidation
-                            ?? ServerCertificateValidation.ForPinnedListener(InsecureSkipTlsVerify));
+                            ?? ServerCertificateValidation.ForTlsListener(InsecureSkipTlsVerify));
                     await sslStream.AuthenticateAsClientAsync(
                         new SslClientAuthenticationOptions
                         {

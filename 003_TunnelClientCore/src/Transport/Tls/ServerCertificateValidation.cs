@@ -9,7 +9,7 @@ namespace Tunnel.ClientCore.Transport.Tls;
 public static class ServerCertificateValidation
 {
     /// <summary>Validation callback for a TLS listener (control plane, mux uplink).</summary>
-    public static RemoteCertificateValidationCallback ForPinnedListener(bool insecureSkipVerify)
+    public static RemoteCertificateValidationCallback ForTlsListener(bool insecureSkipVerify)
         => (_, _, _, errors) => insecureSkipVerify || errors == SslPolicyErrors.None;
 
     /// <summary>Message handler for an HTTP client with the same rule.</summary>
