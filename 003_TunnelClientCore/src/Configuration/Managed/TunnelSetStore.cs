@@ -180,24 +180,24 @@ internal sealed class TunnelSetStore
             // renamed.
             var options = new FileStreamOptions { Mode = FileMode.CreateNew, Access = prepareCommit is null ? FileAccess.Write : FileAccess.ReadWrite, Share = prepareCommit is null ? FileShare.None : FileShare.Read | FileShare.Delete };
             if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
-            FileStream stream2;
-            try { stream2 = new(temp, options); }
+            FileStream tempStream;
+            try { tempStream = new(temp, options); }
             catch (UnauthorizedAccessException) when (allowLegacyFallback) { return Commit(set, expected, atomic: false); }
-            using (stream2)
+            using (tempStream)
             {
-                stream2.Write(bytes);
-                stream2.Flush(flushToDisk: true);
+                tempStream.Write(bytes);
+                tempStream.Flush(flushToDisk: true);
                 // Without prepareCommit the handle is closed before the move; the later using
                 // disposal is then a no-op.
-                if (prepareCommit is null) stream2.Dispose();
+                if (prepareCommit is null) tempStream.Dispose();
                 string? identity = null;
                 if (prepareCommit is not null)
                 {
                     // The identity and proof are captured while the handle is still open, and
                     // prepareCommit hands the proof to the caller so that RecoverRemoteCommit can
                     // later match it if the outcome is Unknown.
-                    identity = TunnelConfigFileIdentity.Read(stream2.SafeFileHandle);
-                    var tempProof = TunnelConfigFileIdentity.ReadCommitProof(stream2);
+                    identity = TunnelConfigFileIdentity.Read(tempStream.SafeFileHandle);
+                    var tempProof = TunnelConfigFileIdentity.ReadCommitProof(tempStream);
                     if (tempProof is null || identity is null) return new(TunnelConfigurationStoreStatus.Rejected);
                     prepareCommit(tempProof);
                 }
@@ -211,7 +211,7 @@ internal sealed class TunnelSetStore
                     // otherwise the path may point at a different file.
                     RefuseLink(temp);
                     using var namedTemp = new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-                    if (TunnelConfigFileIdentity.Read(stream2.SafeFileHandle) != identity || TunnelConfigFileIdentity.Read(namedTemp.SafeFileHandle) != identity) return new(TunnelConfigurationStoreStatus.Unknown);
+                    if (TunnelConfigFileIdentity.Read(tempStream.SafeFileHandle) != identity || TunnelConfigFileIdentity.Read(namedTemp.SafeFileHandle) != identity) return new(TunnelConfigurationStoreStatus.Unknown);
                 }
                 // The caller's admission check runs last before the move, and refusing here
                 // reports Unknown.
