@@ -46,7 +46,7 @@ namespace Tunnel.ClientCore;
 
 /// <summary>
 /// Main tunnel client supporting both HTTP and TCP modes.
-/// Phase 7: Protocol dispatch based on TunnelMetadata.Protocol
+/// Protocol dispatch based on TunnelMetadata.Protocol
 /// </summary>
 public sealed partial class TunnelClient : IDisposable
 {
@@ -59,7 +59,7 @@ public sealed partial class TunnelClient : IDisposable
         // Log that TunnelClient started
         _eventBus?.Publish(new LogMessageReceived { Level = "INFO", Message = $"TunnelClient started (EventBus={(_eventBus != null ? "OK" : "NULL")})" });
 
-        // H3 loop bootstrap side-channel: probe local loopback :8080/:8443 when
+        // Bootstrap side-channel: probe local loopback :8080/:8443 when
         // --enable-local-analyzer is set. Runs in parallel with the mux tunnel connect
         // and does not affect the data-plane route.
         if (_tunnelClientOptions.EnableLocalAnalyzer)
@@ -91,7 +91,7 @@ public sealed partial class TunnelClient : IDisposable
         ConsoleHelper.WriteLine("[CLIENT RECONNECT] Step 2: TLS handshake complete");
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 3: Sending handshake to TunnelServer (protocol={_tunnelClientOptions.Protocol})...");
         
-        // Log Phase 7 reconnect mode if _tunnelId is set
+        // Log reconnect mode if _tunnelId is set
         if (_tunnelId.HasValue)
         {
             ConsoleHelper.WriteLine($"[CLIENT PHASE7] Reconnect mode: reusing TunnelId={_tunnelId.Value}");
@@ -105,12 +105,12 @@ public sealed partial class TunnelClient : IDisposable
             ConsoleHelper.WriteLine("[CLIENT PHASE7] New tunnel mode: server will assign TunnelId");
         }
         
-        // Phase 3: License discovery and selection
+        // License discovery and selection
         // If user specified --license-id, use it; otherwise send null to request discovery
         string? selectedLicenseId = _tunnelClientOptions.SelectedLicenseId;
         bool forceReplace = _tunnelClientOptions.ForceReplace;
         
-        // Phase 1: Always perform first handshake (with or without SelectedLicenseId)
+        // Always perform first handshake (with or without SelectedLicenseId)
         if (selectedLicenseId == null)
         {
             ConsoleHelper.WriteLine($"[CLIENT LICENSE] Phase 1: License discovery handshake (SelectedLicenseId=null)...");
@@ -120,7 +120,7 @@ public sealed partial class TunnelClient : IDisposable
             ConsoleHelper.WriteLine($"[CLIENT LICENSE] License specified: {LicenseMask.Mask(selectedLicenseId)} (ForceReplace={forceReplace})");
         }
         
-        // FIX AUTO-TUNNEL POOL BUG: auto-tunnel sessions are single-use,
+        // Auto-tunnel sessions are single-use,
         // so an equal preferred/restored tunnel id must not become this
         // pool connection's tunnelKey. Create a fresh id where required
         // before building the pool's handshake prototype.
@@ -132,15 +132,8 @@ public sealed partial class TunnelClient : IDisposable
         _bindingLicenseSecret = selectedLicenseId ?? _tunnelClientOptions.SecretToken;
 
         var hardwareThumbprint = GetHardwareThumbprint();
-        var secretToken = _tunnelClientOptions.SecretToken;
-        var protocol = _tunnelClientOptions.Protocol;
         var tunnelId = EffectiveTunnelId;
         var licenseId = selectedLicenseId;
-        var flagForceReplace = forceReplace;
-        var flagResilienceVersion = (int?)2; // Bug #594: client-side reconnect supported
-        var requestedPrimaryHost = _tunnelClientOptions.RequestedPrimaryHost;
-        var requestedTunnelId = handshakeTunnelId;
-        var privateSshKeyHash = _tunnelClientOptions.PrivateSsh?.KeyHash;
         string? accountLicenseSecret = null;
         if (_tunnelClientOptions.AccountPrivateSsh != null)
         {
@@ -159,15 +152,15 @@ public sealed partial class TunnelClient : IDisposable
 
         var handshakePayload = HandshakePayloadFactory.Create(
             hardwareThumbprint,
-            secretToken,
-            protocol,
+            _tunnelClientOptions.SecretToken,
+            _tunnelClientOptions.Protocol,
             tunnelId,
             licenseId,
-            flagForceReplace,
-            flagResilienceVersion,
-            requestedPrimaryHost,
-            requestedTunnelId,
-            privateSshKeyHash,
+            forceReplace,
+            2, // client-side reconnect supported
+            _tunnelClientOptions.RequestedPrimaryHost,
+            handshakeTunnelId,
+            _tunnelClientOptions.PrivateSsh?.KeyHash,
             accountLicenseSecret,
             accountMachineId,
             managedConfigurationReady: managedConfigurationReady,
@@ -177,14 +170,14 @@ public sealed partial class TunnelClient : IDisposable
         {
             Type = TunnelFrameType.Handshake,
             SessionId = Guid.Empty,
-            StreamId = Guid.NewGuid(),  // ✅ V2: Unique StreamId for each client
+            StreamId = Guid.NewGuid(),  // Unique StreamId for each client
             Payload = _tunnelServerPayloadWriter.WriteHandshakePayload(handshakePayload)
         };
 
         await controlPlaneConnection.WriteFrameAsync(frame, cancellationToken);
         ConsoleHelper.WriteLine("[CLIENT RECONNECT] Step 3: Waiting for SessionNegotiationResponse...");
 
-        // Phase 67: Issue #593 — WSS E2E supports a longer server read budget.
+        // WSS E2E supports a longer server read budget.
         LeaseDeclaringWait.Before(
             _tunnelClientOptions.AutoTunnelIdentity,
             ControlPlaneConnectionFactory.HandshakeResponseTimeout);
@@ -202,7 +195,7 @@ public sealed partial class TunnelClient : IDisposable
             sessionNegotiationResponse = _tunnelServerPayloadReader.ReadHandshakeResponse(response.Payload);
             ConsoleHelper.WriteLine("[DIAGNOSTIC] Deserialization SUCCESS!", ConsoleColor.Green);
 
-            // Phase 1: V2 errors only
+            // V2 errors only
             if (sessionNegotiationResponse.DiscoveryErrorCode != DiscoveryErrorCode.None)
             {
                 var privateSshError = AccountPrivateSshHost.HandshakeRefusal(
@@ -251,7 +244,7 @@ public sealed partial class TunnelClient : IDisposable
             throw;
         }
         
-        // Phase 3: If server returned AvailableLicenses, perform selection and second handshake
+        // If server returned AvailableLicenses, perform selection and second handshake
         if (_tunnelClientOptions.AccountPrivateSsh == null && selectedLicenseId == null && sessionNegotiationResponse.AvailableLicenses != null && sessionNegotiationResponse.AvailableLicenses.Count > 0)
         {
             ConsoleHelper.WriteLine($"[CLIENT LICENSE] Phase 2: Server returned {sessionNegotiationResponse.AvailableLicenses.Count} available licenses");
@@ -272,7 +265,7 @@ public sealed partial class TunnelClient : IDisposable
             ConsoleHelper.WriteLine($"[CLIENT LICENSE] Selected license: {LicenseMask.Mask(selectedLicense.LicenseSecret)} ({selectedLicense.Plan}) → {selectedLicense.Endpoint}");
             ConsoleHelper.WriteLine($"[CLIENT LICENSE] Phase 3: Performing second handshake with SelectedLicenseId={LicenseMask.Mask(selectedLicense.LicenseSecret)}...");
 
-            // FIX AUTO-TUNNEL POOL BUG: the Phase-3 handshake creates the pool's
+            // The second handshake creates the pool's
             // handshake prototype after the client has already established a
             // control connection to a server-selected endpoint. Preferred and
             // restored auto-tunnel ids are single-use; allocate a fresh attempt
@@ -286,28 +279,17 @@ public sealed partial class TunnelClient : IDisposable
             _bindingLicenseSecret = selectedLicense.LicenseSecret;
             licenseId = selectedLicense.LicenseSecret;
 
-            var hardwareThumbprint2 = GetHardwareThumbprint();
-            var secretToken2 = _tunnelClientOptions.SecretToken;
-            var protocol2 = _tunnelClientOptions.Protocol;
-            var tunnelId2 = EffectiveTunnelId;
-            var licenseId2 = selectedLicense.LicenseSecret;
-            var flagForceReplace2 = forceReplace;
-            var flagResilienceVersion2 = (int?)2; // Bug #594: client-side reconnect supported
-            var requestedPrimaryHost2 = _tunnelClientOptions.RequestedPrimaryHost;
-            var requestedTunnelId2 = mergedTunnelId;
-            var privateSshKeyHash2 = _tunnelClientOptions.PrivateSsh?.KeyHash;
-
             var handshakePayload2 = HandshakePayloadFactory.Create(
-                hardwareThumbprint2,
-                secretToken2,
-                protocol2,
-                tunnelId2,
-                licenseId2,
-                flagForceReplace2,
-                flagResilienceVersion2,
-                requestedPrimaryHost2,
-                requestedTunnelId2,
-                privateSshKeyHash2,
+                GetHardwareThumbprint(),
+                _tunnelClientOptions.SecretToken,
+                _tunnelClientOptions.Protocol,
+                EffectiveTunnelId,
+                selectedLicense.LicenseSecret,
+                forceReplace,
+                2, // client-side reconnect supported
+                _tunnelClientOptions.RequestedPrimaryHost,
+                mergedTunnelId,
+                _tunnelClientOptions.PrivateSsh?.KeyHash,
                 managedConfigurationReady: managedConfigurationReady,
                 controlReady: controlReady);
 
@@ -315,7 +297,7 @@ public sealed partial class TunnelClient : IDisposable
             {
                 Type = TunnelFrameType.Handshake,
                 SessionId = Guid.Empty,
-                StreamId = Guid.NewGuid(),  // ✅ V2: Unique StreamId for retry after license selection
+                StreamId = Guid.NewGuid(),  // Unique StreamId for retry after license selection
                 Payload = _tunnelServerPayloadWriter.WriteHandshakePayload(handshakePayload2)
             };
             
@@ -323,7 +305,7 @@ public sealed partial class TunnelClient : IDisposable
             
             ConsoleHelper.WriteLine($"[CLIENT LICENSE] Phase 3: Waiting for final SessionNegotiationResponse...");
 
-            // Phase 67: Issue #593 — WSS E2E supports a longer server read budget.
+            // WSS E2E supports a longer server read budget.
             LeaseDeclaringWait.Before(
                 _tunnelClientOptions.AutoTunnelIdentity,
                 ControlPlaneConnectionFactory.HandshakeResponseTimeout);
@@ -336,7 +318,7 @@ public sealed partial class TunnelClient : IDisposable
             {
                 sessionNegotiationResponse = _tunnelServerPayloadReader.ReadHandshakeResponse(response.Payload);
                 
-                // Phase 1: V2 errors only
+                // V2 errors only
                 if (sessionNegotiationResponse.DiscoveryErrorCode != DiscoveryErrorCode.None)
                 {
                     DisplayV2Error(sessionNegotiationResponse);
@@ -367,9 +349,9 @@ public sealed partial class TunnelClient : IDisposable
             ConsoleHelper.WriteLine($"[CLIENT LICENSE] Phase 3: Second handshake successful");
         }
 
-        // Phase 7: Use tunnel metadata from server response
+        // Use tunnel metadata from server response
         string? capturedHttpUrl = null;
-        string? capturedTcpUrl2 = null;
+        string? capturedTcpUrl = null;
         if (sessionNegotiationResponse.TunnelMetadata == null)
         {
             throw new InvalidOperationException("[V2 PROTOCOL] TunnelMetadata is required in V2 protocol but was not provided by server. This indicates a server misconfiguration or protocol version mismatch.");
@@ -398,7 +380,7 @@ public sealed partial class TunnelClient : IDisposable
             throw new ConfigurationException("Private SSH service identity mismatch.");
         }
 
-        // Issue #561 , Phase 3: client-side guard so we fail with a precise
+        // Client-side guard so we fail with a precise
         // diagnostic if the server's handshake response still does not
         // satisfy the PublicUrl ∈ Aliases invariant for HTTP tunnels.
         if (PublicUrlAliasMatcher.ShouldValidate(metadata.Protocol))
@@ -416,14 +398,14 @@ public sealed partial class TunnelClient : IDisposable
         _tunnelId = metadata.TunnelId;    // Update with server's TunnelId
         RememberAutoTunnel(metadata.TunnelId);
 
-        // Issue #577 (Phase 2): notify the held-tunnel retry logic that the
+        // Notify the held-tunnel retry logic that the
         // server has accepted the handshake.
         HeldTunnelRetry.OnAccepted(metadata.TunnelId);
 
         _licenseId = metadata.LicenseId;  // Update with server's LicenseId
         var sessionId = metadata.SessionId;
 
-        // W5: (re)bind the correlation snapshot to the fresh server-issued identity so
+        // (Re)bind the correlation snapshot to the fresh server-issued identity so
         // every request publishes the right correlation.
         _correlation.UpdateFromHandshake(metadata.TunnelId, handshakePayload.HardwareThumbprint, metadata.SessionId);
 
@@ -446,12 +428,12 @@ public sealed partial class TunnelClient : IDisposable
             Message = $"TunnelHost='{sessionNegotiationResponse.TunnelHost}', Protocol={metadata.Protocol}" 
         });
         
-        // Phase 7: HTTP protocol - Display PublicUrl and capture for ConnectionPool
+        // HTTP protocol - Display PublicUrl and capture for ConnectionPool
         if (metadata.Protocol == SessionProtocol.Http)
         {
             if (!string.IsNullOrEmpty(sessionNegotiationResponse.PublicUrl))
             {
-                // Phase 7: MVP Routing - Use PublicUrl from server (NOT BootstrapEndpoint)
+                // Use PublicUrl from server (NOT BootstrapEndpoint)
                 var publicUrl = sessionNegotiationResponse.PublicUrl;
                 capturedHttpUrl = publicUrl; // Store for ConnectionPool
                 
@@ -476,12 +458,12 @@ public sealed partial class TunnelClient : IDisposable
             }
             else
             {
-                // Phase 7: HTTP tunnel without PublicUrl is a server error
+                // HTTP tunnel without PublicUrl is a server error
                 _eventBus?.Publish(new LogMessageReceived { Level = "ERROR", Message = "HTTP tunnel created but server did not provide PublicUrl!" });
             }
         }
 
-        // Phase 7: Display Aliases if present (informational only)
+        // Display Aliases if present (informational only)
         if (metadata.Aliases.Count > 0)
         {
             ConsoleHelper.WriteLine($"[CLIENT PHASE7] Aliases ({metadata.Aliases.Count}):");
@@ -491,7 +473,7 @@ public sealed partial class TunnelClient : IDisposable
             }
         }
 
-        // UPDATED: Phase 64 - Show actual endpoint from server response, not CLI args
+        // Show actual endpoint from server response, not CLI args
         ConsoleHelper.WriteLine($"[CLIENT] Data-plane: {sessionNegotiationResponse.Transport}://{sessionNegotiationResponse.TunnelHost}:{sessionNegotiationResponse.TunnelPort}");
         ConsoleHelper.WriteLine($"[CLIENT] Token expires at (UTC): {sessionNegotiationResponse.ExpiresAtUtc:O}");
 
@@ -516,11 +498,11 @@ public sealed partial class TunnelClient : IDisposable
         using var loggerFactory = LoggerFactory.Create(b => b.AddProvider(new FileLoggerProvider(logFilePath, new FileLoggerOptions { MinLevel = logLevel })));
         ConsoleHelper.WriteLine($"[CLIENT] 📝 File logging enabled: {logFilePath} (level={logLevel})");
 
-        // Phase 4+MUX: Create MuxConnectionPool with unified IConnectionPool interface
-        // Phase 1: Decoupled (NO primaryHostname) - single-endpoint (one ingress for all hostnames)
+        // Create MuxConnectionPool with unified IConnectionPool interface
+        // Decoupled (NO primaryHostname) - single-endpoint (one ingress for all hostnames)
         // Use the hello frame heartbeat interval so ProxyEntry's client activity
         // window matches the client's actual heartbeat rate.
-        await using var muxConnectionPool = new MuxConnectionPool(loggerFactory, (TimeSpan?)_tunnelClientOptions.HeartbeatInterval);
+        await using var muxConnectionPool = new MuxConnectionPool(loggerFactory, _tunnelClientOptions.HeartbeatInterval);
         // Private SSH sessions attach with the signed route token from the
         // handshake; the token remains opaque to the client.
         muxConnectionPool.ServerAttachToken = _tunnelClientOptions.IsPrivateSsh
@@ -529,27 +511,26 @@ public sealed partial class TunnelClient : IDisposable
         muxConnectionPool.RequirePrivateSsh = _tunnelClientOptions.PrivateSsh != null;
         muxConnectionPool.RequirePrivateAccessV2 =
             _tunnelClientOptions.AccountPrivateSsh != null;
-        var connectionPool = muxConnectionPool;
 
-        // Phase 1: Wire frame received handler for potential inbound frames
-        connectionPool.FrameReceived += OnFrameReceivedFromPool;
+        // Wire frame received handler for potential inbound frames
+        muxConnectionPool.FrameReceived += OnFrameReceivedFromPool;
         
-        // Issue #673: a background mux-session failure is reported through OnConnectionFailedFromPool.
-        connectionPool.ConnectionFailed += OnConnectionFailedFromPool;
-        connectionPool.StreamFrameDeliveryAsync = EnqueueStreamFrameWithBackpressureAsync;
+        // A background mux-session failure is reported through OnConnectionFailedFromPool.
+        muxConnectionPool.ConnectionFailed += OnConnectionFailedFromPool;
+        muxConnectionPool.StreamFrameDeliveryAsync = EnqueueStreamFrameWithBackpressureAsync;
 
-        string? publicHost = null; // Phase 71: Public host for mux auth
+        string? publicHost = null; // Public host for mux auth
         
         // MUX is HAProxy-backed; a ProxyEntry/ProxyExit REST bootstrap URL can
         // never be a mux connect target. Fail fast with an actionable message
         // rather than failing in the transport with an opaque DNS/resolve error.
         MuxUplinkEndpointResolver.EnsureBootstrapModeForMux(sessionNegotiationResponse.BootstrapEndpoint);
 
-        // PRODUCTION: Use bootstrap API for ProxyEntry discovery
+        // Use bootstrap API for ProxyEntry discovery
         ConsoleHelper.WriteLine($"[CLIENT] Connection mode: BOOTSTRAP (HAProxy-based ProxyEntry discovery)");
         ConsoleHelper.WriteLine($"[BOOTSTRAP] Calling bootstrap endpoint: {sessionNegotiationResponse.BootstrapEndpoint}");
         
-        // Phase 80→81 (D4): Polly-based retry replaces hand-rolled retry loop
+        // Polly-based retry replaces hand-rolled retry loop
         var bootstrapPipeline = new ResiliencePipelineBuilder()
             .AddRetry(new RetryStrategyOptions
             {
@@ -602,18 +583,17 @@ public sealed partial class TunnelClient : IDisposable
         
         // Parse "host:port" from MuxTcpEndpoint (e.g., "localhost:7002" for Kind, "a.b.c.d:7002" for Kubernetes)
         var parts = muxEndpoint.Split(':');
-        if (parts.Length != 2 || !int.TryParse(parts[1], out int tcpPort))
+        if (parts.Length != 2 || !int.TryParse(parts[1], out int proxyEntryPort))
         {
             throw new InvalidOperationException(
                 $"[BOOTSTRAP] Invalid TCP endpoint format: {muxEndpoint}. Expected format: 'host:port'");
         }
 
         var proxyEntryHost = parts[0];
-        var proxyEntryPort = tcpPort;
         var authToken = bootstrapResponse.Token;
     
-        // Phase 71: Extract PublicHost from returned PublicUrl
-        // Phase 75.1 HOTFIX: PublicUrl may be HTTPS/TCP/UDP URL, not just HTTP.
+        // Extract PublicHost from returned PublicUrl
+        // PublicUrl may be HTTPS/TCP/UDP URL, not just HTTP.
         // Mux auth needs host authority (subdomain.domain), not full URL.
         if (!string.IsNullOrEmpty(sessionNegotiationResponse.PublicUrl))
         {
@@ -622,18 +602,16 @@ public sealed partial class TunnelClient : IDisposable
             ConsoleHelper.WriteLine($"[BOOTSTRAP] Public host for auth: {publicHost}");
         }
     
-        var bootstrapTtl = bootstrapResponse.Ttl;
-        
         ConsoleHelper.WriteLine($"[BOOTSTRAP] ProxyEntry endpoint: {proxyEntryHost}:{proxyEntryPort}");
-        ConsoleHelper.WriteLine($"[BOOTSTRAP] Token TTL: {bootstrapTtl} seconds");
+        ConsoleHelper.WriteLine($"[BOOTSTRAP] Token TTL: {bootstrapResponse.Ttl} seconds");
 
-        // Phase 80 (B5): Capture public TCP endpoint for L4 sessions.
-        // Needed for FR-PUBLIC-ENDPOINT-DELIVERY-3: show actual public endpoint, not ClusterAddress.
+        // Capture public TCP endpoint for L4 sessions.
+        // Needed to show actual public endpoint, not ClusterAddress.
         string? capturedTcpPublicEndpoint = null;
         if (!_tunnelClientOptions.IsPrivateSsh && metadata.Protocol == SessionProtocol.PlainTcp && metadata.TcpPort.HasValue)
         {
             capturedTcpPublicEndpoint = FormatPublicTcpEndpoint(bootstrapResponse, metadata);
-            capturedTcpUrl2 = capturedTcpPublicEndpoint;
+            capturedTcpUrl = capturedTcpPublicEndpoint;
             ConsoleHelper.WriteLine($"Public URL: {capturedTcpPublicEndpoint}");
             ConsoleHelper.WriteLine($"[CLIENT BOOTSTRAP] 🔌 TCP Public Endpoint");
             ConsoleHelper.WriteLine($"[CLIENT BOOTSTRAP]   Public Host: {bootstrapResponse.PublicHost}");
@@ -653,7 +631,7 @@ public sealed partial class TunnelClient : IDisposable
         // Initialize ALL connections in parallel
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 4: Connecting {_tunnelClientOptions.PoolSize} connection(s) to ProxyEntry...");
 
-        // Phase 7: Use TunnelMetadata for session setup
+        // Use TunnelMetadata for session setup
         var tunnelIdForMuxAuth = sessionNegotiationResponse.TunnelMetadata?.TunnelId ?? Guid.Empty;
         var protocolForMuxAuth = sessionNegotiationResponse.TunnelMetadata?.Protocol ?? SessionProtocol.Http;
         var hardwareThumbprintForMuxAuth = Tunnel.ClientCore.Infrastructure.HardwareThumbprintProvider.GetThumbprint();
@@ -667,7 +645,7 @@ public sealed partial class TunnelClient : IDisposable
                 ? metadataIpAllowCidrs
                 : _tunnelClientOptions.IpAllowCidrs;
 
-        // WSS:443 MUX data-plane rescue (Bug #678). Only relays advertising a WSS
+        // WSS:443 MUX data-plane rescue. Only relays advertising a WSS
         // uplink carry this door; every other instance leaves the endpoint null
         // and the client behaves exactly as before.
         muxConnectionPool.WssRescueUrl = WssRescueUrlBuilder.DataUrl(
@@ -695,7 +673,7 @@ public sealed partial class TunnelClient : IDisposable
                 "Private SSH requires this relay to announce a WSS endpoint.");
         }
 
-        // Phase 67 (Issue #593): ConnectAllAsync is bounded by the direct uplink
+        // ConnectAllAsync is bounded by the direct uplink
         // budget plus the WSS rescue budget plus one heartbeat interval.
         LeaseDeclaringWait.Before(
             _tunnelClientOptions.AutoTunnelIdentity,
@@ -703,7 +681,7 @@ public sealed partial class TunnelClient : IDisposable
             + WebSocketTransportConnector.ConnectTimeout
             + _tunnelClientOptions.HeartbeatInterval);
 
-        bool connectionSuccess = await connectionPool.ConnectAllAsync(
+        bool connectionSuccess = await muxConnectionPool.ConnectAllAsync(
             proxyEntryHost, 
             proxyEntryPort, 
             useTls, 
@@ -726,22 +704,22 @@ public sealed partial class TunnelClient : IDisposable
 
         // Start all loops for all connections (heartbeat + reader)
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 5: Starting background loops for all connections...");
-        await connectionPool.StartAllLoopsAsync(cancellationToken);
+        await muxConnectionPool.StartAllLoopsAsync(cancellationToken);
         _authenticatedSessionId = sessionId;
         _authenticatedProtocol = metadata.Protocol;
         _managedUplinksReady = true;
         ConsoleHelper.WriteLine($"[CLIENT RECONNECT] Step 5: All background loops started");
         ConsoleHelper.WriteLine($"[CLIENT] Full reconnect sequence complete. Client ready.");
 
-        // Issue #671: the handshake + full pool establishment succeeded. Remember the
+        // The handshake + full pool establishment succeeded. Remember the
         // license key only now, after every server validation has passed.
         RememberLicenseKey();
 
-        // Phase 5: Transition to Connected state after successful tunnel creation
+        // Transition to Connected state after successful tunnel creation
         if (_stateMachine != null)
         {
             _stateMachine.TransitionTo(TunnelState.Connected);
-            // Task 22: Set session mode based on protocol
+            // Set session mode based on protocol
             var sessionMode = handshakePayload.Protocol == SessionProtocol.Http
                 ? SessionMode.Http 
                 : SessionMode.Tcp;
@@ -749,21 +727,21 @@ public sealed partial class TunnelClient : IDisposable
             ConsoleHelper.WriteLine($"[CLIENT] State: Connected ({handshakePayload.Protocol})");
         }
 
-        // Phase 7: Emit public URL for machine parsing (GUI / headless consumers).
+        // Emit public URL for machine parsing (GUI / headless consumers).
         if (!string.IsNullOrEmpty(capturedHttpUrl))
         {
             ConsoleHelper.WriteStdout($"XTUNNEL_PUBLIC_URL={capturedHttpUrl}");
             ConsoleHelper.WriteStdout($"XTUNNEL_SESSION_ID={sessionNegotiationResponse.TunnelMetadata?.SessionId}");
         }
-        else if (!string.IsNullOrEmpty(capturedTcpUrl2))
+        else if (!string.IsNullOrEmpty(capturedTcpUrl))
         {
-            ConsoleHelper.WriteStdout($"XTUNNEL_PUBLIC_URL={capturedTcpUrl2}");
+            ConsoleHelper.WriteStdout($"XTUNNEL_PUBLIC_URL={capturedTcpUrl}");
             ConsoleHelper.WriteStdout($"XTUNNEL_SESSION_ID={sessionNegotiationResponse.TunnelMetadata?.SessionId}");
         }
 
         if (_tunnelClientOptions.PrivateSsh is PrivateSshHost privateSshHost)
         {
-            // Issue #583: the tunnel is already up on the relay at this point;
+            // The tunnel is already up on the relay at this point;
             // an unwritable access file must be an attributable startup error.
             try
             {
@@ -811,7 +789,7 @@ public sealed partial class TunnelClient : IDisposable
             ConsoleHelper.WriteLine($"Connect: xtunnel ssh <user>@{accountHost.Name}");
         }
 
-        // Phase 7: Start service backend workers BEFORE starting frame loop
+        // Start service backend workers BEFORE starting frame loop
         // This ensures _backendWorkers array is populated before ProcessFramesLoopAsync
         // checks if it's empty
         StartBackendWorkers(cancellationToken);
@@ -827,7 +805,7 @@ public sealed partial class TunnelClient : IDisposable
             tcpHandler = new TcpStreamHandler(
                 backendHost: _tunnelClientOptions.BackendHost,
                 backendPort: _tunnelClientOptions.BackendPort,
-                connectionPool: connectionPool!, // ✅ ARCH FIX: Use connectionPool not tcpReverseProxyService
+                connectionPool: muxConnectionPool, // Use connectionPool not tcpReverseProxyService
                 sessionId: sessionId,
                 metrics: _metrics,
                 eventBus: _eventBus!,
@@ -839,16 +817,16 @@ public sealed partial class TunnelClient : IDisposable
         
         // Start frame processing loop and health check loop
         var framesLoopTask = ProcessFramesLoopAsync(
-            connectionPool!, // ✅ ARCH FIX: Non-null after HTTP/TCP mode setup
+            muxConnectionPool,
             sessionId, 
             new ReverseProxyService(_tunnelClientOptions.BackendHost, _tunnelClientOptions.BackendPort),
             tcpHandler, 
-            cancellationToken);  // ✅ ARCH FIX: Use connectionPool for all stream handling
+            cancellationToken);  // Use connectionPool for all stream handling
         var healthCheckTask = HealthCheckLoopAsync(cancellationToken);
         // A managed run learns that this session forwards (published once per client).
         PublishManagedForwardingReady(framesLoopTask, tcpHandler, sessionId, cancellationToken);
         
-        // === Task 14: Degraded Client Behaviour ===
+        // === Degraded Client Behaviour ===
         // Create DegradedHealthCoordinator to manage Connected ↔ Degraded transitions
         DegradedHealthCoordinator? degradedCoordinator = _stateMachine != null
             ? new DegradedHealthCoordinator(_stateMachine)
@@ -858,7 +836,7 @@ public sealed partial class TunnelClient : IDisposable
         PoolHealthMonitor? poolMonitor = null;
         if (degradedCoordinator != null)
         {
-            poolMonitor = new PoolHealthMonitor(connectionPool, degradedCoordinator);
+            poolMonitor = new PoolHealthMonitor(muxConnectionPool, degradedCoordinator);
             poolMonitor.Start();
         }
 
@@ -900,7 +878,7 @@ public sealed partial class TunnelClient : IDisposable
         // Open one control-plane monitor for the lifetime of this session.
         var serverContactBeaconCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         Task serverContactBeaconTask = _eventBus != null
-            ? PublishServerContactBeaconAsync(connectionPool, serverContactBeaconCts.Token)
+            ? PublishServerContactBeaconAsync(muxConnectionPool, serverContactBeaconCts.Token)
             : Task.CompletedTask;
 
         try
@@ -958,7 +936,7 @@ public sealed partial class TunnelClient : IDisposable
                 await dataPlaneProbe.DisposeAsync();
             }
 
-            // Dispose Task 14 components
+            // Dispose degraded-behaviour components
             if (poolMonitor != null)
             {
                 await poolMonitor.DisposeAsync();
