@@ -47,7 +47,7 @@ public sealed partial class TunnelClient : IDisposable
             return;
         }
 
-        // L1: a command never acts outside the ownership it carries.
+        // A command never acts outside the ownership it carries.
         if (!IsInControlScope(envelope, out var scopeReason))
         {
             await AnswerControlAsync(connectionPool, sessionId, envelope,
@@ -55,7 +55,7 @@ public sealed partial class TunnelClient : IDisposable
             return;
         }
 
-        // L1: a command past its lifetime is refused with an operational
+        // A command past its lifetime is refused with an operational
         // Expired, dispatching nothing.
         if (IsControlCommandExpired(envelope, DateTimeOffset.UtcNow))
         {
@@ -64,7 +64,7 @@ public sealed partial class TunnelClient : IDisposable
             return;
         }
 
-        // L4g step 0: a commandId already fully dispatched does not run again.
+        // A commandId already fully dispatched does not run again.
         // The first-seen mark is taken atomically with the lookup so two
         // concurrent deliveries of one commandId agree on a single dispatcher.
         if (!_controlCommandLedger.TryAdd(envelope.CommandId, null))

@@ -23,7 +23,7 @@ namespace Tunnel.ClientCore;
 public sealed partial class TunnelClient : IDisposable
 {
     /// <summary>
-    /// Computes the per-op CancellationToken budget the control dispatcher hands the handler (E-45-S4 §6).
+    /// Computes the per-op CancellationToken budget the control dispatcher hands the handler.
     /// Budget is time left until the envelope's own deadline, clamped into
     /// [<see cref="MinControlDispatchBudget"/>, <see cref="MaxControlDispatchBudget"/>] — already-
     /// past deadlines still earn the minimum budget from "now" rather than zero.
@@ -175,7 +175,7 @@ public sealed partial class TunnelClient : IDisposable
     }
 
     /// <summary>
-    /// Throws the owned <see cref="LicenceRefusedException"/> for a §10
+    /// Throws the owned <see cref="LicenceRefusedException"/> for a
     /// DiscoveryErrorCode the server returned, instead of the generic exception
     /// with bare text. No-op when the code isn't a permanent refusal.
     /// </summary>
@@ -405,7 +405,7 @@ public sealed partial class TunnelClient : IDisposable
                 sockedEx.SocketErrorCode == System.Net.Sockets.SocketError.NetworkReset);
     }
 
-    // === Phase 1.1: Backend Queue + Worker Pool ===
+    // === Backend Queue + Worker Pool ===
 
     /// <summary>
     /// Starts backend worker pool for parallel request handling
@@ -468,7 +468,7 @@ public sealed partial class TunnelClient : IDisposable
         await app.RunAsync(ct);
     }
 
-    // === Phase 1.7: V2 Multi-License Error Handling ===
+    // === V2 Multi-License Error Handling ===
 
     /// <summary>
     /// Displays detailed V2 error information to the user

@@ -111,7 +111,7 @@ public sealed partial class TunnelClient : IDisposable
         // No connection transition to report: the machine still sits in Init.
         _eventBus.Publish(new TunnelStateChanged
         {
-            OldState = _stateMachine == null ? TunnelState.Init : (TunnelState)_stateMachine.CurrentState,
+            OldState = _stateMachine == null ? TunnelState.Init : _stateMachine.CurrentState,
             NewState = TunnelState.Stopped,
             Reason = stopRequested.Reason,
             DisconnectReason = DisconnectedReason.ControlPlaneStop,

@@ -323,15 +323,15 @@ public sealed partial class TunnelClient : IDisposable
     /// </summary>
     /// <remarks>
     /// Runs after the identity handshake — what the server holds about this client is only
-    /// known once that client is who it says it is (ADR-004 §14) — and before the first
+    /// known once that client is who it says it is — and before the first
     /// connect, so a stopped mapping never reaches the data plane.
     ///
     /// Startup is the one place an accepted stop is held, and not applied. There is no tunnel
     /// for a state machine to bring down yet; nor would one held still be desired by the
     /// server a few minutes on. Until the supervisor takes the stop over, the client holds it
-    /// and answers it: it raises the same StopRequested an NC2 run or NC1 teardown raises, and
+    /// and answers it: it raises the same StopRequested a run or a teardown raises, and
     /// waits for the supervisor's answer before it touches anything — the answer is that this
-    /// client's identity is what keeps it stopped across restarts, not its process (ADR-004 §14).
+    /// client's identity is what keeps it stopped across restarts, not its process.
     ///
     /// Every branch that finds the tunnel NOT desired to be stopped returns Running and lets
     /// the bring-up carry on as it always has: no answer, unreadable, a host that never
@@ -365,7 +365,7 @@ public sealed partial class TunnelClient : IDisposable
         }
 
         // Held and exchanged rather than returned through one primitive per contract question
-        // (ADR-006) — so a supervisor turns into a service without this client changing.
+        // so that a supervisor turns into a service without this client changing.
         var stopRequest = new StopRequested
                           {
                               CommandId = Guid.NewGuid(),
@@ -405,7 +405,7 @@ public sealed partial class TunnelClient : IDisposable
                                 "[CLIENT INTENT] Desired state for this tunnel is stopped - not bringing it up");
         _eventBus.Publish(new TunnelStateChanged
                           {
-                              OldState = _stateMachine is null ? TunnelState.Untracked : (TunnelState)_stateMachine.CurrentState,
+                              OldState = _stateMachine is null ? TunnelState.Untracked : _stateMachine.CurrentState,
                               NewState = TunnelState.Stopped,
                               Reason   = stopRequest.Reason,
                               DisconnectReason = DisconnectedReason.ControlPlaneStop

@@ -160,7 +160,7 @@ public sealed partial class TunnelClient : IDisposable
         }
         catch (Exception)
         {
-            // SECURITY (L3): a caught exception can carry the resolved path, so it is not shown.
+            // A caught exception can carry the resolved path, so it is not shown.
             ConsoleHelper.WriteLine("[CLIENT] The licence key could not be kept for remote start on this computer.",
                 ConsoleColor.Yellow);
         }
@@ -259,7 +259,7 @@ public sealed partial class TunnelClient : IDisposable
     // The id the server gave this instance, carried on every outbound log line.
     private readonly TunnelCorrelationContext _correlation = new();
 
-    // COHERENCE: every control command's outcome, keyed by its CommandId. Bounded and
+    // Every control command's outcome, keyed by its CommandId. Bounded and
     // insertion-ordered, because the answer is immutable once produced - a command is
     // never both applied and rejected - and an eviction only costs a duplicate.
     private const int ControlCommandLedgerCapacity = 512;
@@ -340,18 +340,18 @@ public sealed partial class TunnelClient : IDisposable
     private const int ReconnectCooldownSeconds = 30;
 
     /// <summary>
-    /// The exact reason the server puts on an `expired` goodbye (QUOTA-008). It is
+    /// The exact reason the server puts on an `expired` goodbye. It is
     /// the ONLY goodbye reason that is a verdict on the LICENCE itself - every other
     /// reason is about this finite CONNECTION (`closed`, `drain`, `grace-expired`,
     /// `restart`) and leaves the licence valid.
     /// </summary>
     internal const string ExpiredControlReason = "expired";
 
-    /// <summary>INVARIANT-CLIENT-EXPLICIT-START-AUTHORITY - the operator's one-shot start permit.</summary>
+    /// <summary>The operator's one-shot start permit.</summary>
     private readonly ExplicitManualStart? _explicitManualStart;
 
     /// <summary>
-    /// US-006 (MV5-FIN-003) - set from the CURRENT session's
+    /// Set from the CURRENT session's
     /// <c>ControlFeatures.VersionedIntent</c>, cleared at session reset, so a command that the server
     /// gates on the now-settled backend floor is refused CLOSED with `needs-upgrade` against an
     /// un-granted session - never a legacy start/stop where a versioned command is expected.
@@ -633,11 +633,10 @@ public sealed partial class TunnelClient : IDisposable
 
     private void PublishControlPlaneStop(ControlEnvelope envelope)
     {
-        var bus = _eventBus;
         // OldState comes from the state machine when one is injected; otherwise it is Running.
-        bus?.Publish(new TunnelStateChanged
+        _eventBus?.Publish(new TunnelStateChanged
         {
-            OldState = _stateMachine is null ? TunnelState.Running : (TunnelState)_stateMachine.CurrentState,
+            OldState = _stateMachine is null ? TunnelState.Running : _stateMachine.CurrentState,
             NewState = TunnelState.Stopped,
             Reason = envelope.Reason,
             DisconnectReason = DisconnectedReason.ControlPlaneStop,
@@ -842,19 +841,19 @@ public sealed partial class TunnelClient : IDisposable
                 {
                     // Wraps the close handling in a BackendTask. WriteAsync still waits here if
                     // the 5000-slot backend queue is full.
-                    var queueOptions = new BackendTask(
+                    var closeTask = new BackendTask(
                         async () => await HandleCloseRequestStreamFrameAsync(frame, connectionPool, reverseProxy, activeStreams, sessionId, tcpStreamHandler, ct));
                     // Running this inline would park the supervisor and stall every frame in
                     // the queue behind it. Enqueue it to the backend workers instead.
-                    await _backendQueue.Writer.WriteAsync(queueOptions, ct);
+                    await _backendQueue.Writer.WriteAsync(closeTask, ct);
                     break;
                 }
 
             case TunnelFrameType.Pong:
-                // Heartbeat response from ProxyEntry (REQ-043)
+                // Heartbeat response from ProxyEntry
                 ConsoleHelper.WriteLine("[CLIENT] Heartbeat PONG received from ProxyEntry");
                 _metrics.RecordPongReceived();
-                // US-002: the agent's keepalive to the cloud IS real connect traffic -
+                // The agent's keepalive to the cloud IS real connect traffic -
                 // a provisioned-but-idle agent must not be tombstoned by the watchdog.
                 _autoTunnelSlot?.TouchServing();
                 break;
