@@ -1052,15 +1052,15 @@ public sealed partial class TunnelClient : IDisposable
             _reconnectAttempts = 0; // Reset counter after 5 minutes
         }
 
-        if (_reconnectAttempts >= 5)
+        if (_reconnectAttempts >= MaxReconnectAttempts)
         {
             ConsoleHelper.WriteLine(
-                $"[HEALTH] ⛔ Max reconnect attempts ({5}) exceeded. Manual intervention required.", ConsoleColor.Red);
+                $"[HEALTH] ⛔ Max reconnect attempts ({MaxReconnectAttempts}) exceeded. Manual intervention required.", ConsoleColor.Red);
             return false;
         }
 
         // Check if minimum time has passed since last attempt
-        if (_reconnectAttempts > 0 && timeSinceLastReconnect.TotalSeconds < 30)
+        if (_reconnectAttempts > 0 && timeSinceLastReconnect.TotalSeconds < ReconnectCooldownSeconds)
         {
             return false; // Still in backoff period
         }

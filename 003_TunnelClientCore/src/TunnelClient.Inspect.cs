@@ -121,7 +121,7 @@ public sealed partial class TunnelClient
                 var meta = HttpRequestMetadataParser.ParseRequest(rawRequest);
                 if (meta is not null)
                 {
-                    if (proxyStream.StatusCode is { } statusCodeUd)
+                    if (proxyStream.StatusCode is { } statusCode)
                     {
                         _eventBus.Publish(new Tunnel.ClientCore.Events.HttpRequestCompletedMeta
                         {
