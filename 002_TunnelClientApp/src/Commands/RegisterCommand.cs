@@ -61,7 +61,8 @@ internal sealed class RegisterCommand : AsyncCommand<RegisterCommandSettings>
         AnsiConsole.WriteLine();
 
         // Generate thumbprint
-        var thumbprint = new HardwareThumbprintGenerator().Generate();
+        var thumbprintGenerator = new HardwareThumbprintGenerator();
+        var thumbprint = thumbprintGenerator.Generate();
 
         // Show system info
         AnsiConsole.MarkupLine("[bold]System Information:[/]");
