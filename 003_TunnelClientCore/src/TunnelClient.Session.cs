@@ -132,8 +132,15 @@ public sealed partial class TunnelClient : IDisposable
         _bindingLicenseSecret = selectedLicenseId ?? _tunnelClientOptions.SecretToken;
 
         var hardwareThumbprint = GetHardwareThumbprint();
+        var secretToken = _tunnelClientOptions.SecretToken;
+        var protocol = _tunnelClientOptions.Protocol;
         var tunnelId = EffectiveTunnelId;
         var licenseId = selectedLicenseId;
+        var flagForceReplace = forceReplace;
+        var flagResilienceVersion = (int?)2; // client-side reconnect supported
+        var requestedPrimaryHost = _tunnelClientOptions.RequestedPrimaryHost;
+        var requestedTunnelId = handshakeTunnelId;
+        var privateSshKeyHash = _tunnelClientOptions.PrivateSsh?.KeyHash;
         string? accountLicenseSecret = null;
         if (_tunnelClientOptions.AccountPrivateSsh != null)
         {
@@ -152,15 +159,15 @@ public sealed partial class TunnelClient : IDisposable
 
         var handshakePayload = HandshakePayloadFactory.Create(
             hardwareThumbprint,
-            _tunnelClientOptions.SecretToken,
-            _tunnelClientOptions.Protocol,
+            secretToken,
+            protocol,
             tunnelId,
             licenseId,
-            forceReplace,
-            2, // client-side reconnect supported
-            _tunnelClientOptions.RequestedPrimaryHost,
-            handshakeTunnelId,
-            _tunnelClientOptions.PrivateSsh?.KeyHash,
+            flagForceReplace,
+            flagResilienceVersion,
+            requestedPrimaryHost,
+            requestedTunnelId,
+            privateSshKeyHash,
             accountLicenseSecret,
             accountMachineId,
             managedConfigurationReady: managedConfigurationReady,
@@ -279,17 +286,28 @@ public sealed partial class TunnelClient : IDisposable
             _bindingLicenseSecret = selectedLicense.LicenseSecret;
             licenseId = selectedLicense.LicenseSecret;
 
+            var hardwareThumbprint2 = GetHardwareThumbprint();
+            var secretToken2 = _tunnelClientOptions.SecretToken;
+            var protocol2 = _tunnelClientOptions.Protocol;
+            var tunnelId2 = EffectiveTunnelId;
+            var licenseId2 = selectedLicense.LicenseSecret;
+            var flagForceReplace2 = forceReplace;
+            var flagResilienceVersion2 = (int?)2; // client-side reconnect supported
+            var requestedPrimaryHost2 = _tunnelClientOptions.RequestedPrimaryHost;
+            var requestedTunnelId2 = mergedTunnelId;
+            var privateSshKeyHash2 = _tunnelClientOptions.PrivateSsh?.KeyHash;
+
             var handshakePayload2 = HandshakePayloadFactory.Create(
-                GetHardwareThumbprint(),
-                _tunnelClientOptions.SecretToken,
-                _tunnelClientOptions.Protocol,
-                EffectiveTunnelId,
-                selectedLicense.LicenseSecret,
-                forceReplace,
-                2, // client-side reconnect supported
-                _tunnelClientOptions.RequestedPrimaryHost,
-                mergedTunnelId,
-                _tunnelClientOptions.PrivateSsh?.KeyHash,
+                hardwareThumbprint2,
+                secretToken2,
+                protocol2,
+                tunnelId2,
+                licenseId2,
+                flagForceReplace2,
+                flagResilienceVersion2,
+                requestedPrimaryHost2,
+                requestedTunnelId2,
+                privateSshKeyHash2,
                 managedConfigurationReady: managedConfigurationReady,
                 controlReady: controlReady);
 
