@@ -11,7 +11,6 @@ internal static class CliCommandRegistration
         config.SetApplicationName("xtunnel");
         config.UseStrictParsing();
 
-        // Not yet in the build: each registration below comes back as its command class joins the build.
         config.AddCommand<HttpCommand>("http")
             .WithDescription("Forward local HTTP port to the internet (HTTP tunneling)");
 
