@@ -272,7 +272,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
                 duplexStream,
                 MuxDefaults.CreateMultiplexingOptions());
 
-            var controlChannel = await _multiplexingStream.OfferChannelAsync("ctl", cancellationToken);
+            var controlChannel = await _multiplexingStream.OfferChannelAsync(MuxDefaults.ControlChannelName, cancellationToken);
             _controlStream = controlChannel.AsStream();
 
             // Handshake over the ctl channel with an UplinkAuth frame carrying
@@ -559,7 +559,7 @@ public sealed class MuxConnectionPool : IConnectionPool, IAsyncDisposable
             while (!ct.IsCancellationRequested)
             {
                 var channel = await _multiplexingStream!.AcceptChannelAsync(
-                    "s", ct);
+                    MuxDefaults.StreamChannelName, ct);
                 _ = Task.Run(() => HandleStreamChannelAsync(channel, ct), CancellationToken.None);
             }
         }
