@@ -7,7 +7,7 @@ public sealed class SshWebSocketStream(WebSocket socket) : Stream
 {
     const int MaxPayload = 16 * 1024;
     readonly byte[] _receive = new byte[MaxPayload + 1]; // Payload plus the message-kind octet.
-    readonly SemaphoreSlim _writer = new(1, 1);
+    readonly SemaphoreSlim _writeLock = new(1, 1);
     int _offset;
     int _remaining;
     bool _readEnded;
@@ -79,7 +79,7 @@ public sealed class SshWebSocketStream(WebSocket socket) : Stream
 
     public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
     {
-        await _writer.WaitAsync(cancellationToken);
+        await _writeLock.WaitAsync(cancellationToken);
         try
         {
             if (_writeEnded)
@@ -100,7 +100,7 @@ public sealed class SshWebSocketStream(WebSocket socket) : Stream
         }
         finally
         {
-            _writer.Release();
+            _writeLock.Release();
         }
     }
 
@@ -108,7 +108,7 @@ public sealed class SshWebSocketStream(WebSocket socket) : Stream
     {
         // Signals a clean end of the write side with a one-octet end message;
         // later writes fail.
-        await _writer.WaitAsync(cancellationToken);
+        await _writeLock.WaitAsync(cancellationToken);
         try
         {
             if (_writeEnded)
@@ -121,7 +121,7 @@ public sealed class SshWebSocketStream(WebSocket socket) : Stream
         }
         finally
         {
-            _writer.Release();
+            _writeLock.Release();
         }
     }
 
